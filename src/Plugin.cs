@@ -250,64 +250,7 @@ namespace PathOfDranezaFixes
                 }
             }
             if (Chainloader.PluginInfos.ContainsKey(ValheimanGuid))
-            {
-                try
-                {
-                    RuneCarverChests.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Craft From Containers] Rune Carver uses chests: " + e);
-                }
-                try
-                {
-                    AnvilQuickStack.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Quick Stack Store] Quick stack into Runic Anvils: " + e);
-                }
-                try
-                {
-                    BaseProperties.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Path of Valheiman] Base properties for modded gear: " + e);
-                }
-                try
-                {
-                    ModdedTables.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Path of Valheiman] Modded tables in professions: " + e);
-                }
-                try
-                {
-                    AnvilFlash.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Path of Valheiman] Runic Anvil flash strength: " + e);
-                }
-                try
-                {
-                    BulkCraftExtra.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Path of Valheiman] Extra ammo for every bulk batch: " + e);
-                }
-                try
-                {
-                    ScytheTree.Apply(_harmony, Config, Logger);
-                }
-                catch (System.Exception e)
-                {
-                    Logger.LogError("Could not apply [Path of Valheiman] Scythes as two-handed melee: " + e);
-                }
-            }
+                ApplyValheimanGear();
             if (Chainloader.PluginInfos.ContainsKey(HunterLegacyGuid))
             {
                 try
@@ -380,6 +323,69 @@ namespace PathOfDranezaFixes
             catch (System.Exception e)
             {
                 Logger.LogError("Could not apply the hall surface guard. The surface loads under Path of Valheiman halls as in Valheim: " + e);
+            }
+        }
+
+        // Mono loads every class a method calls when it compiles the method, and ModdedTables and
+        // BulkCraftExtra hold fields of Path of Valheiman types. In a method of their own they load only
+        // with Path of Valheiman, and Awake still runs without it.
+        void ApplyValheimanGear()
+        {
+            try
+            {
+                RuneCarverChests.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Craft From Containers] Rune Carver uses chests: " + e);
+            }
+            try
+            {
+                AnvilQuickStack.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Quick Stack Store] Quick stack into Runic Anvils: " + e);
+            }
+            try
+            {
+                BaseProperties.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Path of Valheiman] Base properties for modded gear: " + e);
+            }
+            try
+            {
+                ModdedTables.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Path of Valheiman] Modded tables in professions: " + e);
+            }
+            try
+            {
+                AnvilFlash.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Path of Valheiman] Runic Anvil flash strength: " + e);
+            }
+            try
+            {
+                BulkCraftExtra.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Path of Valheiman] Extra ammo for every bulk batch: " + e);
+            }
+            try
+            {
+                ScytheTree.Apply(_harmony, Config, Logger);
+            }
+            catch (System.Exception e)
+            {
+                Logger.LogError("Could not apply [Path of Valheiman] Scythes as two-handed melee: " + e);
             }
         }
 

@@ -1,0 +1,121 @@
+// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: parts of a GameObject, enabling, coroutines.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        internal readonly GameObject _gameObject;
+
+        public Component()
+        {
+            _gameObject = GameObject._building;
+        }
+
+        public GameObject gameObject => _gameObject;
+        public Transform transform => _gameObject?.transform;
+
+        public string tag
+        {
+            get => _gameObject.tag;
+            set => _gameObject.tag = value;
+        }
+
+        internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
+
+        internal override void SetName(string value)
+        {
+            if (_gameObject != null) _gameObject.name = value;
+            else base.SetName(value);
+        }
+
+        internal override bool Findable() => _gameObject != null && _gameObject.Findable();
+
+        public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
+        public T GetComponent<T>() => _gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
+        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => _gameObject.GetComponentsInChildren(includeInactive, result);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
+
+        internal override void DestroyNow()
+        {
+            if (_gameObject != null && !_gameObject._destroyed)
+            {
+                if (this is MonoBehaviour behaviour && behaviour._enabled && behaviour._awoken && _gameObject.Live)
+                    Frames.Send(behaviour, "OnDisable");
+                _gameObject._components.Remove(this);
+            }
+            Release();
+        }
+
+        // The last step of destruction: OnDestroy for a behaviour that woke, then the object is gone.
+        internal virtual void Release()
+        {
+            if (this is MonoBehaviour behaviour)
+            {
+                Frames.StopAll(behaviour);
+                if (behaviour._awoken) Frames.Send(behaviour, "OnDestroy");
+            }
+            MarkDestroyed();
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool _enabled = true;
+
+        public bool enabled
+        {
+            get => _enabled;
+            set
+            {
+                if (_enabled == value) return;
+                _enabled = value;
+                if (this is MonoBehaviour behaviour && behaviour._awoken && gameObject != null && gameObject.Live)
+                    Frames.Send(behaviour, value ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool _awoken;
+        internal bool _started;
+
+        public MonoBehaviour()
+        {
+            Frames.Behaviours.Add(this);
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (gameObject == null || !gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return Frames.StartCoroutine(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(this, routine, null);
+        public void StopCoroutine(IEnumerator routine) => Frames.StopCoroutine(this, null, routine);
+        public void StopAllCoroutines() => Frames.StopAll(this);
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.Resources and ScriptableObject: every live object (prefabs and assets too) and asset creation.
+using System;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Gather(typeof(T), true).ConvertAll(o => (T)o).ToArray();
+
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Gather(type, true).ToArray();
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+    }
+}

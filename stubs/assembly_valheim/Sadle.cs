@@ -1,0 +1,27 @@
+// Stand-in for Valheim's Sadle and IDoodadController: a saddle the player controls a tamed creature through.
+using UnityEngine;
+
+public interface IDoodadController
+{
+    Component GetControlledComponent();
+}
+
+public class Sadle : MonoBehaviour, IDoodadController
+{
+    private Character m_character;
+
+    private void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+    }
+
+    public Character GetCharacter()
+    {
+        return m_character;
+    }
+
+    public Component GetControlledComponent()
+    {
+        return m_character;
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Quick Stack Store's plug-in class: binds the area range its modules use.
+using BepInEx;
+using BepInEx.Configuration;
+
+namespace QuickStackStore
+{
+    [BepInPlugin("goldenrevolver.quick_stack_store", "Quick Stack Store Sort Trash Restock", "1.0.0")]
+    public class QuickStackStorePlugin : BaseUnityPlugin
+    {
+        public static ConfigEntry<float> AreaRange;
+
+        private void Awake()
+        {
+            AreaRange = Config.Bind("General", "Area range", 10f,
+                "How far, in metres, quick stack and restock reach chests.");
+        }
+    }
+}

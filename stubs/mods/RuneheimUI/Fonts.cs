@@ -1,0 +1,12 @@
+// Stand-in for Runeheim UI's own fonts (named rhui_...), used while the game language is English.
+using TMPro;
+
+namespace RuneheimUI
+{
+    public static class Fonts
+    {
+        public static TMP_FontAsset heading;
+        public static TMP_FontAsset body;
+        public static TMP_FontAsset bold;
+    }
+}

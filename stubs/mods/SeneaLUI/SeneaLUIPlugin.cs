@@ -1,0 +1,17 @@
+// Stand-in for SeneaL UI's plug-in class: it joins the game through its Harmony patches.
+using BepInEx;
+using HarmonyLib;
+
+namespace SeneaLUI
+{
+    [BepInPlugin(Guid, "SeneaL UI", "1.0.0")]
+    public class SeneaLUIPlugin : BaseUnityPlugin
+    {
+        public const string Guid = "seneaL.valheim.ui";
+
+        private void Awake()
+        {
+            new Harmony(Guid).PatchAll(typeof(SeneaLUIPlugin).Assembly);
+        }
+    }
+}
