@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using HPBarheim.Hud;
+using HPBarheim.Config;
 using UnityEngine;
 
 namespace HPBarheim.Patches
@@ -53,10 +53,11 @@ namespace HPBarheim.Patches
             return false;
         }
 
+        // HP Barheim's own check for numbers, apart from the bars': tamed ones only with ShowForTamed.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool ShouldHandle(Character target, string typeName)
         {
-            return target != null && HudManager.IsCandidate(target);
+            return target != null && (HPConfig.ShowForTamed.Value || !target.IsTamed());
         }
 
         // The character the number stands over: the nearest one within 3 m.
