@@ -1,0 +1,292 @@
+// Creatures: Path of Valheiman's modifier counts and names, boss stars, HP Barheim's modifier icons, map sharing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HPBarheim.Hud;
+using PassiveTree;
+using PassiveTree.Encounters.HallMaps;
+using PassiveTree.UI;
+using UnityEngine;
+using Xunit;
+
+namespace PathOfDranezaFixes.Tests
+{
+    public class CreaturesTests
+    {
+        private const string Mods = "Path of Valheiman Creature Modifiers";
+        private const string Bosses = "Path of Valheiman Bosses";
+        private const string Applied = "[Info:Path of Draneza Fixes] ";
+
+        // Map sharing's window only moves forward in game time, so each test starts later than the last.
+        private static float _clock = 1000000f;
+
+        [Fact]
+        public void OwnModifierCountGivesMinimumToMaximumModifiers()
+        {
+            Assert.Contains(Applied + "Path of Valheiman modifier count follows [" + Mods + "] Own modifier count (off).", Game.Log);
+            using (var scene = new Scene())
+            using (Count(1, 3, 1f, false))
+            using (Game.Set(Bosses, "Boss max modifiers", -1))
+            {
+                // No stars: Path of Valheiman gives none, the settings give the maximum.
+                Character troll = scene.Creature("Troll", 0, 11);
+                Assert.Equal(3, Worn(troll));
+                // Modifiers worn before the first sync come on top.
+                Character neck = scene.Creature("Neck");
+                RarityMods.Fill(neck, 1);
+                Assert.Equal(4, Worn(neck));
+                Character boss = scene.Creature("Eikthyr", boss: true);
+                BossStars.Give(boss, 1);
+                Assert.Equal(3, RarityMods.Count(RarityMods.On(boss)));
+                using (Game.Set(Mods, "Bosses too", false))
+                {
+                    BossStars.Give(boss, 1);
+                    Assert.Equal(1, RarityMods.Count(RarityMods.On(boss)));
+                }
+                using (Game.Set(Mods, "Own modifier count", false))
+                    Assert.Equal(0, Worn(troll));
+            }
+        }
+
+        [Fact]
+        public void ModifierCountsAreRolledFromTheCreaturesSeed()
+        {
+            using (var scene = new Scene())
+            using (Count(1, 4, 0.5f, false))
+            {
+                var counts = new HashSet<int>();
+                for (int seed = 1; seed <= 12; seed++)
+                {
+                    int count = Worn(scene.Creature("Greyling", 0, seed));
+                    Assert.InRange(count, 1, 4);
+                    Assert.Equal(count, Worn(scene.Creature("Greydwarf", 0, seed)));
+                    counts.Add(count);
+                }
+                Assert.True(counts.Count > 1);
+            }
+        }
+
+        [Fact]
+        public void LimitToStarsHoldsTheCountToTheStars()
+        {
+            using (var scene = new Scene())
+            using (Count(3, 3, 0f, true))
+            using (Game.Set(Bosses, "Boss max modifiers", -1))
+            {
+                Assert.Equal(0, Worn(scene.Creature("Boar", 0, 5)));
+                Assert.Equal(2, Worn(scene.Creature("Wolf", 2, 5)));
+                Assert.Equal(3, Worn(scene.Creature("Lox", 5, 5)));
+                // A boss gets no more than Path of Valheiman's own count for its stars.
+                Character boss = scene.Creature("Moder", boss: true);
+                BossStars.Give(boss, 2);
+                Assert.Equal(2, RarityMods.Count(RarityMods.On(boss)));
+                using (Game.Set(Mods, "Limit to stars", false))
+                {
+                    Assert.Equal(3, Worn(scene.Creature("Deer", 0, 5)));
+                    BossStars.Give(boss, 2);
+                    Assert.Equal(3, RarityMods.Count(RarityMods.On(boss)));
+                }
+            }
+        }
+
+        [Fact]
+        public void ModifierNamesGoIntoHoverAndBarNames()
+        {
+            using (var scene = new Scene())
+            {
+                Character troll = scene.Creature("Troll", 0, 7);
+                troll.SetLevel(2);
+                RarityMods.Fill(troll, 2);
+                string names = string.Join(" ", RarityMods.Each(RarityMods.On(troll)));
+                Assert.Equal("Troll", troll.GetHoverName());
+                Assert.Equal("Troll ★", Bar(troll).Name);
+                using (Game.Set(Mods, "Modifier names in creature names", true))
+                {
+                    Assert.Equal(names + " Troll", troll.GetHoverName());
+                    Assert.Equal(names + " Troll ★", Bar(troll).Name);
+                    // With Path of Valheiman's names off, a single modifier still goes in front.
+                    Character boar = scene.Creature("Boar", 0, 7);
+                    RarityMods.Fill(boar, 1);
+                    RarityMods.NamesInHover = false;
+                    try
+                    {
+                        Assert.Equal(RarityMods.On(boar) + " Boar", boar.GetHoverName());
+                    }
+                    finally
+                    {
+                        RarityMods.NamesInHover = true;
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void BossMaxStarsAndModifiersHoldForBossesOnly()
+        {
+            Assert.Contains(Applied + "Path of Valheiman boss stars: up to 5 (5 of 5 boss star steps found).", Game.Log);
+            float chance = BossStars.StarChance, two = BossStars.TwoStarChance, above = BossStars.AboveTwoChance;
+            BossStars.StarChance = BossStars.TwoStarChance = BossStars.AboveTwoChance = 1f;
+            try
+            {
+                using (var scene = new Scene())
+                {
+                    Character boss = scene.Creature("Bonemass", boss: true);
+                    Character draugr = scene.Creature("Draugr");
+                    // Every star roll succeeds, so the boss gets the limit.
+                    Assert.Equal(5, BossStars.Roll(boss));
+                    Assert.Equal(5, CreatureStars.Of(boss));
+                    Assert.Equal(1, RarityMods.Count(RarityMods.On(boss)));
+                    Assert.Equal(BossStars.MaxStars, BossStars.Cap);
+                    Assert.Equal(BossStars.MaxStars, HallMapBossRules.Stars(draugr, 9));
+                    Assert.Equal(5, HallMapBossRules.Stars(boss, 9));
+                    Assert.Equal(3, RarityMods.Count(RarityMods.Fill(draugr, 3)));
+                    // A step that throws still ends the boss's turn.
+                    Assert.ThrowsAny<Exception>(() => BossStars.Give(null, 2));
+                    Assert.Equal(BossStars.MaxStars, BossStars.Cap);
+                    using (Game.Set(Bosses, "Boss max stars", 0))
+                    using (Game.Set(Bosses, "Boss max modifiers", -1))
+                    {
+                        Assert.Equal(BossStars.MaxStars, BossStars.Roll(boss));
+                        Assert.Equal(BossStars.MaxStars, RarityMods.Count(RarityMods.On(boss)));
+                    }
+                }
+            }
+            finally
+            {
+                BossStars.StarChance = chance;
+                BossStars.TwoStarChance = two;
+                BossStars.AboveTwoChance = above;
+            }
+        }
+
+        [Fact]
+        public void BarheimDrawsPathOfValheimansIconsForTheWholeMask()
+        {
+            Assert.Contains(Applied + "HP Barheim reads Path of Valheiman's 11 creature modifiers (64 bit) and draws their icons.", Game.Log);
+            using (var scene = new Scene())
+            {
+                Character lox = scene.Creature("Lox", 0, 3);
+                // Every modifier, up to bit 62; the bar holds eight icons, the eighth is bit 33's.
+                RarityMods.Fill(lox, 10);
+                Sprite[] own = RarityMods.Each(RarityMods.On(lox))
+                    .Select(m => UiKit.Tile(IconMap.ByGroup[RarityMods.Icon(m)])).Take(8).ToArray();
+                Assert.Equal(own, Bar(lox).Icons);
+                Assert.Same(UiKit.Tile(IconMap.ByGroup["regenerating"]), own[7]);
+            }
+        }
+
+        [Fact]
+        public void MapSharingRunsAsOftenAsSet()
+        {
+            Assert.Contains(Applied + "Path of Valheiman map sharing follows [Path of Valheiman] Map sharing every (minutes).", Game.Log);
+            float t = _clock += 10000f;
+            float old = Time.time;
+            try
+            {
+                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 0))
+                    Assert.Equal(new[] { 0, 0 }, Ticks(t, t + 1));
+                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 3))
+                    Assert.Equal(new[] { 1, 1, 1 }, Ticks(t + 2, t + 10, t + 11));
+                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
+                    Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Ticks(t + 1000, t + 1004, t + 1006, t + 1599, t + 1600));
+            }
+            finally
+            {
+                Time.time = old;
+            }
+        }
+
+        [Fact]
+        public void MapSharingWindowIsFiveSecondsFromTheLastOpening()
+        {
+            float t = _clock += 10000f;
+            float old = Time.time;
+            try
+            {
+                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
+                    Assert.Equal(new[] { 1, 1, 0, 1, 1, 0, 1 },
+                        Ticks(t, t + 4.5f, t + 5, t + 650, t + 654.5f, t + 1200, t + 1250));
+            }
+            finally
+            {
+                Time.time = old;
+            }
+        }
+
+        // Own modifier count on with these values; all put back when disposed.
+        private static IDisposable Count(int min, int max, float chance, bool limit)
+        {
+            return new Undo(Game.Set(Mods, "Own modifier count", true), Game.Set(Mods, "Minimum modifiers", min),
+                Game.Set(Mods, "Maximum modifiers", max), Game.Set(Mods, "Chance of each extra modifier", chance),
+                Game.Set(Mods, "Limit to stars", limit));
+        }
+
+        // Path of Valheiman syncs the creature's modifiers; how many it wears then.
+        private static int Worn(Character c)
+        {
+            RarityRoll.Sync(c);
+            return RarityMods.Count(RarityMods.On(c));
+        }
+
+        // HP Barheim's bar over the creature after a frame.
+        private static HudManager.Bar Bar(Character c)
+        {
+            Assert.Equal("", Game.Frames(1));
+            return HudManager.Bars[c];
+        }
+
+        // Map sharing ticks at these game times; 1 for each that ran.
+        private static int[] Ticks(params float[] times)
+        {
+            return times.Select(at =>
+            {
+                Time.time = at;
+                int before = Cartography.Ticks;
+                Cartography.Tick();
+                return Cartography.Ticks - before;
+            }).ToArray();
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly IDisposable[] _all;
+
+            internal Undo(params IDisposable[] all)
+            {
+                _all = all;
+            }
+
+            public void Dispose()
+            {
+                foreach (IDisposable one in _all.Reverse()) one.Dispose();
+            }
+        }
+
+        // A World whose creatures' ZDOs go with it, so no later test meets them in the world.
+        private sealed class Scene : IDisposable
+        {
+            private readonly World _world = new World();
+            private readonly List<ZDO> _zdos = new List<ZDO>();
+
+            // A creature with a ZDO and stars; seed 0 lets Path of Valheiman pick one at the first sync.
+            internal Character Creature(string name, int stars = 0, int seed = 0, bool boss = false)
+            {
+                if (ZDOMan.instance == null) new ZDOMan();
+                var c = (Character)_world.Make(name, typeof(ZNetView), typeof(Character)).GetComponent(typeof(Character));
+                c.m_name = name;
+                c.m_boss = boss;
+                ZDO zdo = c.GetComponent<ZNetView>().GetZDO();
+                _zdos.Add(zdo);
+                if (seed != 0) zdo.Set(RarityRoll.SeedKey, seed);
+                CreatureStars.Set(c, stars);
+                return c;
+            }
+
+            public void Dispose()
+            {
+                _world.Dispose();
+                foreach (ZDO zdo in _zdos) ZDOMan.instance.DestroyZDO(zdo);
+            }
+        }
+    }
+}
