@@ -18,7 +18,7 @@ internal static class SenealPovUi
     /// <summary>
     /// Must equal the plugin's GUID as listed in Chainloader.PluginInfos.
     /// </summary>
-    internal const string BridgeGuid = "synedor.senealui.povskills";
+    internal const string BridgeGuid = "avesatanas.senealui.povskills";
     private const string SenealGuid = "seneaL.valheim.ui";
     private const string Section = "SeneaL UI";
 
