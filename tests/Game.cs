@@ -38,6 +38,10 @@ namespace PathOfDranezaFixes.Tests
             if (_folder != null) return;
             _folder = Path.Combine(Path.GetTempPath(), "draneza-tests-" + System.Guid.NewGuid().ToString("N"));
             BepInEx.Logging.Logger.Listeners.Add(new Listener());
+            // The plug-in's config file the game starts with (tests/pathofbumin.fixes.cfg), for settings read only at start.
+            string config = Path.Combine(_folder, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid + ".cfg"), Path.Combine(config, Guid + ".cfg"));
             Host.Start(_folder);
         }
 
@@ -77,9 +81,20 @@ namespace PathOfDranezaFixes.Tests
         // The host runs from a folder of its own, so a left-out mod cannot be found next to it.
         internal static string RunHost(params string[] without)
         {
+            return RunHostWith(null, without);
+        }
+
+        // The same, with the plug-in's config file holding the given text (null: none) when the game starts.
+        internal static string RunHostWith(string config, params string[] without)
+        {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string dir = Path.Combine(Path.GetTempPath(), "draneza-host-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            if (config != null)
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "game", "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(dir, "game", "BepInEx", "config", Guid + ".cfg"), config);
+            }
             foreach (string name in new[] { "Host.exe", "UnityEngine.dll", "BepInEx.dll", "assembly_valheim.dll", "0Harmony.dll" })
                 File.Copy(Path.Combine(bin, name), Path.Combine(dir, name));
             string args = string.Join(" ", without.Select(w => "--without " + w));

@@ -1,16 +1,43 @@
-// Stand-in for BepInEx's ConfigFile: a plug-in's settings, bound and kept in memory.
+// Stand-in for BepInEx's ConfigFile: a plug-in's settings, bound and kept in memory, starting from the values its file holds.
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 
 namespace BepInEx.Configuration
 {
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+        // Values read from the file, as text, until a Bind takes them.
+        private readonly Dictionary<ConfigDefinition, string> _stored = new Dictionary<ConfigDefinition, string>();
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
+            if (File.Exists(configPath))
+                Read(configPath);
+        }
+
+        // "[Section]" lines, then "Key = Value" lines; "#" lines are comments.
+        private void Read(string path)
+        {
+            string section = "";
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                    continue;
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    section = line.Substring(1, line.Length - 2).Trim();
+                    continue;
+                }
+                int equals = line.IndexOf('=');
+                if (equals > 0)
+                    _stored[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+            }
         }
 
         public string ConfigFilePath { get; }
@@ -32,7 +59,21 @@ namespace BepInEx.Configuration
                 return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             _entries[definition] = entry;
+            string text;
+            if (_stored.TryGetValue(definition, out text))
+            {
+                // A value that does not read as T keeps the default.
+                try { entry.Value = (T)Parse(text, typeof(T)); }
+                catch (Exception) { }
+            }
             return entry;
+        }
+
+        private static object Parse(string text, Type type)
+        {
+            if (type == typeof(string)) return text;
+            if (type.IsEnum) return Enum.Parse(type, text, true);
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();

@@ -27,6 +27,31 @@ namespace PassiveTree
             copy.m_equipped = false;
             return copy;
         }
+
+        // The extra-ammo chance, rolled once for a craft of ammo, however many batches it made.
+        [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+        private static class ExtraAmmo
+        {
+            private static void Prefix(Player player, Recipe ___m_craftRecipe, out int __state)
+            {
+                __state = Made(player, ___m_craftRecipe);
+            }
+
+            private static void Postfix(InventoryGui __instance, Player player, Recipe ___m_craftRecipe, int __state)
+            {
+                if (__state < 0 || Made(player, ___m_craftRecipe) <= __state) return;
+                int extra = ChainRolls.Roll(Get(Stat.ExtraAmmoChance)) * Mathf.Max(1, ___m_craftRecipe.m_amount);
+                if (extra > 0)
+                    Gathering.BonusDrop(player, ___m_craftRecipe.m_item.gameObject, null, extra, null, true, CraftedCopy(__instance, player));
+            }
+
+            // How many of the recipe's ammo the player holds; -1 when the recipe makes no ammo.
+            private static int Made(Player player, Recipe recipe)
+            {
+                if (player == null || recipe == null || recipe.m_item == null || !CraftAttributes.IsAmmo(recipe.m_item.m_itemData.m_shared)) return -1;
+                return player.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name);
+            }
+        }
     }
 
     public static class ChainRolls
