@@ -454,16 +454,16 @@ namespace PathOfDranezaFixes
             float bestAngle = float.MaxValue;
             float bestSide = 1f;
             float bestTop = 1f;
-            // Reversed front or top directions are tried only for axes marked sure. The
+            // Reversed front or top directions are tried only for axes not marked sure. The
             // combination nearest the reference frame wins.
             for (int s = 0; s < 2; s++)
             {
                 float side = s == 0 ? 1f : -1f;
-                if (side < 0f && !hand.ForwardSure) continue;
+                if (side < 0f && hand.ForwardSure) continue;
                 for (int t = 0; t < 2; t++)
                 {
                     float top = t == 0 ? 1f : -1f;
-                    if (top < 0f && !hand.UpSure) continue;
+                    if (top < 0f && hand.UpSure) continue;
                     Quaternion twist = refFrame * Quaternion.Inverse(Quaternion.LookRotation(hand.Forward * side, hand.Up * top));
                     float angle = Quaternion.Angle(Quaternion.identity, twist);
                     if (angle < bestAngle)

@@ -10,11 +10,11 @@ namespace PassiveTree.Gear
         // The quiver and arrow group.
         public static int Arrows = 2;
 
-        // Builds the groups under the HUD once, then shows them all.
+        // Builds the groups under the HUD (again when they went with an earlier HUD), then shows them all.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Place(Hud hud)
         {
-            if (groups == null)
+            if (groups == null || groups[0] == null)
             {
                 groups = new RectTransform[4];
                 for (int i = 0; i < groups.Length; i++)

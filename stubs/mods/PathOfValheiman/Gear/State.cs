@@ -29,12 +29,19 @@ namespace PassiveTree.Gear
             if (!Enabled(player, slot)) return null;
             if (slot == Slot.Quiver) return QuiverSlot.Get(player);
             foreach (var item in player.GetInventory().GetAllItems())
-                if (Accepts(slot, item) && player.IsItemEquiped(item)) return item;
+                if (Fits(slot, item) && player.IsItemEquiped(item)) return item;
             return null;
         }
 
+        // Whether the cell takes the item when it is dropped there or equipped.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Accepts(Slot slot, ItemDrop.ItemData item)
+        {
+            return Fits(slot, item);
+        }
+
+        // The cell's own kind of item.
+        private static bool Fits(Slot slot, ItemDrop.ItemData item)
         {
             if (item == null || item.m_shared == null) return false;
             switch (slot)
