@@ -186,6 +186,7 @@ public class Player : Humanoid
         return !piece.m_requireOnlyOneIngredient || !any;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int multiplier = 1)
     {
         foreach (Piece.Requirement req in requirements)
