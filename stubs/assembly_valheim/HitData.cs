@@ -34,7 +34,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public float m_pushForce;
     public Skills.SkillType m_skill;
     public ZDOID m_attacker;

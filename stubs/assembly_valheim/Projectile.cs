@@ -23,8 +23,4 @@ public class Projectile : MonoBehaviour
         return m_owner;
     }
 
-    public Vector3 GetVelocity()
-    {
-        return m_vel;
-    }
 }

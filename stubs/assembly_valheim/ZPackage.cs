@@ -61,11 +61,6 @@ public class ZPackage
         return m_reader.ReadBoolean();
     }
 
-    public long ReadLong()
-    {
-        return m_reader.ReadInt64();
-    }
-
     public string ReadString()
     {
         return m_reader.ReadString();

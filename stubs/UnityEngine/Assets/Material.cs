@@ -70,6 +70,5 @@ namespace UnityEngine
 
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
         private LOD[] _lods = new LOD[0];
 
         public float size { get; set; } = 1f;
-        public int lodCount => _lods.Length;
 
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
 

@@ -18,8 +18,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount => _vertices.Length;
-
         public void RecalculateBounds()
         {
             Bounds b = new Bounds(_vertices.Length > 0 ? _vertices[0] : Vector3.zero, Vector3.zero);
@@ -36,7 +34,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
 
         // The world box around the renderer's mesh, through its transform.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);

@@ -18,9 +18,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.ContainsKey(key);
         public static bool GetKeyUp(KeyCode key) => _up.ContainsKey(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         // The frame Frames.Run runs next (also while a frame runs: a press then shows from the next one on).
         private static int Next => Time.frameCount + 1;

@@ -5,11 +5,6 @@ namespace UnityEngine
     {
         private static System.Random _random = new System.Random();
 
-        public static void InitState(int seed)
-        {
-            _random = new System.Random(seed);
-        }
-
         public static float value => (float)_random.NextDouble();
 
         // The float range includes max; the int range excludes it.

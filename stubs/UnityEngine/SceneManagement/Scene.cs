@@ -16,7 +16,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name => m_Name;
-        public bool isLoaded => m_Handle != 0;
 
         public bool IsValid() => m_Handle != 0;
 

@@ -23,7 +23,6 @@ namespace TMPro
         public virtual string text { get; set; } = string.Empty;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
-        public bool enableAutoSizing { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
 
         // A new font brings its own material unless the current one already samples its atlas.

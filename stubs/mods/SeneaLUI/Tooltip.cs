@@ -7,7 +7,6 @@ namespace SeneaLUI.Components
 {
     public class Tip
     {
-        public string Title;
         public string Body;
     }
 
