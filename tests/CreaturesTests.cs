@@ -180,45 +180,36 @@ namespace PathOfDranezaFixes.Tests
         {
             Assert.Contains(Applied + "Path of Valheiman map sharing follows [Path of Valheiman] Map sharing every (minutes).", Game.Log);
             float t = _clock += 10000f;
-            float old = Time.time;
-            try
-            {
-                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 0))
-                    Assert.Equal(new[] { 0, 0 }, Ticks(t, t + 1));
-                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 3))
-                    Assert.Equal(new[] { 1, 1, 1 }, Ticks(t + 2, t + 10, t + 11));
-                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
-                    Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Ticks(t + 1000, t + 1004, t + 1006, t + 1599, t + 1600));
-            }
-            finally
-            {
-                Time.time = old;
-            }
+            using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 0))
+                Assert.Equal(new[] { 0, 0 }, Ticks(t, t + 1));
+            using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 3))
+                Assert.Equal(new[] { 1, 1, 1 }, Ticks(t + 2, t + 10, t + 11));
+            using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
+                Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Ticks(t + 1000, t + 1004, t + 1006, t + 1599, t + 1600));
         }
 
         [Fact]
         public void MapSharingWindowIsFiveSecondsFromTheLastOpening()
         {
             float t = _clock += 10000f;
-            float old = Time.time;
-            try
-            {
-                using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
-                    Assert.Equal(new[] { 1, 1, 0, 1, 1, 0, 1 },
-                        Ticks(t, t + 4.5f, t + 5, t + 650, t + 654.5f, t + 1200, t + 1250));
-            }
-            finally
-            {
-                Time.time = old;
-            }
+            using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
+                Assert.Equal(new[] { 1, 1, 0, 1, 1, 0, 1 },
+                    Ticks(t, t + 4.5f, t + 5, t + 650, t + 654.5f, t + 1200, t + 1250));
         }
 
         // Own modifier count on with these values; all put back when disposed.
         private static IDisposable Count(int min, int max, float chance, bool limit)
         {
-            return new Undo(Game.Set(Mods, "Own modifier count", true), Game.Set(Mods, "Minimum modifiers", min),
+            IDisposable[] all =
+            {
+                Game.Set(Mods, "Own modifier count", true), Game.Set(Mods, "Minimum modifiers", min),
                 Game.Set(Mods, "Maximum modifiers", max), Game.Set(Mods, "Chance of each extra modifier", chance),
-                Game.Set(Mods, "Limit to stars", limit));
+                Game.Set(Mods, "Limit to stars", limit),
+            };
+            return new Undo(() =>
+            {
+                foreach (IDisposable one in all.Reverse()) one.Dispose();
+            });
         }
 
         // Path of Valheiman syncs the creature's modifiers; how many it wears then.
@@ -235,30 +226,23 @@ namespace PathOfDranezaFixes.Tests
             return HudManager.Bars[c];
         }
 
-        // Map sharing ticks at these game times; 1 for each that ran.
+        // Map sharing ticks at these game times; 1 for each that ran. The game's clock is put back after.
         private static int[] Ticks(params float[] times)
         {
-            return times.Select(at =>
+            float old = Time.time;
+            try
             {
-                Time.time = at;
-                int before = Cartography.Ticks;
-                Cartography.Tick();
-                return Cartography.Ticks - before;
-            }).ToArray();
-        }
-
-        private sealed class Undo : IDisposable
-        {
-            private readonly IDisposable[] _all;
-
-            internal Undo(params IDisposable[] all)
-            {
-                _all = all;
+                return times.Select(at =>
+                {
+                    Time.time = at;
+                    int before = Cartography.Ticks;
+                    Cartography.Tick();
+                    return Cartography.Ticks - before;
+                }).ToArray();
             }
-
-            public void Dispose()
+            finally
             {
-                foreach (IDisposable one in _all.Reverse()) one.Dispose();
+                Time.time = old;
             }
         }
 

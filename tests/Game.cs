@@ -123,20 +123,21 @@ namespace PathOfDranezaFixes.Tests
             {
             }
         }
+    }
 
-        private class Undo : IDisposable
+    // Puts back what a test changed (a setting, a mod's static) when disposed.
+    internal sealed class Undo : IDisposable
+    {
+        private readonly Action _undo;
+
+        internal Undo(Action undo)
         {
-            private readonly Action _undo;
+            _undo = undo;
+        }
 
-            internal Undo(Action undo)
-            {
-                _undo = undo;
-            }
-
-            public void Dispose()
-            {
-                _undo();
-            }
+        public void Dispose()
+        {
+            _undo();
         }
     }
 }

@@ -162,7 +162,7 @@ namespace PathOfDranezaFixes.Tests
         public void GearMadeAtAModdedTableCountsForItsProfessions()
         {
             using (var world = new World())
-            using (new Chests(true))
+            using (Chests(true))
             {
                 CraftingStation hunter = world.Make<CraftingStation>("HunterTable_DO(Clone)");
                 CraftingStation bench = world.Make<CraftingStation>("piece_workbench(Clone)");
@@ -182,7 +182,7 @@ namespace PathOfDranezaFixes.Tests
         public void ModdedTablesFollowTheirSettingsAtOnce()
         {
             using (var world = new World())
-            using (new Chests(true))
+            using (Chests(true))
             {
                 CraftingStation hunter = world.Make<CraftingStation>("HunterTable_DO(Clone)");
                 Recipe bow = Recipe(Item(world, "GearTableBow2_DO", Type.Bow, Skills.SkillType.Bows), hunter);
@@ -340,7 +340,7 @@ namespace PathOfDranezaFixes.Tests
         public void EveryBatchOfABulkAmmoCraftRollsForExtraAmmo()
         {
             // A chance of 100%: every roll gives one batch more.
-            using (new Chance(1f))
+            using (Chance(1f))
                 // 100 made, Path of Valheiman's own roll +20, one roll for each of the 4 further batches +80.
                 Assert.Equal(200, Craft(5));
         }
@@ -348,7 +348,7 @@ namespace PathOfDranezaFixes.Tests
         [Fact]
         public void OnlyTheBatchesThisCraftMadeRollAgain()
         {
-            using (new Chance(1f))
+            using (Chance(1f))
             {
                 Assert.Equal(20 + 20, Craft(1));
                 // Arrows held before are not batches: 3 batches, 2 more rolls.
@@ -359,33 +359,18 @@ namespace PathOfDranezaFixes.Tests
         }
 
         // Path of Valheiman's extra-ammo chance from the tree, for one test.
-        private sealed class Chance : System.IDisposable
+        private static System.IDisposable Chance(float value)
         {
-            internal Chance(float value)
-            {
-                Crafting.Totals[Stat.ExtraAmmoChance] = value;
-            }
-
-            public void Dispose()
-            {
-                Crafting.Totals.Remove(Stat.ExtraAmmoChance);
-            }
+            Crafting.Totals[Stat.ExtraAmmoChance] = value;
+            return new Undo(() => Crafting.Totals.Remove(Stat.ExtraAmmoChance));
         }
 
         // Path of Valheiman's Nearby Chests (equipment) node, taken or not, for one test.
-        private sealed class Chests : System.IDisposable
+        private static System.IDisposable Chests(bool taken)
         {
-            private readonly bool _old = CraftAttributes.EquipmentChests;
-
-            internal Chests(bool taken)
-            {
-                CraftAttributes.EquipmentChests = taken;
-            }
-
-            public void Dispose()
-            {
-                CraftAttributes.EquipmentChests = _old;
-            }
+            bool old = CraftAttributes.EquipmentChests;
+            CraftAttributes.EquipmentChests = taken;
+            return new Undo(() => CraftAttributes.EquipmentChests = old);
         }
     }
 }

@@ -201,8 +201,8 @@ namespace PathOfDranezaFixes.Tests
                     Input.mousePosition = new Vector3(300f, 200f, 0f);
                     Game.Frames(1);
                     Tooltip.Exit(anchor);
-                    Tooltip.Show(Panel(world, "other slot"), () => null, false);
                     Assert.NotNull(Tooltip.Current);
+                    Tooltip.Show(Panel(world, "other slot"), () => null, false);
                     Assert.NotNull(Tooltip.Current);
                     Assert.Equal(1, built);
                     Input.mousePosition = new Vector3(600f, 600f, 0f);
@@ -553,21 +553,6 @@ namespace PathOfDranezaFixes.Tests
         private static float LastHeight(LODGroup group)
         {
             return group.GetLODs().Last().screenRelativeTransitionHeight;
-        }
-
-        private sealed class Undo : IDisposable
-        {
-            private readonly Action _undo;
-
-            internal Undo(Action undo)
-            {
-                _undo = undo;
-            }
-
-            public void Dispose()
-            {
-                _undo();
-            }
         }
     }
 }

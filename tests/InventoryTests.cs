@@ -243,10 +243,7 @@ namespace PathOfDranezaFixes.Tests
         {
             using (var world = new World())
             {
-                Inventory bag;
-                InventoryGrid grid = OpenChest(world, out bag);
-                ItemDrop.ItemData hammer = Item("$item_hammer", type: ItemType.Tool);
-                bag.AddItem(hammer, 2, 5);
+                InventoryGrid grid = OpenChest(world, out Inventory bag, out ItemDrop.ItemData hammer);
                 GameObject slot = grid.GetElement(2, 5, 8).m_go;
 
                 // A drag over the cell moves nothing; a Ctrl + click on it moves the hammer.
@@ -268,10 +265,7 @@ namespace PathOfDranezaFixes.Tests
         {
             using (var world = new World())
             {
-                Inventory bag;
-                InventoryGrid grid = OpenChest(world, out bag);
-                ItemDrop.ItemData hammer = Item("$item_hammer", type: ItemType.Tool);
-                bag.AddItem(hammer, 2, 5);
+                InventoryGrid grid = OpenChest(world, out Inventory bag, out ItemDrop.ItemData hammer);
                 GameObject slot = grid.GetElement(2, 5, 8).m_go;
                 GameObject other = grid.GetElement(3, 5, 8).m_go;
 
@@ -387,8 +381,9 @@ namespace PathOfDranezaFixes.Tests
             return prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
         }
 
-        // The local player's 7 rows (Path of Valheiman's cells from row 5) in a grid, beside an open chest.
-        private static InventoryGrid OpenChest(World world, out Inventory bag)
+        // The local player's 7 rows (Path of Valheiman's cells from row 5) in a grid, beside an open chest;
+        // a hammer in the cell at (2, 5).
+        private static InventoryGrid OpenChest(World world, out Inventory bag, out ItemDrop.ItemData hammer)
         {
             Player player = world.LocalPlayer();
             player.SetInventorySize(7);
@@ -396,6 +391,8 @@ namespace PathOfDranezaFixes.Tests
             world.Make<InventoryGui>("gui").Show(world.Make<Container>("chest"));
             var grid = world.Make<InventoryGrid>("grid");
             grid.UpdateInventory(bag);
+            hammer = Item("$item_hammer", type: ItemType.Tool);
+            bag.AddItem(hammer, 2, 5);
             return grid;
         }
 

@@ -348,7 +348,7 @@ namespace PathOfDranezaFixes.Tests
         private static IDisposable Currency(string name)
         {
             RuneChest.Currencies.Add(name);
-            return new Later(() => RuneChest.Currencies.Remove(name));
+            return new Undo(() => RuneChest.Currencies.Remove(name));
         }
 
         // An effect prefab: a light (2, range 10) with flicker and distance control on a child, particles on the root.
@@ -373,21 +373,6 @@ namespace PathOfDranezaFixes.Tests
         {
             return Object.FindObjectsOfType<GameObject>().Where(g => g.name == name && g.transform.parent == null)
                 .Select(world.Keep).ToArray();
-        }
-
-        private sealed class Later : IDisposable
-        {
-            private readonly Action _undo;
-
-            internal Later(Action undo)
-            {
-                _undo = undo;
-            }
-
-            public void Dispose()
-            {
-                _undo();
-            }
         }
     }
 }
