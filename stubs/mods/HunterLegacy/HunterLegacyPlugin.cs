@@ -1,4 +1,4 @@
-// Stand-in for Hunter Legacy's plug-in class: makes its hunter table, quivers, leathers and fittings and registers them.
+// Stand-in for Hunter Legacy's plug-in class: makes its quivers, registers them and lists them for its quiver slot.
 using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
@@ -17,36 +17,23 @@ namespace Hunter_Legacy
             "ArmorGraveMercenaryQuiver_DO", "ArmorDreadRenegadeQuiver_DO", "ArmorDemonHunterQuiver_DO"
         };
 
-        private static readonly string[] Materials =
-        {
-            "LeatherResined_DO", "LeatherGreased_DO", "LeatherSapped_DO", "LeatherTarred_DO", "LeatherCharred_DO",
-            "LeatherFrosted_DO", "CoarseThread_DO", "EternalBowstring_DO", "FittingsBronze_DO", "FittingsIron_DO",
-            "FittingsSilver_DO", "FittingsBlackmetal_DO", "FittingsFlametal_DO"
-        };
-
-        public static CraftingStation Table;
-
         private void Awake()
         {
-            Table = GameObject.CreatePrefab("HunterTable_DO").AddComponent<CraftingStation>();
-            Table.m_name = "$piece_huntertable_do";
             foreach (string name in Quivers)
-                AddItem(name, ItemDrop.ItemData.ItemType.Shoulder, 1);
-            foreach (string name in Materials)
-                AddItem(name, ItemDrop.ItemData.ItemType.Material, 50);
+                AddQuiver(name);
             CustomSlotSystem.LocalSlotPrefabs["quiver"] = new List<string>(Quivers);
             new Harmony("Dreanegade.Hunter_Legacy").PatchAll(typeof(HunterLegacyPlugin).Assembly);
         }
 
-        private static void AddItem(string name, ItemDrop.ItemData.ItemType type, int stack)
+        private static void AddQuiver(string name)
         {
             GameObject prefab = GameObject.CreatePrefab(name);
             ItemDrop drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = prefab;
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_itemType = type;
-            drop.m_itemData.m_shared.m_maxStackSize = stack;
-            new Item(prefab, Table);
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shoulder;
+            drop.m_itemData.m_shared.m_maxStackSize = 1;
+            new Item(prefab);
         }
     }
 }

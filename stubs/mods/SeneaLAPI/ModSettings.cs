@@ -11,7 +11,7 @@ namespace SeneaL.API
 
         public static ModSetting Add(string guid, string name, ConfigEntryBase entry, Func<string> label, Func<string> hint)
         {
-            ModSetting setting = new ModSetting(guid, name, entry, label, hint);
+            ModSetting setting = new ModSetting(guid, entry, label, hint);
             All.Add(setting);
             return setting;
         }
@@ -25,7 +25,6 @@ namespace SeneaL.API
     public class ModSetting
     {
         public readonly string Guid;
-        public readonly string ModName;
         public readonly ConfigEntryBase Entry;
         public readonly Func<string> Label;
         public readonly Func<string> Hint;
@@ -33,10 +32,9 @@ namespace SeneaL.API
         // The heading the entry is listed under.
         public string Group { get; set; }
 
-        public ModSetting(string guid, string modName, ConfigEntryBase entry, Func<string> label, Func<string> hint)
+        public ModSetting(string guid, ConfigEntryBase entry, Func<string> label, Func<string> hint)
         {
             Guid = guid;
-            ModName = modName;
             Entry = entry;
             Label = label;
             Hint = hint;

@@ -12,12 +12,10 @@ namespace SeneaLUI.Hud
         // What the last Tick showed.
         public static Piece Shown;
         public static CraftingStation Station;
-        public static int Ticks;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Tick(Player player)
         {
-            Ticks++;
             Piece piece = global::Hud.instance == null ? null : Hovered.GetValue(global::Hud.instance) as Piece;
             if (piece == null && player != null)
             {

@@ -3,17 +3,11 @@ namespace SeneaLUI.Core
 {
     public static class Prefs
     {
-        public static Elem Compass = new Elem("compass");
+        public static Elem Compass = new Elem();
 
         public class Elem
         {
-            public readonly string Name;
             public float Opacity = 1f;
-
-            public Elem(string name)
-            {
-                Name = name;
-            }
         }
     }
 }
