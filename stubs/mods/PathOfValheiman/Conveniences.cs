@@ -54,15 +54,10 @@ namespace PassiveTree
 
             private static void FromChests(Vector3 at, string name, long rest)
             {
-                var near = new List<RuneChest.Store>();
-                foreach (var store in RuneChest.Store.All)
-                    if (store != null && !store.Recovery && Vector3.Distance(store.transform.position, at) <= RuneChest.Range)
-                        near.Add(store);
-                near.Sort((a, b) => Vector3.Distance(a.transform.position, at).CompareTo(Vector3.Distance(b.transform.position, at)));
-                foreach (var store in near)
+                foreach (var store in Nearby.Stores(RuneChest.Store.All, at, RuneChest.Range))
                 {
                     if (rest <= 0) break;
-                    rest -= store.Take(store.KeyOf(name), rest);
+                    if (!store.Recovery) rest -= store.Take(store.KeyOf(name), rest);
                 }
             }
         }

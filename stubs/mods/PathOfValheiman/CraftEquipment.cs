@@ -24,7 +24,6 @@ namespace PassiveTree
     public static class CraftEquipment
     {
         private static readonly Dictionary<Recipe, EquipmentProfessions> Known = new Dictionary<Recipe, EquipmentProfessions>();
-        public static int Invalidations;
 
         // The professions a recipe's materials give its product, 0 when the product is no equipment.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -71,7 +70,6 @@ namespace PassiveTree
         public static void Invalidate()
         {
             Known.Clear();
-            Invalidations++;
         }
     }
 

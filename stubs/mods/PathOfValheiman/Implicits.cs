@@ -37,7 +37,7 @@ namespace PassiveTree
 
         public static readonly Dictionary<string, List<(Def def, int min, int max)>> bases = new Dictionary<string, List<(Def def, int min, int max)>>();
 
-        // Filled by For; emptied by whoever changes bases.
+        // The mod's cache of bases by shared data; whoever changes bases empties it.
         public static readonly Dictionary<ItemDrop.ItemData.SharedData, List<(Def def, int min, int max)>> bySharedData
             = new Dictionary<ItemDrop.ItemData.SharedData, List<(Def def, int min, int max)>>();
 
@@ -88,17 +88,6 @@ namespace PassiveTree
             if (!bases.TryGetValue(prefab, out list))
                 bases[prefab] = list = new List<(Def def, int min, int max)>();
             list.Add((def, min, max));
-        }
-
-        // The item's base properties by its prefab, kept per shared data (an empty list when it has none).
-        public static List<(Def def, int min, int max)> For(ItemDrop.ItemData item)
-        {
-            List<(Def def, int min, int max)> list;
-            if (bySharedData.TryGetValue(item.m_shared, out list)) return list;
-            if (item.m_dropPrefab == null || !bases.TryGetValue(item.m_dropPrefab.name, out list))
-                list = new List<(Def def, int min, int max)>();
-            bySharedData[item.m_shared] = list;
-            return list;
         }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Path of Valheiman's Quivers: which items are its quivers, their kinds and their tooltip line.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 namespace PassiveTree
@@ -8,11 +7,6 @@ namespace PassiveTree
     {
         // Arrow cells that one of the mod's own quivers opens.
         public const int ArrowCells = 3;
-
-        public static readonly HashSet<string> Own = new HashSet<string>
-        {
-            "PoV_QuiverLeather", "PoV_QuiverTroll", "PoV_QuiverSilver", "PoV_QuiverMist", "PoV_QuiverAsh"
-        };
 
         // A quiver kind: its base property, its level spans by tier, and what it grants the arrows.
         public class Kind
@@ -48,7 +42,7 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Is(ItemDrop.ItemData item)
         {
-            return item != null && item.m_dropPrefab != null && Own.Contains(item.m_dropPrefab.name);
+            return item != null && item.m_dropPrefab != null && System.Array.Exists(Kinds, k => k.Id == item.m_dropPrefab.name);
         }
 
         // The tooltip patch body; nothing in the stand-in game builds tooltips, so callers run it.

@@ -8,10 +8,7 @@ namespace PassiveTree.Gear
     {
         public class Quiver
         {
-            public string Prefab;
             public int Cells;
-            public Func<Player, ItemDrop.ItemData, bool> Wear;
-            public Action<Player, ItemDrop.ItemData> TakeOff;
             public Func<Player, ItemDrop.ItemData, bool> Worn;
         }
 
@@ -22,7 +19,7 @@ namespace PassiveTree.Gear
             Action<Player, ItemDrop.ItemData> takeOff, Func<Player, ItemDrop.ItemData, bool> worn)
         {
             if (string.IsNullOrEmpty(prefab) || wear == null || takeOff == null || worn == null) return false;
-            Registered[prefab] = new Quiver { Prefab = prefab, Cells = cells, Wear = wear, TakeOff = takeOff, Worn = worn };
+            Registered[prefab] = new Quiver { Cells = cells, Worn = worn };
             return true;
         }
 

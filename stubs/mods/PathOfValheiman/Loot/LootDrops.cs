@@ -15,9 +15,6 @@ namespace PassiveTree.Loot
             public int Level;
         }
 
-        // Items the equipment drop gate holds back until their recipe is open.
-        public static readonly HashSet<string> Gated = new HashSet<string>();
-
         public static System.Random Rng = new System.Random();
 
         // One prefab from the pool, or null for an empty pool.
@@ -28,15 +25,14 @@ namespace PassiveTree.Loot
             return pool[Rng.Next(pool.Count)];
         }
 
-        // The items that may drop as gear: every ObjectDB item with a crafting level; all: the gated ones too.
+        // The items that may drop as gear: every ObjectDB item with a crafting level (the stand-in gates none, so all changes nothing).
         public static List<GameObject> GearCandidates(Player player, bool all)
         {
             var pool = new List<GameObject>();
             if (ObjectDB.instance == null) return pool;
             foreach (var go in ObjectDB.instance.m_items)
             {
-                if (go == null || CraftLevel.OfPrefab(go.name) <= 0) continue;
-                if (all || !Gated.Contains(go.name)) pool.Add(go);
+                if (go != null && CraftLevel.OfPrefab(go.name) > 0) pool.Add(go);
             }
             return pool;
         }

@@ -156,15 +156,7 @@ namespace PassiveTree.RunicCraft
 
         private static List<Store> Near(Player player)
         {
-            var near = new List<Store>();
-            if (player == null) return near;
-            Vector3 at = player.transform.position;
-            foreach (var store in Store.All)
-            {
-                if (store != null && Vector3.Distance(store.transform.position, at) <= DustRange) near.Add(store);
-            }
-            near.Sort((a, b) => Vector3.Distance(a.transform.position, at).CompareTo(Vector3.Distance(b.transform.position, at)));
-            return near;
+            return player == null ? new List<Store>() : Nearby.Stores(Store.All, player.transform.position, DustRange);
         }
 
         // Runs the action as the anvil's owner: now, or once ownership is claimed; true when it ran now.
