@@ -13,8 +13,6 @@ namespace UnityEngine
         internal int _descender;
         internal int _lineGap;
 
-        public Font() { }
-
         // A path loads that file; a bare name makes an empty font of that name, as in Unity.
         public Font(string name)
         {

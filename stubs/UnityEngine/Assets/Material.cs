@@ -59,7 +59,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
 
         public bool HasProperty(int nameID) => _floats.ContainsKey(nameID) || _colors.ContainsKey(nameID) || _textures.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;

@@ -3,15 +3,13 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceOverlay = 0
     }
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; }
+        public Camera worldCamera { get; }
 
         // The topmost canvas above (or at) this one.
         public Canvas rootCanvas
@@ -40,16 +38,14 @@ namespace UnityEngine
         private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 _pivot = new Vector2(0.5f, 0.5f);
-        private Vector2 _sizeDelta = new Vector2(100f, 100f);
 
-        public Vector2 pivot { get => _pivot; set => _pivot = value; }
-        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         public Rect rect
         {
             get
             {
-                Vector2 size = Vector2.Scale(ParentRect().size, _anchorMax - _anchorMin) + _sizeDelta;
+                Vector2 size = Vector2.Scale(ParentRect().size, _anchorMax - _anchorMin) + sizeDelta;
                 return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
             }
         }

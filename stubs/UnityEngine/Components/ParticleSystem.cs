@@ -12,9 +12,7 @@ namespace UnityEngine
 
     public enum GradientMode
     {
-        Blend = 0,
-        Fixed = 1,
-        PerceptualBlend = 2
+        Blend = 0
     }
 
     public struct GradientColorKey
@@ -116,11 +114,7 @@ namespace UnityEngine
                 m_ParticleSystem = particleSystem;
             }
 
-            public bool enabled
-            {
-                get => m_ParticleSystem._shapeEnabled;
-                set => m_ParticleSystem._shapeEnabled = value;
-            }
+            public bool enabled => m_ParticleSystem._shapeEnabled;
 
             public float radius
             {
@@ -174,15 +168,12 @@ namespace UnityEngine
             }
 
             public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public Color color => m_ColorMax;
+            public Color colorMin => m_ColorMin;
+            public Color colorMax => m_ColorMax;
+            public Gradient gradient => m_GradientMax;
+            public Gradient gradientMin => m_GradientMin;
+            public Gradient gradientMax => m_GradientMax;
         }
     }
 

@@ -9,20 +9,21 @@ namespace UnityEngine
     internal static class Cloner
     {
         // The engine's own bookkeeping, copied by hand rather than field by field.
-        private static readonly Type[] Bookkeeping =
+        private static readonly Type[] _bookkeeping =
             { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
+        // Under a parent the copy keeps its local placement, as Unity's Instantiate(original, parent) does.
+        internal static Object Clone(Object original, Transform parent)
         {
-            return Clone(original, parent, worldPositionStays, false, Vector3.zero, Quaternion.identity);
+            return Clone(original, parent, false, Vector3.zero, Quaternion.identity);
         }
 
-        internal static Object Clone(Object original, Transform parent, Vector3 position, Quaternion rotation)
+        internal static Object Clone(Object original, Vector3 position, Quaternion rotation)
         {
-            return Clone(original, parent, false, true, position, rotation);
+            return Clone(original, null, true, position, rotation);
         }
 
-        private static Object Clone(Object original, Transform parent, bool worldPositionStays, bool placed, Vector3 position, Quaternion rotation)
+        private static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -42,7 +43,7 @@ namespace UnityEngine
                 t._localPosition = position;
                 t._localRotation = rotation;
             }
-            else if (parent == null || worldPositionStays)
+            else if (parent == null)
             {
                 t._localPosition = source.transform.position;
                 t._localRotation = source.transform.rotation;
@@ -51,7 +52,7 @@ namespace UnityEngine
             // Entering the scene (or a parent in it) wakes the copy.
             Frames.Change(root, () =>
             {
-                if (parent != null) t.SetParent(parent, worldPositionStays || placed);
+                if (parent != null) t.SetParent(parent, false);
                 root._outside = false;
             });
             return map[original];
@@ -98,18 +99,18 @@ namespace UnityEngine
             return copy;
         }
 
-        // Unity's serialization rule for game code: public or [SerializeField], not static, readonly or [NonSerialized],
-        // of a type Unity stores. The engine's own types keep all their state.
+        // Unity's serialization rule for game code: public, not static, readonly or [NonSerialized], of a type Unity
+        // stores. The engine's own types keep all their state.
         private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
-            for (Type type = from.GetType(); type != null && Array.IndexOf(Bookkeeping, type) < 0; type = type.BaseType)
+            for (Type type = from.GetType(); type != null && Array.IndexOf(_bookkeeping, type) < 0; type = type.BaseType)
             {
                 bool engine = type.Assembly == typeof(Object).Assembly;
                 const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
                 foreach (FieldInfo field in type.GetFields(flags))
                 {
                     if (field.IsInitOnly || field.IsNotSerialized) continue;
-                    if (!engine && !((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && Stored(field.FieldType))) continue;
+                    if (!engine && !(field.IsPublic && Stored(field.FieldType))) continue;
                     field.SetValue(to, Remap(field.GetValue(from), map));
                 }
             }

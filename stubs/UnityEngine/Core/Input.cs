@@ -7,9 +7,8 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
-        // Key → the last frame in which GetKeyDown (or GetKeyUp) answers true.
+        // Key → the last frame in which GetKeyDown answers true.
         private static readonly Dictionary<KeyCode, int> _down = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> _up = new Dictionary<KeyCode, int>();
         // Pressed keys → the frame after which they are let go.
         private static readonly Dictionary<KeyCode, int> _letGo = new Dictionary<KeyCode, int>();
 
@@ -17,7 +16,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.ContainsKey(key);
-        public static bool GetKeyUp(KeyCode key) => _up.ContainsKey(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         // The frame Frames.Run runs next (also while a frame runs: a press then shows from the next one on).
@@ -37,24 +35,18 @@ namespace UnityEngine
             _letGo.Remove(key);
         }
 
-        // Stand-in only: the key goes up now; GetKeyUp answers true through the next frame.
+        // Stand-in only: the key goes up now.
         public static void Release(KeyCode key)
         {
             _letGo.Remove(key);
-            if (_held.Remove(key)) _up[key] = Next;
+            _held.Remove(key);
         }
 
         internal static void EndFrame()
         {
             int frame = Time.frameCount;
             foreach (KeyCode key in _down.Where(p => p.Value <= frame).Select(p => p.Key).ToList()) _down.Remove(key);
-            foreach (KeyCode key in _up.Where(p => p.Value <= frame).Select(p => p.Key).ToList()) _up.Remove(key);
-            foreach (KeyCode key in _letGo.Where(p => p.Value <= frame).Select(p => p.Key).ToList())
-            {
-                _letGo.Remove(key);
-                _held.Remove(key);
-                _up[key] = frame + 1;
-            }
+            foreach (KeyCode key in _letGo.Where(p => p.Value <= frame).Select(p => p.Key).ToList()) Release(key);
         }
     }
 }

@@ -8,19 +8,8 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontUnloadUnusedAsset = 32
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     public class Object
     {
@@ -79,7 +68,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => Same(x, y);
         public static bool operator !=(Object x, Object y) => !Same(x, y);
-        public static implicit operator bool(Object exists) => !Same(exists, null);
 
         // Inside a frame the object goes at the end of the frame; outside one, at once.
         public static void Destroy(Object obj)
@@ -140,60 +128,16 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfType(Type type) => Gather(type, false).ToArray();
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-
-        public static Object FindObjectOfType(Type type)
-        {
-            List<Object> found = Gather(type, false);
-            return found.Count > 0 ? found[0] : null;
-        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false);
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false);
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Cloner.Clone(original, parent, instantiateInWorldSpace);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Cloner.Clone(original, null, position, rotation);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Cloner.Clone(original, parent, position, rotation);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false);
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, worldPositionStays);
-        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)Cloner.Clone(original, null, position, rotation);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, position, rotation);
+            return (T)Cloner.Clone(original, position, rotation);
         }
     }
 }

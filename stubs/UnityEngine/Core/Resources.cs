@@ -6,8 +6,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Gather(typeof(T), true).ConvertAll(o => (T)o).ToArray();
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Gather(type, true).ToArray();
     }
 
     public class ScriptableObject : Object

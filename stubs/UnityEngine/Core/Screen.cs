@@ -1,9 +1,9 @@
-// Stand-in for UnityEngine.Screen: the window size in pixels (settable here) that cameras project onto.
+// Stand-in for UnityEngine.Screen: the window size in pixels that cameras project onto.
 namespace UnityEngine
 {
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }

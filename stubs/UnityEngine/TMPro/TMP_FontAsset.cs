@@ -8,9 +8,7 @@ namespace TMPro
 {
     public enum AtlasPopulationMode
     {
-        Static = 0,
-        Dynamic = 1,
-        DynamicOS = 2
+        Dynamic = 1
     }
 
     public abstract class TMP_Asset : ScriptableObject
@@ -24,8 +22,6 @@ namespace TMPro
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
         public Texture2D[] atlasTextures { get; set; }
         public Texture2D atlasTexture => atlasTextures != null && atlasTextures.Length > 0 ? atlasTextures[0] : null;
-        public AtlasPopulationMode atlasPopulationMode { get; set; }
-        public Font sourceFontFile { get; private set; }
 
         // The face is read from the font at the sampling size; a font whose face cannot be loaded gives null.
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
@@ -39,13 +35,10 @@ namespace TMPro
             }
             TMP_FontAsset asset = CreateInstance<TMP_FontAsset>();
             asset.name = font.name;
-            asset.sourceFontFile = font;
-            asset.atlasPopulationMode = atlasPopulationMode;
             float scale = font._unitsPerEm > 0 ? (float)samplingPointSize / font._unitsPerEm : 0f;
             FaceInfo face = new FaceInfo();
             face.familyName = font.name;
             face.pointSize = samplingPointSize;
-            face.scale = 1f;
             face.ascentLine = font._ascender * scale;
             face.descentLine = font._descender * scale;
             face.lineHeight = (font._ascender - font._descender + font._lineGap) * scale;

@@ -8,16 +8,13 @@ namespace TMPro
     public enum TextWrappingModes
     {
         NoWrap = 0,
-        Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
+        Normal = 1
     }
 
     public abstract class TMP_Text : MaskableGraphic
     {
         protected TMP_FontAsset m_fontAsset;
         protected Material m_sharedMaterial;
-        protected Material m_fontMaterial;
         protected float m_fontSize = 36f;
 
         public virtual string text { get; set; } = string.Empty;
@@ -45,24 +42,11 @@ namespace TMPro
             set => m_sharedMaterial = value;
         }
 
-        // This text's own instance of its material, made on first use.
+        // Setting this text's own material makes it the shared one too.
         public Material fontMaterial
         {
-            get
-            {
-                if (m_fontMaterial == null && m_sharedMaterial != null)
-                {
-                    m_fontMaterial = new Material(m_sharedMaterial) { name = m_sharedMaterial.name + " (Instance)" };
-                    m_sharedMaterial = m_fontMaterial;
-                }
-                return m_fontMaterial;
-            }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set
-            {
-                m_fontMaterial = value;
-                m_sharedMaterial = value;
-            }
+            set => m_sharedMaterial = value;
         }
 
         public float fontSize
@@ -104,6 +88,5 @@ namespace TMPro
     {
         // Stand-in only setter: whether the field has the keyboard.
         public bool isFocused { get; set; }
-        public string text { get; set; } = string.Empty;
     }
 }

@@ -5,7 +5,6 @@ namespace UnityEngine.TextCore
     {
         public string familyName { get; set; }
         public float pointSize { get; set; }
-        public float scale { get; set; }
         public float lineHeight { get; set; }
         public float ascentLine { get; set; }
         public float descentLine { get; set; }
@@ -16,12 +15,6 @@ namespace UnityEngine.TextCore.LowLevel
 {
     public enum GlyphRenderMode
     {
-        SMOOTH_HINTED = 4121,
-        SMOOTH = 4117,
-        RASTER_HINTED = 4105,
-        RASTER = 4101,
-        SDF = 4134,
-        SDFAA_HINTED = 4169,
         SDFAA = 4165
     }
 }

@@ -17,9 +17,6 @@ namespace UnityEngine.UI
     {
         private Font m_Font;
 
-        public virtual string text { get; set; } = string.Empty;
-        public int fontSize { get; set; } = 14;
-
         public Font font
         {
             get => m_Font;
@@ -27,12 +24,11 @@ namespace UnityEngine.UI
             set => m_Font = value;
         }
 
-        // Drawing the text needs its characters in the font's texture.
+        // Declared here, as in Unity, so that a fix can patch it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (m_Font != null && !string.IsNullOrEmpty(text)) m_Font.RequestCharactersInTexture(text);
         }
     }
 }

@@ -15,6 +15,5 @@ namespace UnityEngine.UI
     {
         // Stand-in only setter: whether the field has the keyboard.
         public bool isFocused { get; set; }
-        public string text { get; set; } = string.Empty;
     }
 }
