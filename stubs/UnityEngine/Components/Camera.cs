@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; } = 60f;
+        public float fieldOfView { get; set; } = 60f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 

@@ -3,13 +3,15 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0
+        ScreenSpaceOverlay = 0,
+        ScreenSpaceCamera = 1,
+        WorldSpace = 2
     }
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; }
-        public Camera worldCamera { get; }
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
 
         // The topmost canvas above (or at) this one.
         public Canvas rootCanvas

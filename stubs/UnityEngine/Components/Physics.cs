@@ -4,7 +4,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; }
+        public bool isTrigger { get; set; }
     }
 
     public sealed class BoxCollider : Collider
@@ -20,6 +20,6 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public bool isKinematic { get; }
+        public bool isKinematic { get; set; }
     }
 }

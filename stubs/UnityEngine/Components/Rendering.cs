@@ -33,8 +33,8 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; }
-        public Transform rootBone { get; }
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
 
         // Relative to the root bone: the mesh's own bounds.

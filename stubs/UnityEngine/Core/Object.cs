@@ -69,6 +69,8 @@ namespace UnityEngine
         public static bool operator ==(Object x, Object y) => Same(x, y);
         public static bool operator !=(Object x, Object y) => !Same(x, y);
 
+        public static implicit operator bool(Object exists) => !Same(exists, null);
+
         // Inside a frame the object goes at the end of the frame; outside one, at once.
         public static void Destroy(Object obj)
         {

@@ -4,7 +4,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; set; }
-        public static float deltaTime { get; } = 0.02f;
+        public static float deltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; set; }
