@@ -14,12 +14,9 @@ namespace BepInEx
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin), false);
             // The chainloader adds the PluginInfo before it creates the plug-in.
-            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-                Info = info;
-            else
-                Info = new PluginInfo { Metadata = metadata, Instance = this, TypeName = GetType().FullName, Location = GetType().Assembly.Location };
+            Info = Chainloader.PluginInfos[metadata.GUID];
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public PluginInfo Info { get; }

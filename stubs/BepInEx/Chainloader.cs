@@ -15,14 +15,10 @@ namespace BepInEx.Bootstrap
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static GameObject ManagerObject { get; private set; }
-
         public static void Start()
         {
             var plugins = new Dictionary<string, PluginInfo>();
             var types = new Dictionary<string, Type>();
-            // BepInEx 5 sorts GUIDs culture-aware, ignoring case, so "__a.early" comes before "Da.b".
-            var dependencies = new SortedDictionary<string, IEnumerable<string>>(StringComparer.InvariantCultureIgnoreCase);
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
             {
                 foreach (Type type in PluginTypes(dll))
@@ -32,22 +28,21 @@ namespace BepInEx.Bootstrap
                     {
                         Metadata = metadata,
                         Dependencies = type.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToList(),
-                        Location = dll,
-                        TypeName = type.FullName
+                        Location = dll
                     };
                     plugins[metadata.GUID] = info;
                     types[metadata.GUID] = type;
-                    dependencies[metadata.GUID] = info.Dependencies.Select(d => d.DependencyGUID).ToList();
                 }
             }
 
             var sorted = new List<string>();
             var visited = new HashSet<string>();
-            foreach (string guid in dependencies.Keys)
-                Visit(guid, dependencies, visited, sorted);
+            // BepInEx 5 sorts GUIDs culture-aware, ignoring case, so "__a.early" comes before "Da.b".
+            foreach (string guid in plugins.Keys.OrderBy(g => g, StringComparer.InvariantCultureIgnoreCase))
+                Visit(guid, plugins, visited, sorted);
 
-            ManagerObject = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (string guid in sorted)
             {
                 // Missing soft dependencies are in the order too; they have no plug-in.
@@ -65,7 +60,7 @@ namespace BepInEx.Bootstrap
                 {
                     _log.LogInfo("Loading [" + info + "]");
                     PluginInfos[guid] = info;
-                    info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(types[guid]);
+                    info.Instance = (BaseUnityPlugin)manager.AddComponent(types[guid]);
                 }
                 catch (Exception e)
                 {
@@ -98,14 +93,14 @@ namespace BepInEx.Bootstrap
         }
 
         // Depth-first: each plug-in comes after everything it names as a dependency.
-        private static void Visit(string guid, SortedDictionary<string, IEnumerable<string>> dependencies, HashSet<string> visited, List<string> sorted)
+        private static void Visit(string guid, Dictionary<string, PluginInfo> plugins, HashSet<string> visited, List<string> sorted)
         {
             if (!visited.Add(guid))
                 return;
-            if (dependencies.TryGetValue(guid, out IEnumerable<string> needs))
+            if (plugins.TryGetValue(guid, out PluginInfo info))
             {
-                foreach (string need in needs)
-                    Visit(need, dependencies, visited, sorted);
+                foreach (BepInDependency need in info.Dependencies)
+                    Visit(need.DependencyGUID, plugins, visited, sorted);
             }
             sorted.Add(guid);
         }

@@ -13,9 +13,8 @@ namespace BepInEx.Configuration
         // Values read from the file, as text, until a Bind takes them.
         private readonly Dictionary<ConfigDefinition, string> _stored = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (File.Exists(configPath))
                 Read(configPath);
         }
@@ -40,8 +39,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
-
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
@@ -57,7 +54,7 @@ namespace BepInEx.Configuration
             // A second Bind of the same setting gets the entry made by the first.
             if (_entries.TryGetValue(definition, out ConfigEntryBase existing))
                 return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(definition, defaultValue, configDescription);
             _entries[definition] = entry;
             string text;
             if (_stored.TryGetValue(definition, out text))

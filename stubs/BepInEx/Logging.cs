@@ -4,22 +4,12 @@ using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
-    }
-
-    public interface ILogSource
-    {
-        string SourceName { get; }
+        Error,
+        Warning,
+        Message,
+        Info
     }
 
     public interface ILogListener : IDisposable
@@ -29,7 +19,7 @@ namespace BepInEx.Logging
 
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ILogSource source)
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
         {
             Data = data;
             Level = level;
@@ -38,7 +28,7 @@ namespace BepInEx.Logging
 
         public object Data { get; }
         public LogLevel Level { get; }
-        public ILogSource Source { get; }
+        public ManualLogSource Source { get; }
 
         public override string ToString()
         {
@@ -68,7 +58,7 @@ namespace BepInEx.Logging
         }
     }
 
-    public class ManualLogSource : ILogSource
+    public class ManualLogSource
     {
         public ManualLogSource(string sourceName)
         {

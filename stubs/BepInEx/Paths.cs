@@ -1,10 +1,8 @@
-// Stand-in for BepInEx's Paths: the game, BepInEx, plug-in and config folders, set by the host.
+// Stand-in for BepInEx's Paths: the plug-in and config folders, set by the host.
 namespace BepInEx
 {
     public static class Paths
     {
-        public static string GameRootPath { get; set; } = "";
-        public static string BepInExRootPath { get; set; } = "";
         public static string PluginPath { get; set; } = "";
         public static string ConfigPath { get; set; } = "";
     }

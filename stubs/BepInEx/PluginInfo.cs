@@ -8,7 +8,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
 
         public override string ToString() => Metadata.Name + " " + Metadata.Version;

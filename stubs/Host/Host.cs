@@ -25,8 +25,6 @@ public static class Host
                 continue;
             Copy(staged, Path.Combine(plugins, Path.GetFileName(staged)));
         }
-        Paths.GameRootPath = gameDir;
-        Paths.BepInExRootPath = bepInEx;
         Paths.PluginPath = plugins;
         Paths.ConfigPath = Path.Combine(bepInEx, "config");
         Directory.CreateDirectory(Paths.ConfigPath);

@@ -7,16 +7,7 @@ public class Character : MonoBehaviour
     public enum Faction
     {
         Players,
-        AnimalsVeg,
         ForestMonsters,
-        Undead,
-        Demon,
-        MountainMonsters,
-        SeaMonsters,
-        PlainsMonsters,
-        Boss,
-        MistlandsMonsters,
-        Dverger,
         PlayerSpawned
     }
 
@@ -29,7 +20,10 @@ public class Character : MonoBehaviour
     protected ZNetView m_nview;
     private float m_damageTaken;
     private int m_level = 1;
+    // Set by the game's taming; nothing here tames.
+#pragma warning disable CS0649
     private bool m_tamed;
+#pragma warning restore CS0649
     private bool m_visible = true;
 
     // Virtual so Humanoid and Player extend it; every creature runs this one.
@@ -83,11 +77,6 @@ public class Character : MonoBehaviour
     public bool IsTamed()
     {
         return m_tamed;
-    }
-
-    public void SetTamed(bool tamed)
-    {
-        m_tamed = tamed;
     }
 
     public ZDOID GetZDOID()
@@ -147,6 +136,6 @@ public class Character : MonoBehaviour
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
     {
         if (this != Player.m_localPlayer || MessageHud.instance == null) return;
-        MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        MessageHud.instance.ShowMessage(type, msg);
     }
 }

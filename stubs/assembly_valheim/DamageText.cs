@@ -4,18 +4,14 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class DamageText : MonoBehaviour
+public class DamageText : Singleton<DamageText>
 {
     public enum TextType
     {
         Normal,
         Resistant,
         Weak,
-        Immune,
-        Heal,
-        TooHard,
-        Blocked,
-        Bonus
+        Immune
     }
 
     public class WorldTextInstance
@@ -26,26 +22,9 @@ public class DamageText : MonoBehaviour
         public bool m_mySelf;
     }
 
-    private static DamageText _instance;
-
     public float m_maxTextDistance = 30f;
 
     private readonly List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
-
-    public static DamageText instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
     {

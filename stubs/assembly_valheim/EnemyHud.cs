@@ -10,24 +10,7 @@ public class EnemyHud : MonoBehaviour
         public Character m_character;
     }
 
-    private static EnemyHud _instance;
-
     private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
-
-    public static EnemyHud instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowHud(Character c, bool isMount)

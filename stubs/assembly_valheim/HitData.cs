@@ -9,7 +9,6 @@ public class HitData
         Resistant,
         Weak,
         Immune,
-        Ignore,
         VeryResistant,
         VeryWeak
     }

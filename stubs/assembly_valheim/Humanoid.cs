@@ -6,13 +6,7 @@ public class Humanoid : Character
 {
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
-    public ItemDrop.ItemData m_chestItem;
-    public ItemDrop.ItemData m_legItem;
-    public ItemDrop.ItemData m_helmetItem;
-    public ItemDrop.ItemData m_shoulderItem;
     public ItemDrop.ItemData m_utilityItem;
-    public ItemDrop.ItemData m_ammoItem;
-    public ItemDrop.ItemData m_trinketItem;
 
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;
@@ -83,13 +77,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 return m_leftItem;
-            case ItemDrop.ItemData.ItemType.Chest: return m_chestItem;
-            case ItemDrop.ItemData.ItemType.Legs: return m_legItem;
-            case ItemDrop.ItemData.ItemType.Helmet: return m_helmetItem;
-            case ItemDrop.ItemData.ItemType.Shoulder: return m_shoulderItem;
             case ItemDrop.ItemData.ItemType.Utility: return m_utilityItem;
-            case ItemDrop.ItemData.ItemType.Ammo: return m_ammoItem;
-            case ItemDrop.ItemData.ItemType.Trinket: return m_trinketItem;
             default: return null;
         }
     }
@@ -108,13 +96,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 m_leftItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Legs: m_legItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Helmet: m_helmetItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; return true;
             case ItemDrop.ItemData.ItemType.Utility: m_utilityItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Ammo: m_ammoItem = item; return true;
-            case ItemDrop.ItemData.ItemType.Trinket: m_trinketItem = item; return true;
             default: return false;
         }
     }

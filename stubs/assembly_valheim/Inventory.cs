@@ -6,8 +6,6 @@ using UnityEngine;
 
 public class Inventory
 {
-    public Action m_onChanged;
-
     private readonly string m_name;
     private int m_width;
     private int m_height;
@@ -40,7 +38,6 @@ public class Inventory
     {
         m_width = width;
         m_height = height;
-        Changed();
     }
 
     public List<ItemDrop.ItemData> GetAllItems()
@@ -93,7 +90,6 @@ public class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null) return false;
-        bool moved = false;
         if (item.m_shared.m_maxStackSize > 1)
         {
             while (item.m_stack > 0)
@@ -103,23 +99,13 @@ public class Inventory
                 int n = Math.Min(free.m_shared.m_maxStackSize - free.m_stack, item.m_stack);
                 free.m_stack += n;
                 item.m_stack -= n;
-                moved = true;
             }
-            if (item.m_stack <= 0)
-            {
-                Changed();
-                return true;
-            }
+            if (item.m_stack <= 0) return true;
         }
         Vector2i slot = FindEmptySlot(TopFirst(item));
-        if (slot.x < 0)
-        {
-            if (moved) Changed();
-            return false;
-        }
+        if (slot.x < 0) return false;
         item.m_gridPos = slot;
         m_inventory.Add(item);
-        Changed();
         return true;
     }
 
@@ -142,15 +128,12 @@ public class Inventory
         {
             return false;
         }
-        Changed();
         return true;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
+        return m_inventory.Remove(item);
     }
 
     // Takes amount of the named item from its stacks; emptied stacks leave the inventory.
@@ -165,7 +148,6 @@ public class Inventory
             amount -= n;
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
-        Changed();
     }
 
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
@@ -221,10 +203,5 @@ public class Inventory
             default:
                 return false;
         }
-    }
-
-    public void Changed()
-    {
-        if (m_onChanged != null) m_onChanged();
     }
 }

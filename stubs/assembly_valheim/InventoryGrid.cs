@@ -1,5 +1,4 @@
-// Stand-in for Valheim's InventoryGrid: the slot buttons of one inventory, and what a click on one selects.
-using System;
+// Stand-in for Valheim's InventoryGrid: the slot buttons of one inventory, each with a click handler.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,8 +10,6 @@ public class InventoryGrid : MonoBehaviour
         public Vector2i m_pos;
         public GameObject m_go;
     }
-
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
 
     private Inventory m_inventory;
     private readonly List<Element> m_elements = new List<Element>();
@@ -59,12 +56,9 @@ public class InventoryGrid : MonoBehaviour
         return new Vector2i(-1, -1);
     }
 
-    // A left click selects the item in the clicked slot.
+    // The game picks up the clicked slot's item here; the mods' prefixes act on the click first.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnLeftDown(UIInputHandler clickHandler)
     {
-        Vector2i pos = GetButtonPos(clickHandler.gameObject);
-        if (pos.x < 0 || m_inventory == null) return;
-        if (m_onSelected != null) m_onSelected(this, m_inventory.GetItemAt(pos.x, pos.y), pos);
     }
 }

@@ -4,10 +4,8 @@ using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
-public class InventoryGui : MonoBehaviour
+public class InventoryGui : Singleton<InventoryGui>
 {
-    private static InventoryGui _instance;
-
     private bool m_visible;
     private Container m_currentContainer;
     // Chosen in the game's recipe list; mods and tests reach it by name.
@@ -16,24 +14,9 @@ public class InventoryGui : MonoBehaviour
 #pragma warning restore CS0649
     private int m_multiCraftAmount = 1;
 
-    public static InventoryGui instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
-
     public static bool IsVisible()
     {
-        return _instance != null && _instance.m_visible;
+        return instance != null && instance.m_visible;
     }
 
     // Opens the window, with the container beside it when one is given.

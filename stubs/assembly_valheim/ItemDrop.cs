@@ -32,19 +32,11 @@ public class ItemDrop : MonoBehaviour
             Trinket = 24
         }
 
+        // CrossbowPose compares the name "Crossbow".
         public enum AnimationState
         {
             Unarmed,
-            OneHanded,
-            TwoHandedClub,
-            Bow,
-            Shield,
-            Torch,
-            Atgeir,
-            TwoHandedAxe,
-            Crossbow,
-            Knives,
-            Staves
+            Crossbow
         }
 
         [Serializable]

@@ -3,30 +3,18 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ObjectDB : MonoBehaviour
+public class ObjectDB : Singleton<ObjectDB>
 {
-    private static ObjectDB _instance;
-
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
-    public static ObjectDB instance
-    {
-        get { return _instance; }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    protected override void Awake()
     {
-        _instance = this;
+        base.Awake();
         UpdateRegisters();
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
     }
 
     // Takes the other database's items and recipes, as the game does when a world's copy is made.
@@ -58,5 +46,4 @@ public class ObjectDB : MonoBehaviour
         GameObject item;
         return m_itemByHash.TryGetValue(hash, out item) ? item : null;
     }
-
 }

@@ -9,8 +9,7 @@ public class Player : Humanoid
     public enum RequirementMode
     {
         CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        IsKnown
     }
 
     public static Player m_localPlayer;
@@ -26,7 +25,10 @@ public class Player : Humanoid
     private string m_playerName = "";
     private CraftingStation m_currentStation;
     private Piece m_selectedPiece;
+    // Set while riding in the game; nothing here mounts.
+#pragma warning disable CS0649
     private IDoodadController m_doodadController;
+#pragma warning restore CS0649
 
     protected override void Awake()
     {
@@ -136,11 +138,6 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController()
     {
         return m_doodadController;
-    }
-
-    public void StartDoodadControl(IDoodadController controller)
-    {
-        m_doodadController = controller;
     }
 
     // A piece needs its station in range (except when only asking whether it is known) and its materials.

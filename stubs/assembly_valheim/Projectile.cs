@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Projectile: a shot that keeps its owner and velocity, and pushes what it hits by m_attackForce.
+// Stand-in for Valheim's Projectile: a shot that pushes what it hits by m_attackForce.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -6,21 +6,10 @@ public class Projectile : MonoBehaviour
 {
     public float m_attackForce;
 
-    private Character m_owner;
-    private Vector3 m_vel;
-
     // A hit's push replaces the prefab's own force; without a hit the prefab's force stays.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner;
-        m_vel = velocity;
         if (hitData != null) m_attackForce = hitData.m_pushForce;
     }
-
-    public Character GetOwner()
-    {
-        return m_owner;
-    }
-
 }

@@ -3,7 +3,6 @@ using UnityEngine;
 
 public interface IDoodadController
 {
-    Component GetControlledComponent();
 }
 
 public class Sadle : MonoBehaviour, IDoodadController
@@ -16,11 +15,6 @@ public class Sadle : MonoBehaviour, IDoodadController
     }
 
     public Character GetCharacter()
-    {
-        return m_character;
-    }
-
-    public Component GetControlledComponent()
     {
         return m_character;
     }

@@ -1,26 +1,7 @@
 // Stand-in for Valheim's Chat, Console, TextInput, Menu and Minimap: whether each window has the keyboard.
-using UnityEngine;
-
-public class Chat : MonoBehaviour
+public class Chat : Singleton<Chat>
 {
-    private static Chat _instance;
-
     public bool m_hasFocus;
-
-    public static Chat instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     public bool HasFocus()
     {
@@ -28,111 +9,43 @@ public class Chat : MonoBehaviour
     }
 }
 
-public class Console : MonoBehaviour
+public class Console : Singleton<Console>
 {
-    private static Console _instance;
-
     public bool m_visible;
-
-    public static Console instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     public static bool IsVisible()
     {
-        return _instance != null && _instance.m_visible;
+        return instance != null && instance.m_visible;
     }
 }
 
-public class TextInput : MonoBehaviour
+public class TextInput : Singleton<TextInput>
 {
-    private static TextInput _instance;
-
     public bool m_visible;
-
-    public static TextInput instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     public static bool IsVisible()
     {
-        return _instance != null && _instance.m_visible;
+        return instance != null && instance.m_visible;
     }
 }
 
-public class Menu : MonoBehaviour
+public class Menu : Singleton<Menu>
 {
-    private static Menu _instance;
-
     public bool m_visible;
-
-    public static Menu instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
 
     public static bool IsVisible()
     {
-        return _instance != null && _instance.m_visible;
+        return instance != null && instance.m_visible;
     }
 }
 
-public class Minimap : MonoBehaviour
+public class Minimap : Singleton<Minimap>
 {
-    private static Minimap _instance;
-
     // Set while a map pin's name is being typed.
     public bool m_wasFocused;
 
-    public static Minimap instance
-    {
-        get { return _instance; }
-    }
-
-    private void Awake()
-    {
-        _instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
-
     public static bool InTextInput()
     {
-        return _instance != null && _instance.m_wasFocused;
+        return instance != null && instance.m_wasFocused;
     }
 }

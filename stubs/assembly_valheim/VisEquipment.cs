@@ -29,23 +29,20 @@ public class VisEquipment : MonoBehaviour
         UpdateEquipmentVisuals();
     }
 
-    // An item whose hash no longer matches the one shown is attached again.
     private void UpdateEquipmentVisuals()
     {
-        int right = m_rightItem.Length > 0 ? m_rightItem.GetStableHashCode() : 0;
-        if (right != m_currentRightItemHash)
-        {
-            if (m_rightItemInstance != null) Destroy(m_rightItemInstance);
-            m_currentRightItemHash = right;
-            m_rightItemInstance = right != 0 ? AttachItem(right, 0, m_rightHand != null ? m_rightHand : transform) : null;
-        }
-        int left = m_leftItem.Length > 0 ? m_leftItem.GetStableHashCode() : 0;
-        if (left != m_currentLeftItemHash)
-        {
-            if (m_leftItemInstance != null) Destroy(m_leftItemInstance);
-            m_currentLeftItemHash = left;
-            m_leftItemInstance = left != 0 ? AttachItem(left, 0, m_leftHand != null ? m_leftHand : transform) : null;
-        }
+        UpdateHand(m_rightItem, ref m_currentRightItemHash, ref m_rightItemInstance, m_rightHand);
+        UpdateHand(m_leftItem, ref m_currentLeftItemHash, ref m_leftItemInstance, m_leftHand);
+    }
+
+    // An item whose hash no longer matches the one shown is attached again.
+    private void UpdateHand(string item, ref int currentHash, ref GameObject instance, Transform hand)
+    {
+        int hash = item.Length > 0 ? item.GetStableHashCode() : 0;
+        if (hash == currentHash) return;
+        if (instance != null) Destroy(instance);
+        currentHash = hash;
+        instance = hash != 0 ? AttachItem(hash, 0, hand != null ? hand : transform) : null;
     }
 
     // A copy of the item prefab's "attach" model (or the whole prefab) sits at the joint.

@@ -53,11 +53,6 @@ public class ZDO
         return ZDOMan.GetSector(m_position);
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     public void SetOwner(long uid)
     {
         m_owner = uid;
@@ -78,16 +73,6 @@ public class ZDO
         m_values[hash] = value;
     }
 
-    public void Set(string name, float value)
-    {
-        m_values[name.GetStableHashCode()] = value;
-    }
-
-    public void Set(string name, long value)
-    {
-        m_values[name.GetStableHashCode()] = value;
-    }
-
     public void Set(string name, string value)
     {
         m_values[name.GetStableHashCode()] = value;
@@ -100,25 +85,23 @@ public class ZDO
 
     public int GetInt(int hash, int defaultValue = 0)
     {
-        object value;
-        return m_values.TryGetValue(hash, out value) && value is int ? (int)value : defaultValue;
-    }
-
-    public float GetFloat(string name, float defaultValue = 0f)
-    {
-        object value;
-        return m_values.TryGetValue(name.GetStableHashCode(), out value) && value is float ? (float)value : defaultValue;
+        return Get(hash, defaultValue);
     }
 
     public long GetLong(string name, long defaultValue = 0L)
     {
-        object value;
-        return m_values.TryGetValue(name.GetStableHashCode(), out value) && value is long ? (long)value : defaultValue;
+        return Get(name.GetStableHashCode(), defaultValue);
     }
 
     public string GetString(string name, string defaultValue = "")
     {
+        return Get(name.GetStableHashCode(), defaultValue);
+    }
+
+    // A value stored under the key with another type reads as the default.
+    private T Get<T>(int hash, T defaultValue)
+    {
         object value;
-        return m_values.TryGetValue(name.GetStableHashCode(), out value) && value is string ? (string)value : defaultValue;
+        return m_values.TryGetValue(hash, out value) && value is T ? (T)value : defaultValue;
     }
 }

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public class ZNetScene : Singleton<ZNetScene>
 {
-    private static ZNetScene _instance;
-
     public List<GameObject> m_prefabs = new List<GameObject>();
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
@@ -15,34 +13,19 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZDO> m_tempCurrentDistantObjects = new List<ZDO>();
     private readonly HashSet<ZDO> m_tempListed = new HashSet<ZDO>();
 
-    public static ZNetScene instance
-    {
-        get { return _instance; }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    protected override void Awake()
     {
-        _instance = this;
+        base.Awake();
         foreach (GameObject prefab in m_prefabs)
         {
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
     }
 
-    private void OnDestroy()
-    {
-        if (_instance == this) _instance = null;
-    }
-
     private void Update()
     {
         CreateDestroyObjects();
-    }
-
-    public GameObject GetPrefab(string name)
-    {
-        return GetPrefab(name.GetStableHashCode());
     }
 
     public GameObject GetPrefab(int hash)

@@ -19,17 +19,7 @@ public class ZPackage
         m_writer.Write(data);
     }
 
-    public void Write(float data)
-    {
-        m_writer.Write(data);
-    }
-
     public void Write(bool data)
-    {
-        m_writer.Write(data);
-    }
-
-    public void Write(long data)
     {
         m_writer.Write(data);
     }
@@ -49,11 +39,6 @@ public class ZPackage
     public int ReadInt()
     {
         return m_reader.ReadInt32();
-    }
-
-    public float ReadSingle()
-    {
-        return m_reader.ReadSingle();
     }
 
     public bool ReadBool()
@@ -82,10 +67,5 @@ public class ZPackage
     public void SetPos(int pos)
     {
         m_stream.Position = pos;
-    }
-
-    public int Size()
-    {
-        return (int)m_stream.Length;
     }
 }
