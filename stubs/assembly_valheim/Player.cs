@@ -86,12 +86,7 @@ public class Player : Humanoid
     public void SetInventorySize(int rows)
     {
         m_inventory.Resize(8, rows);
-        AddUniqueKeyValue("invrows", rows.ToString(CultureInfo.InvariantCulture));
-    }
-
-    public void AddUniqueKeyValue(string key, string value)
-    {
-        m_uniqueKeys[key] = value;
+        m_uniqueKeys["invrows"] = rows.ToString(CultureInfo.InvariantCulture);
     }
 
     public bool TryGetUniqueKeyValue(string key, out string value)
