@@ -20,10 +20,7 @@ public class Character : MonoBehaviour
     protected ZNetView m_nview;
     private float m_damageTaken;
     private int m_level = 1;
-    // Set by the game's taming; nothing here tames.
-#pragma warning disable CS0649
     private bool m_tamed;
-#pragma warning restore CS0649
     private bool m_visible = true;
 
     // Virtual so Humanoid and Player extend it; every creature runs this one.
@@ -77,6 +74,11 @@ public class Character : MonoBehaviour
     public bool IsTamed()
     {
         return m_tamed;
+    }
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
     }
 
     public ZDOID GetZDOID()

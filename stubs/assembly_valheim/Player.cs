@@ -25,10 +25,7 @@ public class Player : Humanoid
     private string m_playerName = "";
     private CraftingStation m_currentStation;
     private Piece m_selectedPiece;
-    // Set while riding in the game; nothing here mounts.
-#pragma warning disable CS0649
     private IDoodadController m_doodadController;
-#pragma warning restore CS0649
 
     protected override void Awake()
     {
@@ -133,6 +130,11 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController()
     {
         return m_doodadController;
+    }
+
+    public void StartDoodadControl(IDoodadController controller)
+    {
+        m_doodadController = controller;
     }
 
     // A piece needs its station in range (except when only asking whether it is known) and its materials.
