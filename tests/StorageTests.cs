@@ -34,54 +34,45 @@ namespace PathOfDranezaFixes.Tests
                 // Runeheim QOL's range, 30 here, reaches a Runic Chest that Path of Valheiman's own crafting
                 // from chests (20) does not.
                 Container far = RuneChestAt(world, 25f, rune, 5);
-                List<Container> old = Chests.All;
-                Chests.All = new List<Container> { plain, near, anvil, far };
-                try
+                using (Game.Set("Logistics", "Range", 30f, "daytreee.runeheimqol"))
                 {
-                    using (Game.Set("Logistics", "Range", 30f, "daytreee.runeheimqol"))
+                    Assert.Equal(new[] { plain, near, far }, Chests.Nearby(Vector3.zero, 30f));
+                    Assert.Equal(13, Logistics.CountNearby(Rune, Vector3.zero));
+                    // Anvil dust counts only at the Rune Carver.
+                    Assert.Equal(0, Logistics.CountNearby(Dust, Vector3.zero));
+                    p.SetCraftingStation(world.Make<CraftingStation>("piece_pt_runecarver"));
+                    Assert.Equal(5, Logistics.CountNearby(Dust, Vector3.zero));
+
+                    // The plain chest covers the runes and the anvil the dust; Path of Valheiman's crafting
+                    // from chests takes nothing more.
+                    p.ConsumeResources(new[] { Need(rune, 2), Need(dust, 3) }, 1);
+                    Assert.Equal(1, plain.GetInventory().CountItems(Rune));
+                    Assert.Equal(2, PassiveTree.RunicCraft.Anvil.Of(anvil).Count("AzuriteDust"));
+                    Assert.Equal(5, Runes(near));
+                    // 8: the plain chest gives 1, and of the 7 short the nearest Runic Chest gives its 5, the
+                    // far one 2.
+                    p.ConsumeResources(new[] { Need(rune, 8) }, 1);
+                    Assert.Equal(0, plain.GetInventory().CountItems(Rune));
+                    Assert.Equal(0, Runes(near));
+                    Assert.Equal(3, Runes(far));
+
+                    // Store: runes go to the Runic Chest that still holds them, dust to the anvil that
+                    // holds dust; the alloy, which no anvil holds, stays.
+                    Inventory bag = p.GetInventory();
+                    bag.AddItem(Item(rune, 4));
+                    bag.AddItem(Item(dust, 2));
+                    bag.AddItem(Item(alloy, 1));
+                    InvActions.Store();
+                    Assert.Equal(7, Runes(far));
+                    Assert.Equal(4, PassiveTree.RunicCraft.Anvil.Of(anvil).Count("AzuriteDust"));
+                    Assert.Equal(new[] { "$item_glyph_alloy" }, bag.GetAllItems().Select(i => i.m_shared.m_name));
+                    Assert.Contains(MessageHud.instance.m_messages, m => m.m_text == "Stored 2 in Runic Chests and Runic Anvils");
+
+                    using (Game.Set("Runeheim QOL", "Runic Anvils and Runic Chests", false))
                     {
-                        Assert.Equal(new[] { plain, near, far }, Chests.Nearby(Vector3.zero, 30f));
-                        Assert.Equal(13, Logistics.CountNearby(Rune, Vector3.zero));
-                        // Anvil dust counts only at the Rune Carver.
-                        Assert.Equal(0, Logistics.CountNearby(Dust, Vector3.zero));
-                        p.SetCraftingStation(world.Make<CraftingStation>("piece_pt_runecarver"));
-                        Assert.Equal(5, Logistics.CountNearby(Dust, Vector3.zero));
-
-                        // The plain chest covers the runes and the anvil the dust; Path of Valheiman's crafting
-                        // from chests takes nothing more.
-                        p.ConsumeResources(new[] { Need(rune, 2), Need(dust, 3) }, 1);
-                        Assert.Equal(1, plain.GetInventory().CountItems(Rune));
-                        Assert.Equal(2, PassiveTree.RunicCraft.Anvil.Of(anvil).Count("AzuriteDust"));
-                        Assert.Equal(5, Runes(near));
-                        // 8: the plain chest gives 1, and of the 7 short the nearest Runic Chest gives its 5, the
-                        // far one 2.
-                        p.ConsumeResources(new[] { Need(rune, 8) }, 1);
-                        Assert.Equal(0, plain.GetInventory().CountItems(Rune));
-                        Assert.Equal(0, Runes(near));
-                        Assert.Equal(3, Runes(far));
-
-                        // Store: runes go to the Runic Chest that still holds them, dust to the anvil that
-                        // holds dust; the alloy, which no anvil holds, stays.
-                        Inventory bag = p.GetInventory();
-                        bag.AddItem(Item(rune, 4));
-                        bag.AddItem(Item(dust, 2));
-                        bag.AddItem(Item(alloy, 1));
-                        InvActions.Store();
-                        Assert.Equal(7, Runes(far));
-                        Assert.Equal(4, PassiveTree.RunicCraft.Anvil.Of(anvil).Count("AzuriteDust"));
-                        Assert.Equal(new[] { "$item_glyph_alloy" }, bag.GetAllItems().Select(i => i.m_shared.m_name));
-                        Assert.Contains(MessageHud.instance.m_messages, m => m.m_text == "Stored 2 in Runic Chests and Runic Anvils");
-
-                        using (Game.Set("Runeheim QOL", "Runic Anvils and Runic Chests", false))
-                        {
-                            Assert.Equal(new[] { plain, near, anvil, far }, Chests.Nearby(Vector3.zero, 30f));
-                            Assert.Equal(0, Logistics.CountNearby(Rune, Vector3.zero));
-                        }
+                        Assert.Equal(new[] { plain, near, anvil, far }, Chests.Nearby(Vector3.zero, 30f));
+                        Assert.Equal(0, Logistics.CountNearby(Rune, Vector3.zero));
                     }
-                }
-                finally
-                {
-                    Chests.All = old;
                 }
             }
         }
@@ -99,42 +90,33 @@ namespace PathOfDranezaFixes.Tests
                 Container holds = AnvilAt(world, 8f, "AzuriteDust", 3);
                 Container near = RuneChestAt(world, 5f, rune, 5);
                 Container far = RuneChestAt(world, 9f, rune, 5);
-                List<Container> old = Stock.All;
-                Stock.All = new List<Container> { far, holds, plain, near, empty };
-                try
-                {
-                    Assert.Equal(new[] { plain }, Stack.Nearby(Vector3.zero));
-                    Assert.Equal(new[] { plain }, Stock.Nearby(Vector3.zero));
+                Assert.Equal(new[] { plain }, Stack.Nearby(Vector3.zero));
+                Assert.Equal(new[] { plain }, Stock.Nearby(Vector3.zero));
 
-                    Assert.Equal(12, Stock.Count(p, Rune, 1));
-                    Assert.Equal(3, Stock.Count(p, Dust, 1));
-                    using (Game.Set("SeneaL UI", "Craft from Runic Chests", false))
-                        Assert.Equal(2, Stock.Count(p, Rune, 1));
+                Assert.Equal(12, Stock.Count(p, Rune, 1));
+                Assert.Equal(3, Stock.Count(p, Dust, 1));
+                using (Game.Set("SeneaL UI", "Craft from Runic Chests", false))
+                    Assert.Equal(2, Stock.Count(p, Rune, 1));
 
-                    // SeneaL has 2 of 8: the 6 short come from the nearest Runic Chest first.
-                    Stock.Remove(p, Rune, 8, 1);
-                    Assert.Equal(0, plain.GetInventory().CountItems(Rune));
-                    Assert.Equal(0, Runes(near));
-                    Assert.Equal(4, Runes(far));
+                // SeneaL has 2 of 8: the 6 short come from the nearest Runic Chest first.
+                Stock.Remove(p, Rune, 8, 1);
+                Assert.Equal(0, plain.GetInventory().CountItems(Rune));
+                Assert.Equal(0, Runes(near));
+                Assert.Equal(4, Runes(far));
 
-                    // Dust goes to the anvil that holds dust though another is nearer, the alloy to the nearest
-                    // anvil, the runes to the Runic Chest that holds them; the hotbar stack stays.
-                    Inventory bag = p.GetInventory();
-                    bag.AddItem(Item(dust, 50), 0, 0);
-                    bag.AddItem(Item(dust, 4));
-                    bag.AddItem(Item(alloy, 2));
-                    bag.AddItem(Item(rune, 3));
-                    Assert.Equal(3, Stack.QuickStack(p));
-                    Assert.Equal(7, PassiveTree.RunicCraft.Anvil.Of(holds).Count("AzuriteDust"));
-                    Assert.Equal(2, PassiveTree.RunicCraft.Anvil.Of(empty).Count("GlyphAlloy"));
-                    Assert.Equal(7, Runes(far));
-                    Assert.Equal(50, bag.CountItems(Dust));
-                    Assert.Single(bag.GetAllItems());
-                }
-                finally
-                {
-                    Stock.All = old;
-                }
+                // Dust goes to the anvil that holds dust though another is nearer, the alloy to the nearest
+                // anvil, the runes to the Runic Chest that holds them; the hotbar stack stays.
+                Inventory bag = p.GetInventory();
+                bag.AddItem(Item(dust, 50), 0, 0);
+                bag.AddItem(Item(dust, 4));
+                bag.AddItem(Item(alloy, 2));
+                bag.AddItem(Item(rune, 3));
+                Assert.Equal(3, Stack.QuickStack(p));
+                Assert.Equal(7, PassiveTree.RunicCraft.Anvil.Of(holds).Count("AzuriteDust"));
+                Assert.Equal(2, PassiveTree.RunicCraft.Anvil.Of(empty).Count("GlyphAlloy"));
+                Assert.Equal(7, Runes(far));
+                Assert.Equal(50, bag.CountItems(Dust));
+                Assert.Single(bag.GetAllItems());
             }
         }
 

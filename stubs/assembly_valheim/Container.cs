@@ -1,4 +1,5 @@
 // Stand-in for Valheim's Container: a chest with its own inventory, networked through its ZNetView.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Container : MonoBehaviour
@@ -18,6 +19,7 @@ public class Container : MonoBehaviour
     private ZNetView m_nview;
     private Inventory m_inventory;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();

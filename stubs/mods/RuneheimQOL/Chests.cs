@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using UnityEngine;
 
 namespace RuneheimQOL
@@ -10,6 +11,17 @@ namespace RuneheimQOL
     {
         // Every chest Runeheim QOL knows of.
         public static List<Container> All = new List<Container>();
+
+        // A chest is known from when it wakes; destroyed ones are dropped as the next one wakes.
+        [HarmonyPatch(typeof(Container), "Awake")]
+        public static class Known
+        {
+            public static void Postfix(Container __instance)
+            {
+                All.RemoveAll(c => c == null);
+                All.Add(__instance);
+            }
+        }
 
         // Nearest first.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,7 @@
 // Stand-in for SeneaL UI's crafting stock: the bag plus the known chests in range, counted and taken from.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using SeneaLUI.Inv;
 using SeneaLUI.Net;
 using UnityEngine;
@@ -11,6 +12,17 @@ namespace SeneaLUI.Core
     {
         // Every chest SeneaL UI knows of.
         public static List<Container> All = new List<Container>();
+
+        // A chest is known from when it wakes; destroyed ones are dropped as the next one wakes.
+        [HarmonyPatch(typeof(Container), "Awake")]
+        public static class Known
+        {
+            public static void Postfix(Container __instance)
+            {
+                All.RemoveAll(c => c == null);
+                All.Add(__instance);
+            }
+        }
         // True while building, when the build range applies instead of the chest range.
         public static bool Build;
 
