@@ -17,14 +17,13 @@ namespace PathOfDranezaFixes.Tests
 {
     public class StorageTests
     {
-        private const string Rune = "$rune_a";
+        private const string Rune = "$item_rune_lesser";
         private const string Dust = "$item_azurite_dust";
 
         [Fact]
         public void RuneheimQolCountsTakesAndStoresWithRunicChestsAndLeavesAnvilsOutOfItsList()
         {
             using (var world = new World())
-            using (Currency(Rune))
             {
                 Player p = Scene(world, out ItemDrop dust, out ItemDrop rune, out ItemDrop alloy);
                 Container plain = ChestAt(world, 3f);
@@ -81,7 +80,6 @@ namespace PathOfDranezaFixes.Tests
         public void SenealUiLeavesAnvilsAndRuneChestsOutAndQuickStacksCountsAndTakesFromThem()
         {
             using (var world = new World())
-            using (Currency(Rune))
             {
                 Player p = Scene(world, out ItemDrop dust, out ItemDrop rune, out ItemDrop alloy);
                 Container plain = ChestAt(world, 2f);
@@ -261,7 +259,7 @@ namespace PathOfDranezaFixes.Tests
             new ZDOMan();
             world.Make<MessageHud>("MessageHud");
             dust = ItemPrefab(world, "AzuriteDust", Dust);
-            rune = ItemPrefab(world, "RuneA", Rune);
+            rune = ItemPrefab(world, "RuneLesser", Rune);
             alloy = ItemPrefab(world, "GlyphAlloy", "$item_glyph_alloy");
             world.Make<ObjectDB>("ObjectDB").m_items.AddRange(new[] { dust.gameObject, rune.gameObject, alloy.gameObject });
             return world.LocalPlayer();
@@ -325,12 +323,6 @@ namespace PathOfDranezaFixes.Tests
         private static long Runes(Container chest)
         {
             return RuneChest.Of(chest).Read().Values.Cast<RuneChest.Balance>().Where(b => b.Sample.m_shared.m_name == Rune).Sum(b => b.Count);
-        }
-
-        private static IDisposable Currency(string name)
-        {
-            RuneChest.Currencies.Add(name);
-            return new Undo(() => RuneChest.Currencies.Remove(name));
         }
 
         // An effect prefab: a light (2, range 10) with flicker and distance control on a child, particles on the root.

@@ -12,8 +12,8 @@ namespace PassiveTree
         // How far from the player Path of Valheiman's own crafting reaches Runic Chests.
         public static float Range = 20f;
 
-        // Shared item names that a Runic Chest keeps as balances.
-        public static readonly HashSet<string> Currencies = new HashSet<string>();
+        // The runes a Runic Chest keeps as balances, by shared item name.
+        private static readonly HashSet<string> Currencies = new HashSet<string> { "$item_rune_lesser", "$item_rune_greater" };
 
         public class Balance
         {
