@@ -249,13 +249,18 @@ namespace PathOfDranezaFixes.Tests
             }
         }
 
-        // Items whose Path of Valheiman crafting level puts them in the Meadows, Black Forest and Swamp.
+        // Items whose recipes put their Path of Valheiman crafting level in the Meadows (workbench, wood), Black
+        // Forest (forge, bronze) and Swamp (the forge's iron).
         private static GameObject[] BiomePool(World world)
         {
-            CraftLevel.Levels["GearKnife"] = 5;
-            CraftLevel.Levels["GearAxe"] = 15;
-            CraftLevel.Levels["GearSword"] = 25;
-            return new[] { world.Prefab("GearKnife"), world.Prefab("GearAxe"), world.Prefab("GearSword") };
+            ItemDrop knife = Item(world, "GearKnife", Type.OneHandedWeapon);
+            ItemDrop axe = Item(world, "GearAxe", Type.OneHandedWeapon);
+            ItemDrop sword = Item(world, "GearSword", Type.OneHandedWeapon);
+            ItemDrop wood = Item(world, "Wood", Type.Material);
+            CraftingStation forge = world.Make<CraftingStation>("forge");
+            Db(world, new ItemDrop[0], Recipe(knife, world.Make<CraftingStation>("piece_workbench"), wood),
+                Recipe(axe, forge, Item(world, "Bronze", Type.Material)), Recipe(sword, forge, wood, Item(world, "Iron", Type.Material)));
+            return new[] { knife.gameObject, axe.gameObject, sword.gameObject };
         }
 
         // The items a gear reward was drawn from, over many draws.

@@ -1,17 +1,36 @@
 // Stand-in for Path of Valheiman's Loot.CraftLevel: each item's crafting level, from its station and materials.
+using System;
 using System.Collections.Generic;
 
 namespace PassiveTree.Loot
 {
     public static class CraftLevel
     {
-        public static readonly Dictionary<string, int> Levels = new Dictionary<string, int>();
+        // The biome each crafting station and material is first had in, by prefab name.
+        private static readonly Dictionary<string, Heightmap.Biome> Sources = new Dictionary<string, Heightmap.Biome>
+        {
+            ["piece_workbench"] = Heightmap.Biome.Meadows, ["Wood"] = Heightmap.Biome.Meadows,
+            ["forge"] = Heightmap.Biome.BlackForest, ["Bronze"] = Heightmap.Biome.BlackForest,
+            ["Iron"] = Heightmap.Biome.Swamp,
+        };
 
-        // 0 for an item with no crafting level.
+        // The level where the band of the highest biome among the station and materials of the item's recipe in
+        // ObjectDB starts; 0 for an item with no recipe, or none of known biome.
         public static int OfPrefab(string prefab)
         {
-            int level;
-            return prefab != null && Levels.TryGetValue(prefab, out level) ? level : 0;
+            Recipe recipe = ObjectDB.instance == null ? null
+                : ObjectDB.instance.m_recipes.Find(r => r != null && r.m_item != null && r.m_item.name == prefab);
+            if (recipe == null) return 0;
+            int level = recipe.m_craftingStation == null ? 0 : LevelOf(recipe.m_craftingStation.name);
+            foreach (Piece.Requirement req in recipe.m_resources)
+                if (req.m_resItem != null) level = Math.Max(level, LevelOf(req.m_resItem.name));
+            return level;
+        }
+
+        private static int LevelOf(string source)
+        {
+            Heightmap.Biome biome;
+            return Sources.TryGetValue(source, out biome) ? BiomeLevels.Of(biome) : 0;
         }
     }
 }
