@@ -341,26 +341,21 @@ namespace PathOfDranezaFixes.Tests
             }
         }
 
-        [Fact]
-        public void EveryBatchOfABulkAmmoCraftRollsForExtraAmmo()
+        // A chance of 100%: every roll gives one batch more.
+        [Theory]
+        // 20 made, Path of Valheiman's own roll +20.
+        [InlineData(1, 0, true, 20 + 20)]
+        // 100 made, Path of Valheiman's own roll +20, one roll for each of the 4 further batches +80.
+        [InlineData(5, 0, true, 200)]
+        // Arrows held before are not batches: 3 batches, 2 more rolls.
+        [InlineData(3, 30, true, 30 + 60 + 20 + 40)]
+        // Off: Path of Valheiman's own roll alone.
+        [InlineData(5, 0, false, 100 + 20)]
+        public void EveryBatchOfABulkAmmoCraftRollsForExtraAmmo(int batches, int held, bool everyBatch, int arrows)
         {
-            // A chance of 100%: every roll gives one batch more.
             using (Chance(1f))
-                // 100 made, Path of Valheiman's own roll +20, one roll for each of the 4 further batches +80.
-                Assert.Equal(200, Craft(5));
-        }
-
-        [Fact]
-        public void OnlyTheBatchesThisCraftMadeRollAgain()
-        {
-            using (Chance(1f))
-            {
-                Assert.Equal(20 + 20, Craft(1));
-                // Arrows held before are not batches: 3 batches, 2 more rolls.
-                Assert.Equal(30 + 60 + 20 + 40, Craft(3, 30));
-                using (Game.Set(Pov, "Extra ammo for every bulk batch", false))
-                    Assert.Equal(100 + 20, Craft(5));
-            }
+            using (Game.Set(Pov, "Extra ammo for every bulk batch", everyBatch))
+                Assert.Equal(arrows, Craft(batches, held));
         }
 
         // Path of Valheiman's extra-ammo chance from the tree, for one test.
