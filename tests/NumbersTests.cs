@@ -223,16 +223,19 @@ namespace PathOfDranezaFixes.Tests
             using (Game.Set("Damage Numbers", "Critical hit scale", 3f))
             using (var world = new World())
             {
-                DamageText texts = world.Make<DamageText>("Damage text");
+                world.Make<DamageText>("Damage text");
                 Player player = world.LocalPlayer(new Vector3(900, 0, 0));
+                player.m_health = 1000f;
                 Character troll = Creature(world, new Vector3(900, 0, 20));
-                Character dead = Creature(world, new Vector3(900, 0, 40));
-                dead.m_health = 0f;
-                // Path of Valheiman's critical hits land on weak points.
-                texts.ShowText(HitData.DamageModifier.Weak, troll.transform.position, 30f);
-                texts.ShowText(HitData.DamageModifier.Weak, dead.transform.position, 31f);
-                texts.ShowText(HitData.DamageModifier.Weak, player.transform.position, 32f, true);
-                DamageNumberManager.Flush();
+                Character dying = Creature(world, new Vector3(900, 0, 40));
+                dying.m_health = 20f;
+                // Path of Valheiman's critical hits land on weak points: slashes, here.
+                foreach (Character c in new[] { player, troll, dying })
+                    c.m_damageModifiers.m_slash = HitData.DamageModifier.Weak;
+                troll.Damage(Slash(troll, 30f));
+                dying.Damage(Slash(dying, 31f));
+                player.Damage(Slash(player, 32f));
+                Assert.Equal("", Game.Frames());
                 DamageNumberManager.Number crit = Number("30");
                 Assert.Equal(gold, crit.Color);
                 Assert.Equal(3f, crit.Scale);
@@ -264,7 +267,7 @@ namespace PathOfDranezaFixes.Tests
                 {
                     EnergyShield.Points = points;
                 }
-                DamageNumberManager.Flush();
+                Assert.Equal("", Game.Frames());
                 DamageNumberManager.Number shield = Number("15");
                 Assert.Equal(new Color(0.35f, 0.65f, 1f, 1f), shield.Color);
                 Assert.True(shield.Pos == new Vector3(1000, 1.35f, 0));
@@ -371,6 +374,13 @@ namespace PathOfDranezaFixes.Tests
         {
             var hit = new HitData { m_attacker = attacker, m_point = target.transform.position };
             hit.m_damage.m_fire = 5f;
+            return hit;
+        }
+
+        private static HitData Slash(Character target, float damage)
+        {
+            var hit = new HitData { m_point = target.transform.position };
+            hit.m_damage.m_slash = damage;
             return hit;
         }
     }

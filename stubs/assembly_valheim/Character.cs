@@ -16,6 +16,7 @@ public class Character : MonoBehaviour
     public bool m_boss;
     public Transform m_eye;
     public float m_health = 10f;
+    public HitData.DamageModifiers m_damageModifiers;
 
     protected ZNetView m_nview;
     private float m_damageTaken;
@@ -108,7 +109,7 @@ public class Character : MonoBehaviour
     private void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || IsDead()) return;
-        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        ApplyDamage(hit, true, true, hit.GetSignificantModifier(m_damageModifiers));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

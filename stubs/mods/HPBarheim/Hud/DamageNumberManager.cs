@@ -24,11 +24,6 @@ namespace HPBarheim.Hud
 
         private void Update()
         {
-            Flush();
-        }
-
-        public static void Flush()
-        {
             var hits = new List<DamageTextHook.Hit>(DamageTextHook.Pending);
             DamageTextHook.Pending.Clear();
             foreach (DamageTextHook.Hit hit in hits)
