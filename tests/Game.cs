@@ -38,7 +38,7 @@ namespace PathOfDranezaFixes.Tests
             if (_folder != null) return;
             _folder = Path.Combine(Path.GetTempPath(), "draneza-tests-" + System.Guid.NewGuid().ToString("N"));
             BepInEx.Logging.Logger.Listeners.Add(new Listener());
-            // The plug-in's config file the game starts with (tests/pathofbumin.fixes.cfg), for settings read only at start.
+            // The plug-in's config file the game starts with (tests/pathofbumin.fixes.cfg): settings read only at start, a key and a colour.
             string config = Path.Combine(_folder, "BepInEx", "config");
             Directory.CreateDirectory(config);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid + ".cfg"), Path.Combine(config, Guid + ".cfg"));

@@ -43,14 +43,14 @@ namespace PathOfDranezaFixes.Tests
             {
                 world.LocalPlayer();
                 MessageHud hud = world.Make<MessageHud>("Messages");
-                Assert.True(PressF11());
+                Assert.True(PressTamedBarsKey());
                 Assert.False(HPConfig.ShowForTamed.Value);
                 Assert.Equal(MessageHud.MessageType.TopLeft, hud.m_messages.Last().m_type);
                 Assert.Equal("Evcil can barları: kapalı", hud.m_messages.Last().m_text);
-                Assert.True(PressF11());
+                Assert.True(PressTamedBarsKey());
                 Assert.Equal("Evcil can barları: açık", hud.m_messages.Last().m_text);
                 world.Make<Chat>("Chat").m_hasFocus = true;
-                Assert.False(PressF11());
+                Assert.False(PressTamedBarsKey());
                 Assert.Equal(2, hud.m_messages.Count);
             }
         }
@@ -62,7 +62,7 @@ namespace PathOfDranezaFixes.Tests
             using (var world = new World())
             {
                 Player.m_localPlayer = null;
-                Assert.False(PressF11());
+                Assert.False(PressTamedBarsKey());
                 world.LocalPlayer();
                 GameCamera camera = world.Make<GameCamera>("Camera");
                 Console console = world.Make<Console>("Console");
@@ -86,11 +86,11 @@ namespace PathOfDranezaFixes.Tests
                 foreach (Action<bool> block in blocks)
                 {
                     block(true);
-                    Assert.False(PressF11());
+                    Assert.False(PressTamedBarsKey());
                     block(false);
                 }
                 // A selected field without focus leaves the key to the game.
-                Assert.True(PressF11());
+                Assert.True(PressTamedBarsKey());
             }
         }
 
@@ -217,9 +217,9 @@ namespace PathOfDranezaFixes.Tests
         [Fact]
         public void CriticalHitNumbersTakeTheSetColourAndScaleButKillsAndPlayersDoNot()
         {
-            var gold = new Color(0.9f, 0.5f, 0f, 1f);
+            // The colour the tests' config file sets: FF8000FF.
+            var orange = new Color(1f, 128f / 255f, 0f, 1f);
             using (Game.Set("Damage Numbers", "Only my own numbers", false))
-            using (Game.Set("Damage Numbers", "Critical hit color", gold))
             using (Game.Set("Damage Numbers", "Critical hit scale", 3f))
             using (var world = new World())
             {
@@ -237,11 +237,11 @@ namespace PathOfDranezaFixes.Tests
                 player.Damage(Slash(player, 32f));
                 Assert.Equal("", Game.Frames());
                 DamageNumberManager.Number crit = Number("30");
-                Assert.Equal(gold, crit.Color);
+                Assert.Equal(orange, crit.Color);
                 Assert.Equal(3f, crit.Scale);
                 foreach (DamageNumberManager.Number number in new[] { Number("31"), Number("32") })
                 {
-                    Assert.NotEqual(gold, number.Color);
+                    Assert.NotEqual(orange, number.Color);
                     Assert.Equal(DamageNumberManager.HeavyScale, number.Scale);
                 }
             }
@@ -321,12 +321,15 @@ namespace PathOfDranezaFixes.Tests
             }
         }
 
-        // Presses F11 for one frame; true when that flipped HP Barheim's Show For Tamed.
-        private static bool PressF11()
+        // Presses the tamed bars key the tests' config file sets (Q + LeftControl) for a frame;
+        // true when that flipped HP Barheim's Show For Tamed.
+        private static bool PressTamedBarsKey()
         {
             bool before = HPConfig.ShowForTamed.Value;
-            Input.Press(KeyCode.F11);
-            Assert.Equal("", Game.Frames());
+            Input.Hold(KeyCode.LeftControl);
+            Input.Press(KeyCode.Q);
+            try { Assert.Equal("", Game.Frames()); }
+            finally { Input.Release(KeyCode.LeftControl); }
             return HPConfig.ShowForTamed.Value != before;
         }
 

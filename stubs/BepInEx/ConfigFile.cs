@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using UnityEngine;
 
 namespace BepInEx.Configuration
 {
@@ -70,7 +71,19 @@ namespace BepInEx.Configuration
         {
             if (type == typeof(string)) return text;
             if (type.IsEnum) return Enum.Parse(type, text, true);
+            if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
+            if (type == typeof(Color)) return ReadColor(text);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        // As BepInEx writes a colour: hex RRGGBBAA, or RRGGBB for an opaque one.
+        private static Color ReadColor(string text)
+        {
+            string hex = text.Trim('#', ' ');
+            if (hex.Length == 6) hex += "FF";
+            if (hex.Length != 8) throw new FormatException("Not a colour: " + text);
+            uint rgba = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            return new Color((rgba >> 24) / 255f, (rgba >> 16 & 255) / 255f, (rgba >> 8 & 255) / 255f, (rgba & 255) / 255f);
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();
