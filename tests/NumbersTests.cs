@@ -36,27 +36,7 @@ namespace PathOfDranezaFixes.Tests
         }
 
         [Fact]
-        public void TamedBarsKeyFlipsShowForTamedAndSaysSoButNotWhileChatting()
-        {
-            using (Game.Set("Bars", "ShowForTamed", true, Barheim))
-            using (var world = new World())
-            {
-                world.LocalPlayer();
-                MessageHud hud = world.Make<MessageHud>("Messages");
-                Assert.True(PressTamedBarsKey());
-                Assert.False(HPConfig.ShowForTamed.Value);
-                Assert.Equal(MessageHud.MessageType.TopLeft, hud.m_messages.Last().m_type);
-                Assert.Equal("Evcil can barları: kapalı", hud.m_messages.Last().m_text);
-                Assert.True(PressTamedBarsKey());
-                Assert.Equal("Evcil can barları: açık", hud.m_messages.Last().m_text);
-                world.Make<Chat>("Chat").m_hasFocus = true;
-                Assert.False(PressTamedBarsKey());
-                Assert.Equal(2, hud.m_messages.Count);
-            }
-        }
-
-        [Fact]
-        public void TamedBarsKeyWaitsWhileTheGameOrAFocusedFieldHasTheKeyboard()
+        public void TamedBarsKeyFlipsShowForTamedAndSaysSoButWaitsWhileTheGameOrAFocusedFieldHasTheKeyboard()
         {
             using (Game.Set("Bars", "ShowForTamed", true, Barheim))
             using (var world = new World())
@@ -64,6 +44,18 @@ namespace PathOfDranezaFixes.Tests
                 Player.m_localPlayer = null;
                 Assert.False(PressTamedBarsKey());
                 world.LocalPlayer();
+                Character wolf = Creature(world, new Vector3(520, 0, 0));
+                wolf.SetTamed(true);
+                MessageHud hud = world.Make<MessageHud>("Messages");
+                Assert.True(PressTamedBarsKey());
+                Assert.False(HPConfig.ShowForTamed.Value);
+                Assert.False(HudManager.Bars.ContainsKey(wolf));
+                Assert.Equal(MessageHud.MessageType.TopLeft, hud.m_messages.Last().m_type);
+                Assert.Equal("Evcil can barları: kapalı", hud.m_messages.Last().m_text);
+                Assert.True(PressTamedBarsKey());
+                Assert.True(HudManager.Bars.ContainsKey(wolf));
+                Assert.Equal("Evcil can barları: açık", hud.m_messages.Last().m_text);
+                Chat chat = world.Make<Chat>("Chat");
                 GameCamera camera = world.Make<GameCamera>("Camera");
                 Console console = world.Make<Console>("Console");
                 TextInput input = world.Make<TextInput>("Text input");
@@ -75,6 +67,7 @@ namespace PathOfDranezaFixes.Tests
                 events.SetSelectedGameObject(field);
                 var blocks = new Action<bool>[]
                 {
+                    on => chat.m_hasFocus = on,
                     on => camera.m_freeFly = on,
                     on => console.m_visible = on,
                     on => input.m_visible = on,
@@ -89,6 +82,7 @@ namespace PathOfDranezaFixes.Tests
                     Assert.False(PressTamedBarsKey());
                     block(false);
                 }
+                Assert.Equal(2, hud.m_messages.Count);
                 // A selected field without focus leaves the key to the game.
                 Assert.True(PressTamedBarsKey());
             }
@@ -97,30 +91,40 @@ namespace PathOfDranezaFixes.Tests
         [Fact]
         public void SummonsGetNoBarAndNoNumbersWhileTamedBarsAreOff()
         {
+            using (Game.Set("Damage Numbers", "Only my own numbers", false))
             using (var world = new World())
             {
+                world.Make<DamageText>("Damage text");
                 Character summon = Creature(world, new Vector3(550, 0, 0), Character.Faction.PlayerSpawned);
                 Character servant = Creature(world, new Vector3(550, 0, 10), Character.Faction.Players);
-                Character wild = Creature(world, new Vector3(550, 0, 20));
-                Player player = world.LocalPlayer(new Vector3(550, 0, 30));
+                Character tamed = Creature(world, new Vector3(550, 0, 20));
+                tamed.SetTamed(true);
+                Character wild = Creature(world, new Vector3(550, 0, 30));
+                Player player = world.LocalPlayer(new Vector3(550, 0, 40));
                 player.m_faction = Character.Faction.Players;
+                player.m_health = 1000f;
+                Time.time = 400f;
                 using (Game.Set("Bars", "ShowForTamed", false, Barheim))
                 {
-                    foreach (Character c in new[] { summon, servant })
+                    Assert.Equal("", Game.Frames());
+                    foreach (Character c in new[] { summon, servant, tamed })
                     {
-                        Assert.False(HudManager.IsCandidate(c));
-                        Assert.False(DamageTextHook.ShouldHandle(c, "Normal"));
+                        Assert.False(HudManager.Bars.ContainsKey(c));
+                        Assert.Equal(0, Taken(() => c.Damage(Hit(ZDOID.None, c))));
                     }
                     foreach (Character c in new[] { wild, player })
                     {
-                        Assert.True(HudManager.IsCandidate(c));
-                        Assert.True(DamageTextHook.ShouldHandle(c, "Normal"));
+                        Assert.True(HudManager.Bars.ContainsKey(c));
+                        Assert.Equal(1, Taken(() => c.Damage(Hit(ZDOID.None, c))));
                     }
                 }
+                // Past the repeat window of the summon's first number.
+                Time.time = 401f;
                 using (Game.Set("Bars", "ShowForTamed", true, Barheim))
                 {
-                    Assert.True(HudManager.IsCandidate(summon));
-                    Assert.True(DamageTextHook.ShouldHandle(summon, "Normal"));
+                    Assert.Equal("", Game.Frames());
+                    Assert.True(HudManager.Bars.ContainsKey(summon));
+                    Assert.Equal(1, Taken(() => summon.Damage(Hit(ZDOID.None, summon))));
                 }
             }
         }
@@ -179,7 +183,7 @@ namespace PathOfDranezaFixes.Tests
         }
 
         [Fact]
-        public void TheSameNumberAtTheSameSpotWithinAFractionOfASecondShowsOnce()
+        public void TheSameNumberAtTheVerySameSpotWithinAFractionOfASecondOfTheFirstShowingShowsOnce()
         {
             using (Game.Set("Damage Numbers", "Only my own numbers", false))
             using (var world = new World())
@@ -188,29 +192,14 @@ namespace PathOfDranezaFixes.Tests
                 Vector3 spot = Creature(world, new Vector3(700, 0, 0)).transform.position;
                 Time.time = 50f;
                 Assert.Equal(1, Taken(() => { Show(texts, spot, "21"); Show(texts, spot, "21"); }));
+                Time.time = 50.25f;
+                Assert.Equal(0, Taken(() => Show(texts, spot, "21")));
+                // 0.1 s after the dropped copy, but 0.35 s after the first showing.
                 Time.time = 50.35f;
                 Assert.Equal(1, Taken(() => Show(texts, spot, "21")));
+                Assert.Equal(1, Taken(() => Show(texts, spot + new Vector3(0.1f, 0, 0), "21")));
                 using (Game.Set("HP Barheim", "Drop repeated damage numbers", false))
                     Assert.Equal(2, Taken(() => { Show(texts, spot, "21"); Show(texts, spot, "21"); }));
-            }
-        }
-
-        [Fact]
-        public void TheRepeatWindowCountsFromTheFirstShowingAtTheVerySameSpot()
-        {
-            using (Game.Set("Damage Numbers", "Only my own numbers", false))
-            using (var world = new World())
-            {
-                DamageText texts = world.Make<DamageText>("Damage text");
-                Vector3 spot = Creature(world, new Vector3(800, 0, 0)).transform.position;
-                Time.time = 60f;
-                Assert.Equal(1, Taken(() => Show(texts, spot, "22")));
-                Time.time = 60.25f;
-                Assert.Equal(0, Taken(() => Show(texts, spot, "22")));
-                // 0.1 s after the dropped copy, but 0.35 s after the first showing.
-                Time.time = 60.35f;
-                Assert.Equal(1, Taken(() => Show(texts, spot, "22")));
-                Assert.Equal(1, Taken(() => Show(texts, spot + new Vector3(0.1f, 0, 0), "22")));
             }
         }
 
@@ -276,7 +265,7 @@ namespace PathOfDranezaFixes.Tests
         }
 
         [Fact]
-        public void OnlyMyOwnNumbersHideTheNumbersOfOtherPlayersHits()
+        public void OnlyMyOwnNumbersHideTheNumbersOfOtherPlayersHitsAndShowATickWithoutAttackerOnlyOnATargetIHitInTheLastTenSeconds()
         {
             using (Game.Set("Damage Numbers", "Only my own numbers", true))
             using (var world = new World())
@@ -286,49 +275,39 @@ namespace PathOfDranezaFixes.Tests
                 Player.m_localPlayer = me;
                 ZDOID other = Peer(world, new Vector3(1100, 0, 100)).GetZDOID();
                 Character boar = Creature(world, new Vector3(1100, 0, 50));
+                Character wolf = Creature(world, new Vector3(1100, 0, 60));
                 Time.time = 200f;
                 Assert.Equal(0, Taken(() => boar.Damage(Hit(other, boar))));
                 Time.time = 201f;
                 Assert.Equal(1, Taken(() => boar.Damage(Hit(me.GetZDOID(), boar))));
                 Time.time = 202f;
                 Assert.Equal(1, Taken(() => me.Damage(Hit(other, me))));
-                // A fire tick names no attacker; the boar was hit by me a moment ago.
+                // A fire tick names no attacker; the boar was hit by me a moment ago, the wolf never.
                 Time.time = 203f;
                 Assert.Equal(1, Taken(() => boar.Damage(Hit(ZDOID.None, boar))));
-                Time.time = 204f;
+                Assert.Equal(0, Taken(() => wolf.Damage(Hit(ZDOID.None, wolf))));
+                Time.time = 212f;
+                Assert.Equal(0, Taken(() => boar.Damage(Hit(ZDOID.None, boar))));
+                // The lox I ride bites for me.
+                Character lox = world.Make("Lox", typeof(ZNetView), typeof(Character), typeof(Sadle)).GetComponent<Character>();
+                lox.transform.position = new Vector3(1100, 0, 80);
+                me.StartDoodadControl(lox.GetComponent<Sadle>());
+                Time.time = 213f;
+                Assert.Equal(1, Taken(() => wolf.Damage(Hit(lox.GetZDOID(), wolf))));
+                Time.time = 214f;
                 using (Game.Set("Damage Numbers", "Only my own numbers", false))
                     Assert.Equal(1, Taken(() => boar.Damage(Hit(other, boar))));
             }
         }
 
-        [Fact]
-        public void ATickWithoutAttackerShowsOnlyOnATargetIHitInTheLastTenSeconds()
-        {
-            using (Game.Set("Damage Numbers", "Only my own numbers", true))
-            using (var world = new World())
-            {
-                world.Make<DamageText>("Damage text");
-                Player me = Peer(world, new Vector3(1200, 0, 0));
-                Player.m_localPlayer = me;
-                Character boar = Creature(world, new Vector3(1200, 0, 50));
-                Character wolf = Creature(world, new Vector3(1200, 0, 60));
-                Time.time = 300f;
-                boar.Damage(Hit(me.GetZDOID(), boar));
-                Time.time = 305f;
-                Assert.Equal(0, Taken(() => wolf.Damage(Hit(ZDOID.None, wolf))));
-                Time.time = 311f;
-                Assert.Equal(0, Taken(() => boar.Damage(Hit(ZDOID.None, boar))));
-            }
-        }
-
-        // Presses the tamed bars key the tests' config file sets (Q + LeftControl) for a frame;
-        // true when that flipped HP Barheim's Show For Tamed.
+        // Presses the tamed bars key the tests' config file sets (Q + LeftControl) for a frame and runs one
+        // more for HP Barheim's bars; true when that flipped HP Barheim's Show For Tamed.
         private static bool PressTamedBarsKey()
         {
             bool before = HPConfig.ShowForTamed.Value;
             Input.Hold(KeyCode.LeftControl);
             Input.Press(KeyCode.Q);
-            try { Assert.Equal("", Game.Frames()); }
+            try { Assert.Equal("", Game.Frames(2)); }
             finally { Input.Release(KeyCode.LeftControl); }
             return HPConfig.ShowForTamed.Value != before;
         }
