@@ -71,55 +71,43 @@ namespace PathOfDranezaFixes.Tests
         [Fact]
         public void CaudexFontInAModsModeSwapsOnlyThatModsFonts()
         {
-            TMP_FontAsset game = FontAsset("Valheim-Norse SDF"), seneal = FontAsset("Forum SDF"),
-                pov = FontAsset("Cinzel SDF"), rune = FontAsset("rhui_Cinzel SDF");
-            SeneaLUI.Theme.Fonts.Regular = seneal;
-            SeneaLUI.Theme.Fonts.Ready = true;
-            UiKit.TitleFont = pov;
-            RuneheimUI.Fonts.heading = rune;
-            try
+            TMP_FontAsset game = FontAsset("Valheim-Norse SDF");
+            using (var world = new World())
+            using (FontMode("Own"))
             {
-                using (var world = new World())
-                using (FontMode("Own"))
+                Sweep();
+                // the fonts each mod loaded when it started
+                TMP_FontAsset seneal = SeneaLUI.Theme.Fonts.Regular, pov = UiKit.TitleFont, rune = RuneheimUI.Fonts.heading;
+                TMP_Text gameText = Text(world, game), senealText = Text(world, seneal), runeText = Text(world, rune);
+                using (FontMode("SeneaL"))
                 {
                     Sweep();
-                    TMP_Text gameText = Text(world, game), senealText = Text(world, seneal), runeText = Text(world, rune);
-                    using (FontMode("SeneaL"))
-                    {
-                        Sweep();
-                        Assert.Equal("Caudex (DranezaFixes, Forum SDF)", senealText.font.name);
-                        Assert.Same(game, gameText.font);
-                        Assert.Same(pov, UiKit.TitleFont);
-                        Assert.Same(rune, runeText.font);
-                    }
-                    using (FontMode("PathOfValheiman"))
-                    {
-                        Sweep();
-                        Assert.Equal("Caudex (DranezaFixes, Cinzel SDF)", UiKit.TitleFont.name);
-                        Assert.Same(seneal, senealText.font);
-                        Assert.Same(game, gameText.font);
-                    }
-                    using (FontMode("RuneheimUI"))
-                    {
-                        Sweep();
-                        Assert.Equal("rhui_Caudex (DranezaFixes, rhui_Cinzel SDF)", RuneheimUI.Fonts.heading.name);
-                        Assert.Same(RuneheimUI.Fonts.heading, runeText.font);
-                        Assert.Same(pov, UiKit.TitleFont);
-                        Assert.Same(seneal, senealText.font);
-                    }
-                    Sweep();
-                    Assert.Same(rune, RuneheimUI.Fonts.heading);
+                    Assert.Equal("Caudex (DranezaFixes, SeneaL Regular SDF)", senealText.font.name);
+                    Assert.Same(game, gameText.font);
+                    Assert.Same(pov, UiKit.TitleFont);
                     Assert.Same(rune, runeText.font);
                 }
+                using (FontMode("PathOfValheiman"))
+                {
+                    Sweep();
+                    Assert.Equal("Caudex (DranezaFixes, PoV Title SDF)", UiKit.TitleFont.name);
+                    Assert.Same(seneal, senealText.font);
+                    Assert.Same(game, gameText.font);
+                }
+                using (FontMode("RuneheimUI"))
+                {
+                    Sweep();
+                    Assert.Equal("rhui_Caudex (DranezaFixes, rhui_Cinzel SDF)", RuneheimUI.Fonts.heading.name);
+                    Assert.Same(RuneheimUI.Fonts.heading, runeText.font);
+                    Assert.Same(pov, UiKit.TitleFont);
+                    Assert.Same(seneal, senealText.font);
+                }
+                Sweep();
+                Assert.Same(rune, RuneheimUI.Fonts.heading);
+                Assert.Same(rune, runeText.font);
             }
-            finally
-            {
-                SeneaLUI.Theme.Fonts.Regular = null;
-                SeneaLUI.Theme.Fonts.Ready = false;
-                UiKit.TitleFont = null;
-                RuneheimUI.Fonts.heading = null;
-                foreach (TMP_FontAsset font in new[] { game, seneal, pov, rune }) Object.DestroyImmediate(font);
-            }
+            Object.Destroy(game);
+            Game.Frames(1);
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for Runeheim UI's plug-in class.
+// Stand-in for Runeheim UI's plug-in class: it loads its own fonts when it starts.
 using BepInEx;
 
 namespace RuneheimUI
@@ -6,5 +6,9 @@ namespace RuneheimUI
     [BepInPlugin("modmaker.runeheimui", "Runeheim UI", "1.0.0")]
     public class RuneheimUIPlugin : BaseUnityPlugin
     {
+        private void Awake()
+        {
+            Fonts.Load();
+        }
     }
 }

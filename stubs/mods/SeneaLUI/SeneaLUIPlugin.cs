@@ -1,6 +1,7 @@
-// Stand-in for SeneaL UI's plug-in class: it joins the game through its Harmony patches.
+// Stand-in for SeneaL UI's plug-in class: it loads its fonts and joins the game through its Harmony patches.
 using BepInEx;
 using HarmonyLib;
+using SeneaLUI.Theme;
 
 namespace SeneaLUI
 {
@@ -11,6 +12,7 @@ namespace SeneaLUI
 
         private void Awake()
         {
+            Fonts.Load();
             new Harmony(Guid).PatchAll(typeof(SeneaLUIPlugin).Assembly);
         }
     }
