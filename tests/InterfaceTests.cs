@@ -7,7 +7,6 @@ using PassiveTree;
 using PassiveTree.UI;
 using SeneaL.API;
 using SeneaLUI.Components;
-using SeneaLUI.Core;
 using SeneaLUI.Hud;
 using SeneaLUI.PovSkills;
 using TMPro;
@@ -137,8 +136,8 @@ namespace PathOfDranezaFixes.Tests
                 var mist = world.Make<BlightBar>("mist");
                 mist.panel = Panel(world, "mist panel");
                 mono.shown = mist.shown = 1f;
-                var compass = world.Make<CanvasGroup>("compass");
-                var rig = new ElemRig(Prefs.Compass, compass, compass);
+                // SeneaL UI puts its compass on the game's HUD
+                Hud hud = world.Make<Hud>("Hud");
                 // a whole fade in one frame
                 Time.unscaledDeltaTime = 0.25f;
                 Time.unscaledTime += 2f;
@@ -146,16 +145,13 @@ namespace PathOfDranezaFixes.Tests
                 {
                     using (Game.Set("Path of Valheiman top bars", "Hide compass near monolith and mist", false))
                     {
-                        rig.Tick(true);
                         Game.Frames(1);
                         Assert.Equal(-110f, mono.panel.anchoredPosition.y, 3);
                         Assert.Equal(-164f, mist.panel.anchoredPosition.y, 3);
                         Assert.Equal(TextWrappingModes.NoWrap, mono.title.textWrappingMode);
                     }
-                    rig.Tick(true);
-                    Game.Frames(1);
-                    rig.Tick(true);
-                    Assert.Equal(0f, compass.alpha);
+                    Game.Frames(2);
+                    Assert.Equal(0f, hud.GetComponentInChildren<CanvasGroup>().alpha);
                     Assert.Equal(-30f, mono.panel.anchoredPosition.y, 3);
                     Assert.Equal(-84f, mist.panel.anchoredPosition.y, 3);
                     using (Game.Set("Path of Valheiman top bars", "Stack the bars", false))

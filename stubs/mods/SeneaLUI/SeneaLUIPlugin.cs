@@ -1,6 +1,7 @@
-// Stand-in for SeneaL UI's plug-in class: it loads its fonts and joins the game through its Harmony patches.
+// Stand-in for SeneaL UI's plug-in class: it loads its fonts, starts its HUD and joins the game through its Harmony patches.
 using BepInEx;
 using HarmonyLib;
+using SeneaLUI.Hud;
 using SeneaLUI.Theme;
 
 namespace SeneaLUI
@@ -13,6 +14,7 @@ namespace SeneaLUI
         private void Awake()
         {
             Fonts.Load();
+            gameObject.AddComponent<HudView>();
             new Harmony(Guid).PatchAll(typeof(SeneaLUIPlugin).Assembly);
         }
     }
