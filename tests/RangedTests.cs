@@ -170,7 +170,9 @@ namespace PathOfDranezaFixes.Tests
         {
             using (var world = new World())
             {
-                world.LocalPlayer();
+                Items(world);
+                Player player = world.LocalPlayer();
+                Assert.True(player.EquipItem(Give(player, ObjectDB.instance.GetItemPrefab("BowHunterRecurve_DO"))));
                 Assert.False(PressedWith(KeyCode.Mouse3));
                 using (Game.Set("Hunter Legacy", "Bow secondary attack key", new KeyboardShortcut(KeyCode.Mouse3)))
                 {
@@ -346,13 +348,13 @@ namespace PathOfDranezaFixes.Tests
             return shot.m_attackForce;
         }
 
-        // Presses the key for a frame and asks Hunter Legacy whether its secondary attack was pressed.
+        // Presses the key for a frame: whether Hunter Legacy's bow in the player's hands made its secondary attack.
         private static bool PressedWith(KeyCode key)
         {
+            int before = BowAttack.Secondary.Count;
             Input.Press(key);
-            bool pressed = BSU_Util.SecondaryPressedThisFrame();
             Game.Frames(2);
-            return pressed;
+            return BowAttack.Secondary.Count > before;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Hunter Legacy's plug-in class: makes its quivers, registers them and lists them for its quiver slot.
+// Stand-in for Hunter Legacy's plug-in class: makes its quivers and its bow, registers them, lists the quivers for its quiver slot and starts its bow handling.
 using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
@@ -20,18 +20,20 @@ namespace Hunter_Legacy
         private void Awake()
         {
             foreach (string name in Quivers)
-                AddQuiver(name);
+                AddItem(name, ItemDrop.ItemData.ItemType.Shoulder);
             CustomSlotSystem.LocalSlotPrefabs["quiver"] = new List<string>(Quivers);
+            AddItem(BowAttack.Bow, ItemDrop.ItemData.ItemType.Bow);
+            gameObject.AddComponent<BowAttack>();
             new Harmony("Dreanegade.Hunter_Legacy").PatchAll(typeof(HunterLegacyPlugin).Assembly);
         }
 
-        private static void AddQuiver(string name)
+        private static void AddItem(string name, ItemDrop.ItemData.ItemType type)
         {
             GameObject prefab = GameObject.CreatePrefab(name);
             ItemDrop drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = prefab;
             drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shoulder;
+            drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_shared.m_maxStackSize = 1;
             new Item(prefab);
         }
