@@ -300,10 +300,10 @@ namespace PathOfDranezaFixes.Tests
 
                 SortModule.DoSort(player);
                 TrashModule.TrashOrTrashFlagItem(player, amber, false);
-                ButtonRenderer.MainButtonUpdate.UpdateInventoryGuiButtons(null);
-                Button[] buttons = Buttons();
-                foreach (Button b in buttons) world.Keep(b);
-                Assert.All(buttons, b => Assert.False(b.gameObject.activeSelf));
+                // the inventory opens: Quick Stack Store's buttons on it, the trash can among them, stay hidden
+                var gui = world.Make<InventoryGui>("gui");
+                gui.Show(null);
+                Assert.All(gui.GetComponentsInChildren<Button>(true), b => Assert.False(b.gameObject.activeSelf));
                 Assert.Equal(new Vector2i(0, 2), wood.m_gridPos);
                 Assert.True(bag.ContainsItem(amber));
                 Assert.False(config.IsItemNameConsideredTrashFlagged(wood.m_shared));
@@ -313,7 +313,10 @@ namespace PathOfDranezaFixes.Tests
                 using (Game.Set("Quick Stack Store", "Only slot locking with Runeheim QOL", false))
                 {
                     Assert.True(InvActions.Movable(player, axe));
-                    ButtonRenderer.MainButtonUpdate.UpdateInventoryGuiButtons(null);
+                    gui.Hide();
+                    gui.Show(null);
+                    Button[] buttons = gui.GetComponentsInChildren<Button>(true);
+                    Assert.Equal(9, buttons.Length);
                     Assert.All(buttons, b => Assert.True(b.gameObject.activeSelf));
                     SortModule.DoSort(player);
                     Assert.Equal(new Vector2i(0, 3), wood.m_gridPos);
@@ -394,16 +397,6 @@ namespace PathOfDranezaFixes.Tests
             hammer = Item("$item_hammer", type: ItemType.Tool);
             bag.AddItem(hammer, 2, 5);
             return grid;
-        }
-
-        private static Button[] Buttons()
-        {
-            return new[]
-            {
-                ButtonRenderer.favoritingTogglingButton, ButtonRenderer.quickStackAreaButton, ButtonRenderer.sortInventoryButton,
-                ButtonRenderer.restockAreaButton, ButtonRenderer.quickStackToContainerButton, ButtonRenderer.storeAllButton,
-                ButtonRenderer.sortContainerButton, ButtonRenderer.restockFromContainerButton
-            };
         }
 
         private static void Click(GameObject slot)

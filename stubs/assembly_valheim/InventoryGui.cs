@@ -20,6 +20,7 @@ public class InventoryGui : Singleton<InventoryGui>
     }
 
     // Opens the window, with the container beside it when one is given.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container)
     {
         m_visible = true;

@@ -1,5 +1,6 @@
-// Stand-in for Quick Stack Store's inventory buttons, made and shown each time the inventory updates them.
+// Stand-in for Quick Stack Store's inventory buttons, made on the inventory window and shown each time it shows.
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -16,26 +17,37 @@ namespace QuickStackStore
         public static Button sortContainerButton;
         public static Button restockFromContainerButton;
 
+        // A button of the mod, on the inventory window.
+        internal static Button Make(string name, InventoryGui gui)
+        {
+            Button button = new GameObject(name).AddComponent<Button>();
+            button.transform.SetParent(gui.transform, false);
+            return button;
+        }
+
+        [HarmonyPatch(typeof(InventoryGui), "Show")]
         public static class MainButtonUpdate
         {
+            [HarmonyPostfix]
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static void UpdateInventoryGuiButtons(InventoryGui __instance)
             {
-                Show(ref favoritingTogglingButton, "favoritingTogglingButton");
-                Show(ref quickStackAreaButton, "quickStackAreaButton");
-                Show(ref sortInventoryButton, "sortInventoryButton");
-                Show(ref restockAreaButton, "restockAreaButton");
-                Show(ref quickStackToContainerButton, "quickStackToContainerButton");
-                Show(ref storeAllButton, "storeAllButton");
-                Show(ref sortContainerButton, "sortContainerButton");
-                Show(ref restockFromContainerButton, "restockFromContainerButton");
+                Show(ref favoritingTogglingButton, "favoritingTogglingButton", __instance);
+                Show(ref quickStackAreaButton, "quickStackAreaButton", __instance);
+                Show(ref sortInventoryButton, "sortInventoryButton", __instance);
+                Show(ref restockAreaButton, "restockAreaButton", __instance);
+                Show(ref quickStackToContainerButton, "quickStackToContainerButton", __instance);
+                Show(ref storeAllButton, "storeAllButton", __instance);
+                Show(ref sortContainerButton, "sortContainerButton", __instance);
+                Show(ref restockFromContainerButton, "restockFromContainerButton", __instance);
             }
 
-            private static void Show(ref Button button, string name)
+            // Made the first time, or again once its window is gone; then shown.
+            private static void Show(ref Button button, string name, InventoryGui gui)
             {
                 if (button == null)
                 {
-                    button = new GameObject(name).AddComponent<Button>();
+                    button = Make(name, gui);
                 }
                 button.gameObject.SetActive(true);
             }

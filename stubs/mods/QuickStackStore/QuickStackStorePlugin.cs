@@ -1,6 +1,7 @@
-// Stand-in for Quick Stack Store's plug-in class: binds the area range its modules use.
+// Stand-in for Quick Stack Store's plug-in class: binds the area range its modules use and joins the game through its Harmony patches.
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace QuickStackStore
 {
@@ -13,6 +14,7 @@ namespace QuickStackStore
         {
             AreaRange = Config.Bind("General", "Area range", 10f,
                 "How far, in metres, quick stack and restock reach chests.");
+            new Harmony("goldenrevolver.quick_stack_store").PatchAll(typeof(QuickStackStorePlugin).Assembly);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Quick Stack Store's trash: flagged items are destroyed, by key or on the trash can.
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using UnityEngine;
 
 namespace QuickStackStore
@@ -55,26 +56,27 @@ namespace QuickStackStore
             inventory.RemoveItem(item);
         }
 
+        [HarmonyPatch(typeof(InventoryGui), "Show")]
         public static class TrashItemsPatches
         {
             // The trash can beside the inventory grid, made with the inventory's buttons.
-            public static GameObject trashRoot;
-            public static int DragUpdates;
+            private static GameObject trashRoot;
 
+            [HarmonyPostfix]
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static void UpdateTrashCanUI(InventoryGui __instance)
             {
-                if (trashRoot != null)
+                if (trashRoot == null)
                 {
-                    trashRoot.SetActive(InventoryGui.IsVisible());
+                    trashRoot = ButtonRenderer.Make("trashRoot", __instance).gameObject;
                 }
+                trashRoot.SetActive(InventoryGui.IsVisible());
             }
 
-            // The mod lights the trash can while an item is dragged over it; this counts the updates.
+            // The mod lights the trash can while an item is dragged over it; the game's drag is not stood in, so nothing calls this.
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static void UpdateItemDrag_Postfix(InventoryGui __instance)
             {
-                DragUpdates++;
             }
         }
     }
