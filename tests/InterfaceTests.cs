@@ -291,37 +291,25 @@ namespace PathOfDranezaFixes.Tests
         }
 
         [Fact]
-        public void InAHallTheSceneLoadsOnlyTheHallsHeightBand()
+        public void InAHallTheSceneLoadsOnlyTheHallsHeightBandWhichFollowsTheFloorAndAnotherPlayerOutsideItNearbyTurnsItOff()
         {
             using (var world = new World())
             {
                 ZDOMan zdos = Hall(world);
-                foreach (float y in new[] { 30f, 4400f, 5000f }) zdos.CreateNewZDO(new Vector3(0f, y, 0f), Prop);
-                Player me = world.LocalPlayer(new Vector3(0f, 4400f, 0f));
-                Assert.Equal(new[] { 4400f }, Loaded(world));
-                me.transform.position = new Vector3(0f, 30f, 0f);
-                Assert.Equal(new[] { 30f, 4400f, 5000f }, Loaded(world));
-            }
-        }
-
-        [Fact]
-        public void HallBandFollowsTheFloorAndAnotherPlayerOutsideItNearbyTurnsItOff()
-        {
-            using (var world = new World())
-            {
-                ZDOMan zdos = Hall(world);
-                foreach (float y in new[] { 4400f, 5240f, 5260f, 5640f, 5660f }) zdos.CreateNewZDO(new Vector3(0f, y, 0f), Prop);
-                Player me = world.LocalPlayer(new Vector3(0f, 5599f, 0f));
-                Assert.Equal(new[] { 5260f, 5640f }, Loaded(world));
-                me.transform.position = new Vector3(0f, 4251f, 0f);
-                Assert.Equal(new[] { 4400f }, Loaded(world));
-                me.transform.position = new Vector3(0f, 4249f, 0f);
-                Assert.Equal(5, Loaded(world).Length);
+                float[] all = { 30f, 4400f, 5000f, 5240f, 5260f, 5640f, 5660f };
+                foreach (float y in all) zdos.CreateNewZDO(new Vector3(0f, y, 0f), Prop);
+                Player me = world.LocalPlayer();
+                // where the player stands, and the props the scene loads there: each hall's band, and outside the halls everything
+                foreach (var (at, loaded) in new[] { (5599f, new[] { 5260f, 5640f }), (4251f, new[] { 4400f }), (4249f, all) })
+                {
+                    me.transform.position = new Vector3(0f, at, 0f);
+                    Assert.Equal(loaded, Loaded(world));
+                }
 
                 me.transform.position = new Vector3(0f, 4400f, 0f);
                 ZDO friend = zdos.CreateNewZDO(new Vector3(100f, 30f, 0f), 0);
                 ZNet.instance.GetPlayerList().Add(new ZNet.PlayerInfo { m_name = "Friend", m_characterID = friend.m_uid });
-                Assert.Equal(5, Loaded(world).Length);
+                Assert.Equal(all.Length, Loaded(world).Length);
                 friend.SetPosition(new Vector3(1000f, 30f, 0f));
                 Assert.Equal(new[] { 4400f }, Loaded(world));
             }

@@ -7,7 +7,6 @@ namespace SeneaLUI.Components
 {
     public class Tip
     {
-        public string Body;
     }
 
     public static class Tooltip
