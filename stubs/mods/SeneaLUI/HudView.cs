@@ -12,7 +12,9 @@ namespace SeneaLUI.Hud
         {
             global::Hud hud = global::Hud.instance;
             if (hud == null)
+            {
                 return;
+            }
             // A new game HUD gets the compass again; the old one went with its HUD.
             if (_compass == null || _compass.Layer == null)
             {
