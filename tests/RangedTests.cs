@@ -30,6 +30,10 @@ namespace PathOfDranezaFixes.Tests
                 BallistaPiece ballista = PovBallista(world, "VACrossbowIron");
                 Turned(arbalest.rotation, Body(ballista.holder));
                 Assert.Equal(ballista.holder.localPosition, ballista.holderHome);
+                // Its display copy holds the crossbow as the holder does.
+                Transform copy = ballista.CrossbowCopy(ObjectDB.instance.GetItemPrefab("VACrossbowIron")).transform;
+                copy.SetParent(ballista.mount, false);
+                SitsLike(Body(ballista.holder), Body(copy));
                 Assert.Contains(Game.Log, l => l.Contains("Crossbow pose: VACrossbowIron turned"));
             }
         }
@@ -292,7 +296,7 @@ namespace PathOfDranezaFixes.Tests
             return stand.transform;
         }
 
-        // Path of Valheiman's ballista loaded with the crossbow: its model on the holder.
+        // Path of Valheiman's ballista loaded with the crossbow; it mounts the crossbow on its holder in its first frame.
         private static BallistaPiece PovBallista(World world, string crossbow)
         {
             BallistaPiece piece = world.Make<BallistaPiece>("piece_ballista");
@@ -302,9 +306,8 @@ namespace PathOfDranezaFixes.Tests
             piece.holder = world.Make("holder").transform;
             piece.holder.SetParent(piece.mount, false);
             piece.holder.localPosition = new Vector3(0f, 0.2f, 0.5f);
-            Object.Instantiate(ObjectDB.instance.GetItemPrefab(crossbow).transform.Find("attach").gameObject, piece.holder);
             piece.snap.Crossbow = crossbow;
-            piece.BuildMount();
+            Assert.Equal("", Game.Frames(1));
             return piece;
         }
 

@@ -21,8 +21,16 @@ namespace PassiveTree
         private bool _rest;
         private Vector3 _holderPos, _holderScale, _mountPos, _eyePos;
         private Quaternion _holderRot;
+        private GameObject _crossbow;
 
-        // Puts holder, mount and eye back to the pose they had at the first build, so every build starts afresh.
+        // The ballista builds its mount once it stands in the world.
+        private void Start()
+        {
+            BuildMount();
+        }
+
+        // Puts holder, mount and eye back to the pose they had at the first build, so every build starts afresh,
+        // and the crossbow it was loaded with on the holder.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildMount()
         {
@@ -43,6 +51,9 @@ namespace PassiveTree
             if (mount != null) mount.localPosition = _mountPos;
             if (eye != null) eye.localPosition = _eyePos;
             holderHome = holder.localPosition;
+            if (_crossbow != null) Destroy(_crossbow);
+            GameObject prefab = ObjectDB.instance != null && !string.IsNullOrEmpty(snap.Crossbow) ? ObjectDB.instance.GetItemPrefab(snap.Crossbow) : null;
+            _crossbow = prefab != null ? Hold(prefab, holder) : null;
         }
 
         // A display copy of a crossbow: the model sits under a child "pose".
@@ -53,8 +64,18 @@ namespace PassiveTree
             var copy = new GameObject(prefab.name + " (ballista)");
             var pose = new GameObject("pose");
             pose.transform.SetParent(copy.transform, false);
-            Object.Instantiate<GameObject>(prefab, pose.transform);
+            Hold(prefab, pose.transform);
             return copy;
+        }
+
+        // The crossbow's "attach" model (or the whole prefab) at the anchor's origin, as the game's hands hold it.
+        private static GameObject Hold(GameObject prefab, Transform anchor)
+        {
+            Transform attach = prefab.transform.Find("attach");
+            GameObject model = Instantiate(attach != null ? attach.gameObject : prefab, anchor);
+            model.transform.localPosition = Vector3.zero;
+            model.transform.localRotation = Quaternion.identity;
+            return model;
         }
     }
 }
