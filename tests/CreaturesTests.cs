@@ -16,9 +16,7 @@ namespace PathOfDranezaFixes.Tests
         private const string Mods = "Path of Valheiman Creature Modifiers";
         private const string Bosses = "Path of Valheiman Bosses";
         private const string Applied = "[Info:Path of Draneza Fixes] ";
-
-        // Map sharing's window only moves forward in game time, so each test starts later than the last.
-        private static float _clock = 1000000f;
+        private const string Pov = "treextr.pathofvalheiman";
 
         [Fact]
         public void OwnModifierCountGivesMinimumToMaximumModifiers()
@@ -29,37 +27,39 @@ namespace PathOfDranezaFixes.Tests
             using (Game.Set(Bosses, "Boss max modifiers", -1))
             {
                 // No stars: Path of Valheiman gives none, the settings give the maximum.
-                Character troll = scene.Creature("Troll", 0, 11);
-                Assert.Equal(3, Worn(troll));
-                // Modifiers worn before the first sync come on top.
-                Character neck = scene.Creature("Neck");
-                RarityMods.Fill(neck, 1);
-                Assert.Equal(4, Worn(neck));
+                Assert.Equal(3, Worn(scene.Creature("Troll")));
+                // Modifiers worn before the first roll come on top.
+                Assert.Equal(4, Worn(scene.Creature("Neck", worn: 1)));
                 Character boss = scene.Creature("Eikthyr", boss: true);
                 BossStars.Give(boss, 1);
-                Assert.Equal(3, RarityMods.Count(RarityMods.On(boss)));
+                Assert.Equal(3, Worn(boss));
                 using (Game.Set(Mods, "Bosses too", false))
                 {
                     BossStars.Give(boss, 1);
-                    Assert.Equal(1, RarityMods.Count(RarityMods.On(boss)));
+                    Assert.Equal(1, Worn(boss));
                 }
                 using (Game.Set(Mods, "Own modifier count", false))
-                    Assert.Equal(0, Worn(troll));
+                    Assert.Equal(0, Worn(scene.Creature("Troll")));
             }
         }
 
         [Fact]
         public void ModifierCountsAreRolledFromTheCreaturesSeed()
         {
+            System.Random dice = RarityRoll.Dice;
             using (var scene = new Scene())
             using (Count(1, 4, 0.5f, false))
+            using (new Undo(() => RarityRoll.Dice = dice))
             {
                 var counts = new HashSet<int>();
                 for (int seed = 1; seed <= 12; seed++)
                 {
-                    int count = Worn(scene.Creature("Greyling", 0, seed));
+                    // Path of Valheiman's dice pick each creature's seed; the same throw gives the same seed.
+                    RarityRoll.Dice = new System.Random(seed);
+                    int count = Worn(scene.Creature("Greyling"));
                     Assert.InRange(count, 1, 4);
-                    Assert.Equal(count, Worn(scene.Creature("Greydwarf", 0, seed)));
+                    RarityRoll.Dice = new System.Random(seed);
+                    Assert.Equal(count, Worn(scene.Creature("Greydwarf")));
                     counts.Add(count);
                 }
                 Assert.True(counts.Count > 1);
@@ -73,18 +73,18 @@ namespace PathOfDranezaFixes.Tests
             using (Count(3, 3, 0f, true))
             using (Game.Set(Bosses, "Boss max modifiers", -1))
             {
-                Assert.Equal(0, Worn(scene.Creature("Boar", 0, 5)));
-                Assert.Equal(2, Worn(scene.Creature("Wolf", 2, 5)));
-                Assert.Equal(3, Worn(scene.Creature("Lox", 5, 5)));
+                Assert.Equal(0, Worn(scene.Creature("Boar")));
+                Assert.Equal(2, Worn(scene.Creature("Wolf", 2)));
+                Assert.Equal(3, Worn(scene.Creature("Lox", 5)));
                 // A boss gets no more than Path of Valheiman's own count for its stars.
                 Character boss = scene.Creature("Moder", boss: true);
                 BossStars.Give(boss, 2);
-                Assert.Equal(2, RarityMods.Count(RarityMods.On(boss)));
+                Assert.Equal(2, Worn(boss));
                 using (Game.Set(Mods, "Limit to stars", false))
                 {
-                    Assert.Equal(3, Worn(scene.Creature("Deer", 0, 5)));
+                    Assert.Equal(3, Worn(scene.Creature("Deer")));
                     BossStars.Give(boss, 2);
-                    Assert.Equal(3, RarityMods.Count(RarityMods.On(boss)));
+                    Assert.Equal(3, Worn(boss));
                 }
             }
         }
@@ -94,8 +94,7 @@ namespace PathOfDranezaFixes.Tests
         {
             using (var scene = new Scene())
             {
-                Character troll = scene.Creature("Troll", 0, 7);
-                troll.SetLevel(2);
+                Character troll = scene.Creature("Troll", 1);
                 RarityMods.Fill(troll, 2);
                 string names = string.Join(" ", RarityMods.Each(RarityMods.On(troll)));
                 Assert.Equal("Troll", troll.GetHoverName());
@@ -105,7 +104,7 @@ namespace PathOfDranezaFixes.Tests
                     Assert.Equal(names + " Troll", troll.GetHoverName());
                     Assert.Equal(names + " Troll ★", Bar(troll).Name);
                     // With Path of Valheiman's names off, a single modifier still goes in front.
-                    Character boar = scene.Creature("Boar", 0, 7);
+                    Character boar = scene.Creature("Boar");
                     RarityMods.Fill(boar, 1);
                     RarityMods.NamesInHover = false;
                     try
@@ -124,38 +123,30 @@ namespace PathOfDranezaFixes.Tests
         public void BossMaxStarsAndModifiersHoldForBossesOnly()
         {
             Assert.Contains(Applied + "Path of Valheiman boss stars: up to 5 (5 of 5 boss star steps found).", Game.Log);
-            float chance = BossStars.StarChance, two = BossStars.TwoStarChance, above = BossStars.AboveTwoChance;
-            BossStars.StarChance = BossStars.TwoStarChance = BossStars.AboveTwoChance = 1f;
-            try
+            // Every star roll succeeds, so a boss that spawns gets the limit.
+            using (var scene = new Scene())
+            using (Game.Set("Bosses", "Boss star chance", 1f, Pov))
+            using (Game.Set("Bosses", "Boss two-star chance", 1f, Pov))
+            using (Game.Set("Bosses", "Chance of each star above two", 1f, Pov))
             {
-                using (var scene = new Scene())
+                Character boss = scene.Creature("Bonemass", boss: true);
+                Character draugr = scene.Creature("Draugr");
+                Assert.Equal(5, CreatureStars.Of(boss));
+                Assert.Equal(1, Worn(boss));
+                Assert.Equal(BossStars.MaxStars, BossStars.Cap);
+                Assert.Equal(BossStars.MaxStars, HallMapBossRules.Stars(draugr, 9));
+                Assert.Equal(5, HallMapBossRules.Stars(boss, 9));
+                Assert.Equal(3, RarityMods.Count(RarityMods.Fill(draugr, 3)));
+                // A step that throws still ends the boss's turn.
+                Assert.ThrowsAny<Exception>(() => BossStars.Give(null, 2));
+                Assert.Equal(BossStars.MaxStars, BossStars.Cap);
+                using (Game.Set(Bosses, "Boss max stars", 0))
+                using (Game.Set(Bosses, "Boss max modifiers", -1))
                 {
-                    Character boss = scene.Creature("Bonemass", boss: true);
-                    Character draugr = scene.Creature("Draugr");
-                    // Every star roll succeeds, so the boss gets the limit.
-                    Assert.Equal(5, BossStars.Roll(boss));
-                    Assert.Equal(5, CreatureStars.Of(boss));
-                    Assert.Equal(1, RarityMods.Count(RarityMods.On(boss)));
-                    Assert.Equal(BossStars.MaxStars, BossStars.Cap);
-                    Assert.Equal(BossStars.MaxStars, HallMapBossRules.Stars(draugr, 9));
-                    Assert.Equal(5, HallMapBossRules.Stars(boss, 9));
-                    Assert.Equal(3, RarityMods.Count(RarityMods.Fill(draugr, 3)));
-                    // A step that throws still ends the boss's turn.
-                    Assert.ThrowsAny<Exception>(() => BossStars.Give(null, 2));
-                    Assert.Equal(BossStars.MaxStars, BossStars.Cap);
-                    using (Game.Set(Bosses, "Boss max stars", 0))
-                    using (Game.Set(Bosses, "Boss max modifiers", -1))
-                    {
-                        Assert.Equal(BossStars.MaxStars, BossStars.Roll(boss));
-                        Assert.Equal(BossStars.MaxStars, RarityMods.Count(RarityMods.On(boss)));
-                    }
+                    boss = scene.Creature("Bonemass", boss: true);
+                    Assert.Equal(BossStars.MaxStars, CreatureStars.Of(boss));
+                    Assert.Equal(BossStars.MaxStars, Worn(boss));
                 }
-            }
-            finally
-            {
-                BossStars.StarChance = chance;
-                BossStars.TwoStarChance = two;
-                BossStars.AboveTwoChance = above;
             }
         }
 
@@ -165,7 +156,7 @@ namespace PathOfDranezaFixes.Tests
             Assert.Contains(Applied + "HP Barheim reads Path of Valheiman's 11 creature modifiers (64 bit) and draws their icons.", Game.Log);
             using (var scene = new Scene())
             {
-                Character lox = scene.Creature("Lox", 0, 3);
+                Character lox = scene.Creature("Lox");
                 // Every modifier, up to bit 62; the bar holds eight icons, the eighth is bit 33's.
                 RarityMods.Fill(lox, 10);
                 Sprite[] own = RarityMods.Each(RarityMods.On(lox))
@@ -179,22 +170,16 @@ namespace PathOfDranezaFixes.Tests
         public void MapSharingRunsAsOftenAsSet()
         {
             Assert.Contains(Applied + "Path of Valheiman map sharing follows [Path of Valheiman] Map sharing every (minutes).", Game.Log);
-            float t = _clock += 10000f;
+            // The window only moves forward in game time: this starts far ahead of the clock other tests run.
+            const float t = 1000000f;
             using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 0))
                 Assert.Equal(new[] { 0, 0 }, Ticks(t, t + 1));
             using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 3))
                 Assert.Equal(new[] { 1, 1, 1 }, Ticks(t + 2, t + 10, t + 11));
+            // Five seconds open from the last opening, which came late at 1650.
             using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
-                Assert.Equal(new[] { 1, 1, 0, 0, 1 }, Ticks(t + 1000, t + 1004, t + 1006, t + 1599, t + 1600));
-        }
-
-        [Fact]
-        public void MapSharingWindowIsFiveSecondsFromTheLastOpening()
-        {
-            float t = _clock += 10000f;
-            using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
-                Assert.Equal(new[] { 1, 1, 0, 1, 1, 0, 1 },
-                    Ticks(t, t + 4.5f, t + 5, t + 650, t + 654.5f, t + 1200, t + 1250));
+                Assert.Equal(new[] { 1, 1, 0, 0, 1, 1, 0, 1 },
+                    Ticks(t + 1000, t + 1004.5f, t + 1005, t + 1599, t + 1650, t + 1654.5f, t + 2249, t + 2250));
         }
 
         // Own modifier count on with these values; all put back when disposed.
@@ -212,10 +197,9 @@ namespace PathOfDranezaFixes.Tests
             });
         }
 
-        // Path of Valheiman syncs the creature's modifiers; how many it wears then.
+        // How many modifiers the creature wears.
         private static int Worn(Character c)
         {
-            RarityRoll.Sync(c);
             return RarityMods.Count(RarityMods.On(c));
         }
 
@@ -226,7 +210,8 @@ namespace PathOfDranezaFixes.Tests
             return HudManager.Bars[c];
         }
 
-        // Map sharing ticks at these game times; 1 for each that ran. The game's clock is put back after.
+        // Path of Valheiman's map sharing ticks in a frame at each of these game times; 1 for each that ran.
+        // The game's clock is put back after.
         private static int[] Ticks(params float[] times)
         {
             float old = Time.time;
@@ -236,7 +221,7 @@ namespace PathOfDranezaFixes.Tests
                 {
                     Time.time = at;
                     int before = Cartography.Ticks;
-                    Cartography.Tick();
+                    Assert.Equal("", Game.Frames(1));
                     return Cartography.Ticks - before;
                 }).ToArray();
             }
@@ -252,17 +237,17 @@ namespace PathOfDranezaFixes.Tests
             private readonly World _world = new World();
             private readonly List<ZDO> _zdos = new List<ZDO>();
 
-            // A creature with a ZDO and stars; seed 0 lets Path of Valheiman pick one at the first sync.
-            internal Character Creature(string name, int stars = 0, int seed = 0, bool boss = false)
+            // A creature with a ZDO that spawns at the level of its stars, wearing worn modifiers, and lives a frame.
+            internal Character Creature(string name, int stars = 0, bool boss = false, int worn = 0)
             {
                 if (ZDOMan.instance == null) new ZDOMan();
                 var c = (Character)_world.Make(name, typeof(ZNetView), typeof(Character)).GetComponent(typeof(Character));
                 c.m_name = name;
                 c.m_boss = boss;
-                ZDO zdo = c.GetComponent<ZNetView>().GetZDO();
-                _zdos.Add(zdo);
-                if (seed != 0) zdo.Set(RarityRoll.SeedKey, seed);
-                CreatureStars.Set(c, stars);
+                c.SetLevel(stars + 1);
+                _zdos.Add(c.GetComponent<ZNetView>().GetZDO());
+                if (worn > 0) RarityMods.Fill(c, worn);
+                Assert.Equal("", Game.Frames(1));
                 return c;
             }
 

@@ -192,12 +192,12 @@ namespace PathOfDranezaFixes.Tests
         {
             using (var world = new World())
             {
-                Hud hud = world.Make<Hud>("Hud");
-                HudCells.Place(hud);
+                // Path of Valheiman places its cells when the game's HUD wakes.
+                world.Make<Hud>("Hud");
                 Assert.Equal(new[] { true, true, false, true }, HudCells.groups.Select(g => g.gameObject.activeSelf));
                 using (Game.Set("Path of Valheiman", "Hide quiver cells on the HUD", false))
                 {
-                    HudCells.Place(hud);
+                    world.Make<Hud>("Hud");
                     Assert.All(HudCells.groups, g => Assert.True(g.gameObject.activeSelf));
                 }
             }

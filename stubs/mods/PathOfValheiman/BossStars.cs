@@ -1,18 +1,26 @@
 // Stand-in for Path of Valheiman's BossStars: rolls a boss's stars under the star limit and gives them with their modifiers.
 using System;
 using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
 
 namespace PassiveTree
 {
     public static class BossStars
     {
-        // Max stars, Boss star chance, Boss two-star chance, Chance of each star above two, Boss modifiers per star.
+        // Max stars and Boss modifiers per star; the chances are settings.
         public static int MaxStars = 3;
-        public static float StarChance = 0.5f;
-        public static float TwoStarChance = 0.3f;
-        public static float AboveTwoChance = 0.2f;
+        public static ConfigEntry<float> StarChance;
+        public static ConfigEntry<float> TwoStarChance;
+        public static ConfigEntry<float> AboveTwoChance;
         public static int ModsPerStar = 1;
         public static System.Random Dice = new System.Random();
+
+        internal static void Bind(ConfigFile config)
+        {
+            StarChance = config.Bind("Bosses", "Boss star chance", 0.5f, "Chance that a boss gets a star.");
+            TwoStarChance = config.Bind("Bosses", "Boss two-star chance", 0.3f, "Chance that a boss with a star gets a second.");
+            AboveTwoChance = config.Bind("Bosses", "Chance of each star above two", 0.2f, "Chance of each further star, up to Max stars.");
+        }
 
         public static int Cap
         {
@@ -32,8 +40,8 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int Stars()
         {
-            if (Cap < 1 || Dice.NextDouble() >= StarChance) return 0;
-            if (Cap < 2 || Dice.NextDouble() >= TwoStarChance) return 1;
+            if (Cap < 1 || Dice.NextDouble() >= StarChance.Value) return 0;
+            if (Cap < 2 || Dice.NextDouble() >= TwoStarChance.Value) return 1;
             return Further(2);
         }
 
@@ -41,7 +49,7 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int Further(int n)
         {
-            while (n < Cap && Dice.NextDouble() < AboveTwoChance)
+            while (n < Cap && Dice.NextDouble() < AboveTwoChance.Value)
                 n++;
             return Math.Min(n, Cap);
         }

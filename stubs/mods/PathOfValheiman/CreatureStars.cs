@@ -1,5 +1,8 @@
-// Stand-in for Path of Valheiman's CreatureStars: the stars each creature has.
+// Stand-in for Path of Valheiman's CreatureStars: the stars each creature has, given when it spawns.
+using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
 
 namespace PassiveTree
 {
@@ -16,6 +19,26 @@ namespace PassiveTree
         public static void Set(Character c, int stars)
         {
             Stars[c] = stars;
+        }
+
+        // A creature that spawns gets stars from its level, then its modifiers, and a boss its boss stars. Its spawner
+        // sets the level after it wakes, so this waits a frame.
+        [HarmonyPatch(typeof(Character), "Awake")]
+        public static class Character_Awake_Stars
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void Postfix(Character __instance)
+            {
+                if (!__instance.IsPlayer()) __instance.StartCoroutine(Spawned(__instance));
+            }
+
+            private static IEnumerator Spawned(Character c)
+            {
+                yield return null;
+                Set(c, c.GetLevel() - 1);
+                RarityRoll.Sync(c);
+                BossStars.Roll(c);
+            }
         }
     }
 }

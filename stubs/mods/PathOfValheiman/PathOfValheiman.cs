@@ -1,4 +1,4 @@
-// Stand-in for Path of Valheiman's plug-in class: it joins the game through its own Harmony patches.
+// Stand-in for Path of Valheiman's plug-in class: binds its settings, joins the game through its own Harmony patches and ticks its passives.
 using BepInEx;
 using HarmonyLib;
 
@@ -9,7 +9,14 @@ namespace PassiveTree
     {
         private void Awake()
         {
+            BossStars.Bind(Config);
             new Harmony("treextr.pathofvalheiman").PatchAll(typeof(PathOfValheiman).Assembly);
+        }
+
+        // The map sharing passive looks for players nearby every frame.
+        private void Update()
+        {
+            Cartography.Tick();
         }
     }
 }

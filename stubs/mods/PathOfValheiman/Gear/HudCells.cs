@@ -1,5 +1,6 @@
 // Stand-in for Path of Valheiman's HudCells: its cell groups at the bottom of the HUD (tools, food, arrows, purse).
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using UnityEngine;
 
 namespace PassiveTree.Gear
@@ -27,6 +28,17 @@ namespace PassiveTree.Gear
             foreach (RectTransform group in groups)
             {
                 if (group != null) group.gameObject.SetActive(true);
+            }
+        }
+
+        // The groups go on the HUD when the game's HUD wakes.
+        [HarmonyPatch(typeof(Hud), "Awake")]
+        public static class Hud_Awake_Cells
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void Postfix(Hud __instance)
+            {
+                Place(__instance);
             }
         }
     }
