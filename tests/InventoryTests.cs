@@ -129,7 +129,7 @@ namespace PathOfDranezaFixes.Tests
             using (Game.Set("Quick Stack Store", "Only slot locking with Runeheim QOL", false))
             {
                 Player player = world.LocalPlayer();
-                player.SetInventorySize(7);
+                player.SetInventorySize(5);
                 Inventory bag = player.GetInventory();
                 ItemDrop.ItemData axe = Item("$item_axe", type: ItemType.Tool);
                 bag.AddItem(axe, 0, 5);
@@ -151,16 +151,17 @@ namespace PathOfDranezaFixes.Tests
                 Inventory bag = player.GetInventory();
                 Assert.Equal(4, bag.GetHeight());
                 player.OnSpawned(false);
-                Assert.Equal(5, bag.GetHeight());
+                // Five backpack rows, and Path of Valheiman's two cell rows below them.
+                Assert.Equal(5 + 2, bag.GetHeight());
                 using (Game.Set("Inventory", "Extra backpack rows", 3))
                 {
-                    Assert.Equal(7, bag.GetHeight());
+                    Assert.Equal(7 + 2, bag.GetHeight());
                     string rows;
                     Assert.True(player.TryGetUniqueKeyValue("invrows", out rows));
                     Assert.Equal("7", rows);
                     using (Game.Set("Inventory", "Manage backpack rows", false))
                     using (Game.Set("Inventory", "Extra backpack rows", 5))
-                        Assert.Equal(7, bag.GetHeight());
+                        Assert.Equal(7 + 2, bag.GetHeight());
                 }
                 Player other = world.LocalPlayer(name: "Other");
                 using (Game.Set("Inventory", "Manage backpack rows", false))
@@ -180,14 +181,15 @@ namespace PathOfDranezaFixes.Tests
                 Inventory bag = player.GetInventory();
                 player.SetInventorySize(8);
                 player.OnSpawned(false);
-                Assert.Equal(8, bag.GetHeight());
+                // Backpack rows, and Path of Valheiman's two cell rows below them.
+                Assert.Equal(8 + 2, bag.GetHeight());
                 using (Game.Set("Inventory", "Extra backpack rows", 0))
                 {
-                    Assert.Equal(8, bag.GetHeight());
+                    Assert.Equal(8 + 2, bag.GetHeight());
                     player.SetInventorySize(3);
-                    Assert.Equal(4, bag.GetHeight());
+                    Assert.Equal(4 + 2, bag.GetHeight());
                 }
-                Assert.Equal(5, bag.GetHeight());
+                Assert.Equal(5 + 2, bag.GetHeight());
             }
         }
 
@@ -218,7 +220,7 @@ namespace PathOfDranezaFixes.Tests
             using (var world = new World())
             {
                 Player player = world.LocalPlayer();
-                player.SetInventorySize(7);
+                player.SetInventorySize(5);
                 Inventory bag = player.GetInventory();
                 ItemDrop.ItemData axe = Item("$item_axe", type: ItemType.Tool);
                 ItemDrop.ItemData wood = Item("$item_wood", 10, 50);
@@ -384,12 +386,12 @@ namespace PathOfDranezaFixes.Tests
             return prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
         }
 
-        // The local player's 7 rows (Path of Valheiman's cells from row 5) in a grid, beside an open chest;
+        // The local player's 5 backpack rows (Path of Valheiman's cells below, from row 5) in a grid, beside an open chest;
         // a hammer in the cell at (2, 5).
         private static InventoryGrid OpenChest(World world, out Inventory bag, out ItemDrop.ItemData hammer)
         {
             Player player = world.LocalPlayer();
-            player.SetInventorySize(7);
+            player.SetInventorySize(5);
             bag = player.GetInventory();
             world.Make<InventoryGui>("gui").Show(world.Make<Container>("chest"));
             var grid = world.Make<InventoryGrid>("grid");

@@ -1,12 +1,25 @@
 // Stand-in for Path of Valheiman's EquipRows: the equipment cell rows below the local player's backpack.
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 
 namespace PassiveTree.Gear
 {
     public static class EquipRows
     {
-        // Rows from this one down are equipment cells.
-        public static int FirstRow = 5;
+        // The cell rows it adds below the backpack.
+        private const int Rows = 2;
+
+        // Rows from this one down are equipment cells: they start below the local player's backpack rows, as the
+        // game saved them (else the game's 4).
+        public static int FirstRow
+        {
+            get
+            {
+                string rows;
+                Player player = Player.m_localPlayer;
+                return player != null && player.TryGetUniqueKeyValue("invrows", out rows) ? int.Parse(rows) : 4;
+            }
+        }
 
         public static bool IsCell(Player player, Vector2i pos)
         {
@@ -28,6 +41,18 @@ namespace PassiveTree.Gear
             foreach (var item in player.GetInventory().GetAllItems())
                 if (State.UtilitySlotFor(item) == Slot.Utility && player.IsItemEquiped(item)) return item;
             return null;
+        }
+
+        // The game sizes the local player's backpack: the cell rows go below it.
+        [HarmonyPatch(typeof(Player), nameof(Player.SetInventorySize))]
+        public static class Player_SetInventorySize_Rows
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void Postfix(Player __instance, int rows)
+            {
+                if (__instance == Player.m_localPlayer)
+                    AccessTools.Field(typeof(Inventory), "m_height").SetValue(__instance.GetInventory(), rows + Rows);
+            }
         }
     }
 }
