@@ -176,7 +176,7 @@ namespace PathOfDranezaFixes.Tests
                 Assert.Equal(new[] { 0, 0 }, Ticks(t, t + 1));
             using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 3))
                 Assert.Equal(new[] { 1, 1, 1 }, Ticks(t + 2, t + 10, t + 11));
-            // Five seconds open from the last opening, which came late at 1650.
+            // Open five seconds from each opening; one that came late (1650) puts the next ten minutes after it.
             using (Game.Set("Path of Valheiman", "Map sharing every (minutes)", 10))
                 Assert.Equal(new[] { 1, 1, 0, 0, 1, 1, 0, 1 },
                     Ticks(t + 1000, t + 1004.5f, t + 1005, t + 1599, t + 1650, t + 1654.5f, t + 2249, t + 2250));
