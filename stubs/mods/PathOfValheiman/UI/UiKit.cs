@@ -7,25 +7,20 @@ namespace PassiveTree.UI
 {
     public static class UiKit
     {
-        // Its own fonts, made when the kit is first used; read when a window is built, and other mods may write them.
-        public static TMP_FontAsset TitleFont = MakeFont("PoV Title SDF");
-        public static TMP_FontAsset BodyFont = MakeFont("PoV Body SDF");
-        public static TMP_FontAsset BrandFont = MakeFont("PoV Brand SDF");
+        // Its own fonts, loaded when the plug-in starts; read when a window is built, and other mods may write them.
+        public static TMP_FontAsset TitleFont;
+        public static TMP_FontAsset BodyFont;
+        public static TMP_FontAsset BrandFont;
 
         // The icon atlas: 8 x 8 tiles of 64 pixels.
         public static Texture2D Atlas = new Texture2D(512, 512);
         private static readonly Dictionary<int, Sprite> Tiles = new Dictionary<int, Sprite>();
 
-        // A font asset with its atlas and the material that draws it.
-        private static TMP_FontAsset MakeFont(string name)
+        internal static void Load()
         {
-            TMP_FontAsset font = ScriptableObject.CreateInstance<TMP_FontAsset>();
-            font.name = name;
-            Texture2D atlas = new Texture2D(512, 512);
-            font.atlasTextures = new[] { atlas };
-            font.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" };
-            font.material.SetTexture(ShaderUtilities.ID_MainTex, atlas);
-            return font;
+            TitleFont = ModFont.Load("PoV Title SDF");
+            BodyFont = ModFont.Load("PoV Body SDF");
+            BrandFont = ModFont.Load("PoV Brand SDF");
         }
 
         // One sprite per tile, cut once; null outside the atlas.
