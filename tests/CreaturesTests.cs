@@ -106,15 +106,8 @@ namespace PathOfDranezaFixes.Tests
                     // With Path of Valheiman's names off, a single modifier still goes in front.
                     Character boar = scene.Creature("Boar");
                     RarityMods.Fill(boar, 1);
-                    RarityMods.NamesInHover = false;
-                    try
-                    {
+                    using (Game.Set("Creatures", "Modifier names in hover", false, Pov))
                         Assert.Equal(RarityMods.On(boar) + " Boar", boar.GetHoverName());
-                    }
-                    finally
-                    {
-                        RarityMods.NamesInHover = true;
-                    }
                 }
             }
         }

@@ -1,6 +1,7 @@
-// Stand-in for Path of Valheiman's plug-in class: binds its settings, joins the game through its own Harmony patches and ticks its passives.
+// Stand-in for Path of Valheiman's plug-in class: binds its settings, loads its fonts, joins the game through its own Harmony patches and ticks its passives.
 using BepInEx;
 using HarmonyLib;
+using PassiveTree.UI;
 
 namespace PassiveTree
 {
@@ -10,6 +11,9 @@ namespace PassiveTree
         private void Awake()
         {
             BossStars.Bind(Config);
+            RarityMods.NamesInHover = Config.Bind("Creatures", "Modifier names in hover", true,
+                "Creature names start with the names of their modifiers; off shows only their icons.");
+            UiKit.Load();
             new Harmony("treextr.pathofvalheiman").PatchAll(typeof(PathOfValheiman).Assembly);
         }
 

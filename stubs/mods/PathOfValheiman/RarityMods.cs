@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
 
 namespace PassiveTree
 {
@@ -23,8 +24,8 @@ namespace PassiveTree
             Warded = 1L << 62,
         }
 
-        // Modifier display: names in the hover name, or icons only.
-        public static bool NamesInHover = true;
+        // Modifier display: names in the hover name, or icons only; a setting of the mod.
+        public static ConfigEntry<bool> NamesInHover;
 
         private static readonly Dictionary<Character, Mod> Worn = new Dictionary<Character, Mod>();
 
@@ -74,7 +75,7 @@ namespace PassiveTree
 
         public static string Rename(string name, Mod mask)
         {
-            if (!NamesInHover || mask == Mod.None) return name;
+            if (!NamesInHover.Value || mask == Mod.None) return name;
             return Names(mask).Replace(",", "") + " " + name;
         }
 
