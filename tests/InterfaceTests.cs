@@ -63,8 +63,8 @@ namespace PathOfDranezaFixes.Tests
                 AssertSizes(text, 20f, 10f, 30f);
                 Assert.Same(arial, legacy.font);
             }
-            Object.DestroyImmediate(valheim);
-            Object.DestroyImmediate(icons);
+            Object.Destroy(valheim);
+            Object.Destroy(icons);
         }
 
         [Fact]
@@ -277,13 +277,15 @@ namespace PathOfDranezaFixes.Tests
                 Assert.False(me.HaveRequirements(forge, Player.RequirementMode.CanBuild));
                 Assert.False(other.HaveRequirements(portal, Player.RequirementMode.CanBuild));
                 Assert.Equal(0, CraftPathfinder.noWorkbench);
+                // SeneaL UI's build info panel on the game's HUD
+                world.Make<Hud>("Hud");
                 me.SetSelectedPiece(portal);
-                BuildInfoView.Tick(me);
+                Game.Frames(1);
                 Assert.Same(portal, BuildInfoView.Shown);
                 Assert.Null(BuildInfoView.Station);
                 Assert.Same(bench, portal.m_craftingStation);
                 me.SetSelectedPiece(forge);
-                BuildInfoView.Tick(me);
+                Game.Frames(1);
                 Assert.Same(bench, BuildInfoView.Station);
                 using (Game.Set("SeneaL UI", "Field Portal without workbench", false))
                     Assert.False(me.HaveRequirements(portal, Player.RequirementMode.CanBuild));

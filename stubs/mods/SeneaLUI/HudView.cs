@@ -1,4 +1,4 @@
-// Stand-in for SeneaL UI's HUD: its compass on the game's HUD, whose rig it ticks each frame.
+// Stand-in for SeneaL UI's HUD: its compass on the game's HUD, whose rig it ticks each frame, and its build info panel.
 using SeneaLUI.Core;
 using UnityEngine;
 
@@ -15,6 +15,7 @@ namespace SeneaLUI.Hud
             {
                 return;
             }
+            BuildInfoView.Tick(Player.m_localPlayer);
             // A new game HUD gets the compass again; the old one went with its HUD.
             if (_compass == null || _compass.Layer == null)
             {

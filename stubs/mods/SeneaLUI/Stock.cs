@@ -23,6 +23,7 @@ namespace SeneaLUI.Core
                 All.Add(__instance);
             }
         }
+
         // True while building, when the build range applies instead of the chest range.
         public static bool Build;
 
