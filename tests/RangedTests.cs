@@ -56,7 +56,7 @@ namespace PathOfDranezaFixes.Tests
                     Turned(hand.rotation * Quaternion.Euler(10f, 0f, 90f), Body(hand));
                     Turned(stand.rotation * Quaternion.Euler(10f, 90f, 0f), Body(stand));
                     // On the stand it spins in place about the model's middle.
-                    Assert.True(Vector3.Distance(stand.TransformPoint(new Vector3(0f, 0.03f, 0.4f)), Body(stand).GetComponent<MeshRenderer>().bounds.center) < 0.001f);
+                    Assert.True(Vector3.Distance(stand.localToWorldMatrix.MultiplyPoint3x4(new Vector3(0f, 0.03f, 0.4f)), Body(stand).GetComponent<MeshRenderer>().bounds.center) < 0.001f);
                     Turned(mount.rotation * Quaternion.Euler(0f, 90f, 0f), Body(mount));
                 }
                 using (Game.Set(Armory, "Fix crossbow pose", false))
@@ -324,7 +324,7 @@ namespace PathOfDranezaFixes.Tests
 
         private static void Turned(Quaternion expected, Transform actual)
         {
-            Assert.True(Quaternion.Angle(expected, actual.rotation) < 0.5f, expected.eulerAngles + " " + actual.rotation.eulerAngles);
+            Assert.True(Quaternion.Angle(expected, actual.rotation) < 0.5f, expected + " " + actual.rotation);
         }
 
         // The force a projectile keeps after Setup.
@@ -347,7 +347,7 @@ namespace PathOfDranezaFixes.Tests
         {
             turret.ShootProjectile();
             Projectile shot = Object.FindObjectsOfType<Projectile>().Single(p => p.name == "turret_bolt(Clone)");
-            Object.DestroyImmediate(shot.gameObject);
+            Object.Destroy(shot.gameObject);
             return shot.m_attackForce;
         }
 

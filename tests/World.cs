@@ -59,7 +59,7 @@ namespace PathOfDranezaFixes.Tests
         public void Dispose()
         {
             foreach (GameObject go in _made)
-                if (go != null) Object.DestroyImmediate(go);
+                if (go != null) Object.Destroy(go);
             Player.m_localPlayer = _oldLocal;
         }
     }

@@ -83,11 +83,6 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!ReferenceEquals(obj, null) && !obj._destroyed) obj.DestroyNow();
-        }
-
         // There is one scene and it is never unloaded, so every object already survives.
         public static void DontDestroyOnLoad(Object target)
         {

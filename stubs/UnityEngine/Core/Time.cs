@@ -7,14 +7,12 @@ namespace UnityEngine
         public static float deltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup { get; set; }
         public static int frameCount { get; set; }
 
         internal static void Advance()
         {
             time += deltaTime;
             unscaledTime += unscaledDeltaTime;
-            realtimeSinceStartup += unscaledDeltaTime;
             frameCount++;
         }
     }

@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public Vector3 eulerAngles => ToEuler(this);
-
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             axis = axis.normalized;
@@ -119,35 +117,6 @@ namespace UnityEngine
                 q = new Quaternion((f.x + r.z) / s, (f.y + u.z) / s, 0.25f * s, (r.y - u.x) / s);
             }
             return Normalize(q);
-        }
-
-        // Reads the Z-X-Y angles back from the rotation matrix; each lands in [0, 360).
-        private static Vector3 ToEuler(Quaternion q)
-        {
-            Vector3 r = q * Vector3.right;
-            Vector3 u = q * Vector3.up;
-            Vector3 f = q * Vector3.forward;
-            float sx = Mathf.Clamp(-f.y, -1f, 1f);
-            float ex = (float)Math.Asin(sx);
-            float ey;
-            float ez;
-            if (Math.Abs(sx) < 0.9999f)
-            {
-                ey = (float)Math.Atan2(f.x, f.z);
-                ez = (float)Math.Atan2(r.y, u.y);
-            }
-            else
-            {
-                ey = (float)Math.Atan2(-r.z, r.x);
-                ez = 0f;
-            }
-            return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-
-        private static float Wrap(float degrees)
-        {
-            degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b)
