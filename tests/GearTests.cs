@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
+using ImmersiveTrader.Armor;
 using Jotunn.Entities;
 using PassiveTree;
 using PassiveTree.Loot;
@@ -117,6 +118,21 @@ namespace PathOfDranezaFixes.Tests
                 Assert.Contains(Fixes + "Base property: GearSwampNone_DO gets none ([Base property overrides]).", Game.Log);
                 Assert.False(Implicits.bases.ContainsKey("GearSwampCopy_DO"));
                 Assert.Contains(Game.Log, l => l.StartsWith("[Warning:Path of Draneza Fixes] Base property override GearSwampCopy_DO=GearSwampAxe_DO"));
+            }
+        }
+
+        [Fact]
+        public void EveryPieceOfAnImmersiveTraderSetTakesTheSetsBiome()
+        {
+            using (var world = new World())
+            {
+                world.LocalPlayer();
+                // ImmersiveTrader puts its set into the ObjectDB that wakes; then its chest is made from silver.
+                Db(world, new ItemDrop[0]);
+                ItemDrop chest = ArmorSets.built["IT_TravellerChest"].GetComponent<ItemDrop>();
+                Db(world, new ItemDrop[0], Recipe(chest, null, Item(world, "Silver", Type.Material)));
+                Assert.Equal(Base("ArmorWolfChest"), Base("IT_TravellerChest"));
+                Assert.Contains(Game.Log, l => l.StartsWith(Fixes + "Base property: IT_TravellerHelmet (Mountain)"));
             }
         }
 
