@@ -30,13 +30,22 @@ namespace PathOfDranezaFixes.Tests
                 Assert.Equal(3, Worn(scene.Creature("Troll")));
                 // Modifiers worn before the first roll come on top.
                 Assert.Equal(4, Worn(scene.Creature("Neck", worn: 1)));
-                Character boss = scene.Creature("Eikthyr", boss: true);
-                BossStars.Give(boss, 1);
-                Assert.Equal(3, Worn(boss));
-                using (Game.Set(Mods, "Bosses too", false))
+                // A boss that spawns wears modifiers only with boss stars; having no seed, it rolls its count on its ZDO id.
+                using (Game.Set("Bosses", "Boss star chance", 0f, Pov))
+                    Assert.Equal(0, Worn(scene.Creature("Eikthyr", boss: true)));
+                using (Game.Set("Bosses", "Boss star chance", 1f, Pov))
+                using (Game.Set(Mods, "Maximum modifiers", 10))
+                using (Game.Set(Mods, "Chance of each extra modifier", 0.5f))
                 {
-                    BossStars.Give(boss, 1);
-                    Assert.Equal(1, Worn(boss));
+                    Character boss = scene.Creature("Eikthyr", boss: true);
+                    ZDO zdo = boss.GetComponent<ZNetView>().GetZDO();
+                    Assert.Equal(0, zdo.GetInt(RarityRoll.SeedKey, 0));
+                    Assert.Equal(1 + Enumerable.Range(7001, 9).Count(k => RarityRoll.Luck(zdo.m_uid.GetHashCode(), k) < 0.5f), Worn(boss));
+                    using (Game.Set(Mods, "Bosses too", false))
+                    {
+                        BossStars.Give(boss, 1);
+                        Assert.Equal(1, Worn(boss));
+                    }
                 }
                 using (Game.Set(Mods, "Own modifier count", false))
                     Assert.Equal(0, Worn(scene.Creature("Troll")));

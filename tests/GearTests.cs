@@ -266,17 +266,19 @@ namespace PathOfDranezaFixes.Tests
         }
 
         // Items whose recipes put their Path of Valheiman crafting level in the Meadows (workbench, wood), Black
-        // Forest (forge, bronze) and Swamp (the forge's iron).
+        // Forest (forge, bronze), Swamp (the forge's iron) and Plains (the forge's black metal).
         private static GameObject[] BiomePool(World world)
         {
             ItemDrop knife = Item(world, "GearKnife", Type.OneHandedWeapon);
             ItemDrop axe = Item(world, "GearAxe", Type.OneHandedWeapon);
             ItemDrop sword = Item(world, "GearSword", Type.OneHandedWeapon);
+            ItemDrop spear = Item(world, "GearSpear", Type.OneHandedWeapon);
             ItemDrop wood = Item(world, "Wood", Type.Material);
             CraftingStation forge = world.Make<CraftingStation>("forge");
             Db(world, new ItemDrop[0], Recipe(knife, world.Make<CraftingStation>("piece_workbench"), wood),
-                Recipe(axe, forge, Item(world, "Bronze", Type.Material)), Recipe(sword, forge, wood, Item(world, "Iron", Type.Material)));
-            return new[] { knife.gameObject, axe.gameObject, sword.gameObject };
+                Recipe(axe, forge, Item(world, "Bronze", Type.Material)), Recipe(sword, forge, wood, Item(world, "Iron", Type.Material)),
+                Recipe(spear, forge, wood, Item(world, "BlackMetal", Type.Material)));
+            return new[] { knife.gameObject, axe.gameObject, sword.gameObject, spear.gameObject };
         }
 
         // The items a gear reward was drawn from, over many draws.
@@ -302,10 +304,11 @@ namespace PathOfDranezaFixes.Tests
             using (var world = new World())
             {
                 GameObject[] pool = BiomePool(world);
-                Assert.Equal("GearAxe,GearKnife,GearSword", Drops("creature", "Meadows", 25, pool));
+                Assert.Equal("GearAxe,GearKnife,GearSpear,GearSword", Drops("creature", "Meadows", 25, pool));
                 using (Game.Set(Biomes, "Enabled", true))
                 {
                     Assert.Equal("GearKnife", Drops("creature", "Meadows", 25, pool));
+                    Assert.Equal("GearSpear", Drops("creature", "Plains", 0, pool));
                     // At sea the creature's level says the biome.
                     Assert.Equal("GearSword", Drops("boss", "Ocean", 25, pool));
                 }
@@ -319,7 +322,7 @@ namespace PathOfDranezaFixes.Tests
             using (Game.Set(Biomes, "Enabled", true))
             {
                 GameObject[] pool = BiomePool(world);
-                const string all = "GearAxe,GearKnife,GearSword";
+                const string all = "GearAxe,GearKnife,GearSpear,GearSword";
                 // No Mountain gear: the Swamp's, the nearest below.
                 Assert.Equal("GearSword", Drops("creature", "Mountain", 35, pool));
                 using (Game.Set(Biomes, "Lower biome when none", false))

@@ -21,8 +21,8 @@ namespace PassiveTree
             Stars[c] = stars;
         }
 
-        // A creature that spawns gets stars from its level, then its modifiers, and a boss its boss stars. Its spawner
-        // sets the level after it wakes, so this waits a frame.
+        // A creature that spawns gets stars from its level, then its modifiers; a boss gets its boss stars, and
+        // modifiers only with them. Its spawner sets the level after it wakes, so this waits a frame.
         [HarmonyPatch(typeof(Character), "Awake")]
         public static class Character_Awake_Stars
         {
@@ -36,8 +36,8 @@ namespace PassiveTree
             {
                 yield return null;
                 Set(c, c.GetLevel() - 1);
-                RarityRoll.Sync(c);
-                BossStars.Roll(c);
+                if (c.IsBoss()) BossStars.Roll(c);
+                else RarityRoll.Sync(c);
             }
         }
     }

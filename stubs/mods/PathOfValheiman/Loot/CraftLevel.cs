@@ -12,6 +12,10 @@ namespace PassiveTree.Loot
             ["piece_workbench"] = Heightmap.Biome.Meadows, ["Wood"] = Heightmap.Biome.Meadows,
             ["forge"] = Heightmap.Biome.BlackForest, ["Bronze"] = Heightmap.Biome.BlackForest,
             ["Iron"] = Heightmap.Biome.Swamp,
+            ["Silver"] = Heightmap.Biome.Mountain, ["WolfPelt"] = Heightmap.Biome.Mountain,
+            ["BlackMetal"] = Heightmap.Biome.Plains, ["LinenThread"] = Heightmap.Biome.Plains,
+            ["BlackCore"] = Heightmap.Biome.Mistlands, ["Eitr"] = Heightmap.Biome.Mistlands,
+            ["FlametalNew"] = Heightmap.Biome.AshLands,
         };
 
         // The level where the band of the highest biome among the station and materials of the item's recipe in
