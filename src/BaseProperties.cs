@@ -320,10 +320,10 @@ namespace PathOfDranezaFixes
                     if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null)
                         continue;
                     // An override wins over the quiver and automatic paths. It applies to any item
-                    // not yet in _bases, modded or not.
-                    bool ok = Overrides.ContainsKey(prefab.name) ? GiveOverride(prefab.name)
-                        : prefab.name.ToLowerInvariant().Contains("quiver") ? GiveQuiver(prefab.name)
-                        : Give(prefab.name, drop.m_itemData.m_shared);
+                    // not yet in _bases, modded or not; an ignored one leaves a modded item to them.
+                    bool ok = Overrides.ContainsKey(prefab.name) && GiveOverride(prefab.name)
+                        || Modded(prefab.name) && (prefab.name.ToLowerInvariant().Contains("quiver") ? GiveQuiver(prefab.name)
+                        : Give(prefab.name, drop.m_itemData.m_shared));
                     // An item that failed is not added to Done, so every later pass tries it
                     // again.
                     if (ok)

@@ -116,7 +116,8 @@ namespace PathOfDranezaFixes.Tests
                 Assert.Equal(Base("Battleaxe"), Base("GearSwampAxe_DO"));
                 Assert.False(Implicits.bases.ContainsKey("GearSwampNone_DO"));
                 Assert.Contains(Fixes + "Base property: GearSwampNone_DO gets none ([Base property overrides]).", Game.Log);
-                Assert.False(Implicits.bases.ContainsKey("GearSwampCopy_DO"));
+                // A modded donor is ignored: the automatic choice gives the Swamp bow the Huntsman bow's.
+                Assert.Equal(Base("BowHuntsman"), Base("GearSwampCopy_DO"));
                 Assert.Contains(Game.Log, l => l.StartsWith("[Warning:Path of Draneza Fixes] Base property override GearSwampCopy_DO=GearSwampAxe_DO"));
             }
         }
