@@ -64,7 +64,7 @@ namespace PathOfDranezaFixes
                 "Extra turn in degrees for Valheim Armory crossbows on a Path of Valheiman ballista, as X, Y, Z like the hand rotation. Applies at once.");
             Parse();
             // Any setting change reparses the values and re-poses crossbows already shown.
-            EventHandler changed = delegate(object param0, EventArgs param1)
+            EventHandler changed = delegate(object sender, EventArgs args)
             {
                 Parse();
                 Refresh();

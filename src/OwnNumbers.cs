@@ -158,7 +158,7 @@ namespace PathOfDranezaFixes
 
         private static bool Mine(long sender, Vector3 point, bool player)
         {
-            var player2 = Player.m_localPlayer;
+            var localPlayer = Player.m_localPlayer;
             float now = Time.time;
             bool outgoing = sender == ZNet.GetUID();
             if (outgoing)
@@ -168,7 +168,7 @@ namespace PathOfDranezaFixes
                 {
                     var target = Targets[top - 1];
                     var hit = HitsNow[top - 1];
-                    if (target == player2) return true;
+                    if (target == localPlayer) return true;
                     // A hit that names an attacker knows whose it is; one that does not
                     // (fire, poison, reflected) is shown when it falls on a struck target.
                     if (hit != null && !hit.m_attacker.IsNone()) return MineAttacker(hit.m_attacker);

@@ -181,10 +181,10 @@ namespace PathOfDranezaFixes
         {
             // Access is allowed when CheckAccess does not exist, and denied when calling it
             // throws.
-            return CheckAccess == null || Call2(c, pid);
+            return CheckAccess == null || CallCheckAccess(c, pid);
         }
 
-        private static bool Call2(Container c, long pid)
+        private static bool CallCheckAccess(Container c, long pid)
         {
             try { return (bool)CheckAccess.Invoke(c, new object[] { pid }); }
             catch (Exception) { return false; }
