@@ -48,7 +48,7 @@ namespace PathOfDranezaFixes
                 + " Store's range. An anvil that already holds the item comes first. An anvil"
                 + " another player stands at is left alone. Applies at once.");
             Type anvil = AccessTools.TypeByName("PassiveTree.RunicCraft.Anvil");
-            Type pot = AccessTools.TypeByName("PassiveTree.RunicCraft.Defs");
+            Type defs = AccessTools.TypeByName("PassiveTree.RunicCraft.Defs");
             Type module = AccessTools.TypeByName("QuickStackStore.QuickStackModule");
             _store = AccessTools.TypeByName("PassiveTree.RunicCraft.Anvil+Store");
             _is = anvil == null ? null : AccessTools.Method(anvil, "Is", new[] { typeof(Container) });
@@ -57,7 +57,7 @@ namespace PathOfDranezaFixes
             _deposit = anvil == null ? null : AccessTools.Method(anvil, "Deposit", new[] { typeof(Container), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int) });
             _do = anvil == null ? null : AccessTools.Method(anvil, "Do", new[] { typeof(Container), typeof(Action) });
             MethodInfo viewing = anvil == null ? null : AccessTools.Method(anvil, "Viewing", new[] { typeof(Container) });
-            _stockable = pot == null ? null : AccessTools.Method(pot, "Stockable", new[] { typeof(string) });
+            _stockable = defs == null ? null : AccessTools.Method(defs, "Stockable", new[] { typeof(string) });
             _count = _store == null ? null : AccessTools.Method(_store, "Count", new[] { typeof(string) });
             MethodInfo into = module == null ? null : AccessTools.Method(module, "QuickStackIntoThisContainer");
             MethodInfo multiple = module == null ? null : AccessTools.Method(module, "QuickStackIntoMultipleContainers");

@@ -79,11 +79,11 @@ internal static class BossStarCap
             log.LogWarning("Path of Valheiman's modifier roll was not found; Boss max modifiers does nothing.");
             return;
         }
-        var n = new HarmonyMethod(AccessTools.Method(typeof(BossStarCap), "Mods"));
+        var mods = new HarmonyMethod(AccessTools.Method(typeof(BossStarCap), "Mods"));
         // Runs after the other prefixes on Fill, so the cap applies to the count they leave
         // behind.
-        n.priority = Priority.Last;
-        harmony.Patch(fill, prefix: n);
+        mods.priority = Priority.Last;
+        harmony.Patch(fill, prefix: mods);
         log.LogInfo("Path of Valheiman boss modifiers: at most " + (_mods.Value < 0 ? "Path of Valheiman's own count" : _mods.Value.ToString()) + ".");
     }
 

@@ -245,17 +245,17 @@ namespace PathOfDranezaFixes
         {
             var state = AccessTools.TypeByName("PassiveTree.Gear.State");
             var cells = AccessTools.TypeByName("PassiveTree.Gear.Cells");
-            var utility = AccessTools.TypeByName("PassiveTree.Gear.Slot");
+            var slot = AccessTools.TypeByName("PassiveTree.Gear.Slot");
             // Looked up by name only, with no parameter types.
             var utilityFor = state == null ? null : AccessTools.Method(state, "UtilitySlotFor");
             _cellAt = cells == null ? null : AccessTools.Method(cells, "At");
             _moveOut = cells == null ? null : AccessTools.Method(cells, "MoveOut");
-            if (utilityFor == null || _cellAt == null || _moveOut == null || utility == null)
+            if (utilityFor == null || _cellAt == null || _moveOut == null || slot == null)
                 throw new MissingMethodException("Path of Valheiman's State.UtilitySlotFor, Cells.At "
                     + "or Cells.MoveOut was not found.");
             // Enum.Parse throws when the enum has no Utility member. Apply catches that, and the
             // utility guard stays off.
-            _utilitySlot = Enum.Parse(utility, "Utility");
+            _utilitySlot = Enum.Parse(slot, "Utility");
             harmony.Patch(utilityFor, prefix: new HarmonyMethod(AccessTools.Method(typeof(HunterQuivers),
                 nameof(SkipQuivers))));
             _log.LogInfo("Patched PassiveTree.Gear.State.UtilitySlotFor.");
@@ -321,8 +321,8 @@ namespace PathOfDranezaFixes
             try
             {
                 var slotSystem = AccessTools.TypeByName("Hunter_Legacy.CustomSlotSystem");
-                var dropDowns = slotSystem == null ? null : AccessTools.Field(slotSystem, "LocalSlotPrefabs");
-                var categories = dropDowns == null ? null : dropDowns.GetValue(null) as System.Collections.IDictionary;
+                var slotPrefabs = slotSystem == null ? null : AccessTools.Field(slotSystem, "LocalSlotPrefabs");
+                var categories = slotPrefabs == null ? null : slotPrefabs.GetValue(null) as System.Collections.IDictionary;
                 var quiver = categories == null || !categories.Contains("quiver") ? null
                     : categories["quiver"] as IEnumerable<string>;
                 // Hunter Legacy's list is copied and used as it is, even when empty. A missing

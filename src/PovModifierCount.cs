@@ -206,10 +206,10 @@ namespace PathOfDranezaFixes
                     return;
                 // The count is rolled from a seed kept on the ZDO, so the same creature gets the
                 // same count at every load.
-                int id = zdo.GetInt("pt.crar.seed", 0);
+                int seed = zdo.GetInt("pt.crar.seed", 0);
                 // A boss without a seed rolls on its ZDO id.
-                if (boss && id == 0)
-                    id = zdo.m_uid.GetHashCode();
+                if (boss && seed == 0)
+                    seed = zdo.m_uid.GetHashCode();
                 // Example: min 0, max 2, chance 0.25 gives two rolls on keys 7001 and 7002. Each
                 // roll below 0.25 adds one, so the count is 0 to 2. A max below the min means no
                 // rolls.
@@ -217,7 +217,7 @@ namespace PathOfDranezaFixes
                 int hi = Math.Max(lo, _max.Value);
                 int got = lo;
                 for (int i = 0; i < hi - lo; i++)
-                    if (Luck(id, 7001 + i) < _chance.Value)
+                    if (Luck(seed, 7001 + i) < _chance.Value)
                         got++;
                 if (boss)
                 {

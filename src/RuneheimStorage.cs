@@ -516,18 +516,18 @@ internal static class RuneheimStorage
             // example, 10 are asked, plain chests gave 6, so 4 are owed.
             if (On() && p != null && __result < amount) {
                 int left = amount - __result;
-                int from = left;
+                int owed = left;
 
                 var dust = DustId(p, name);
                 if (dust != null)
-                    from -= CallInt(_takeNearDust, p, dust, from);
+                    owed -= CallInt(_takeNearDust, p, dust, owed);
 
-                if (from > 0)
-                    from = FromRuneChests(p, name, from, pos, range);
+                if (owed > 0)
+                    owed = FromRuneChests(p, name, owed, pos, range);
 
                 // gave is what anvils and Runic Chests supplied: 4 owed with 1 still owed leaves
                 // gave = 3.
-                int gave = left - from;
+                int gave = left - owed;
                 if (gave > 0) {
                     __result += gave;
                     // Counts are dropped after a take so the next count sees the lower stock.
@@ -613,15 +613,15 @@ internal static class RuneheimStorage
             if (before == null)
                 return;
 
-            int extra;
+            int had;
             foreach (var pair in Taken) {
                 // Only item names the bill already lists are raised. Taken entries for any other
                 // name are dropped when Taken is cleared.
-                if (!before.TryGetValue(pair.Key, out extra))
+                if (!before.TryGetValue(pair.Key, out had))
                     continue;
 
                 // For example, Before holds 5 Iron and Runeheim QOL took 3, so Before becomes 8.
-                before[pair.Key] = extra + pair.Value;
+                before[pair.Key] = had + pair.Value;
                 if (!_toldBill) {
                     _toldBill = true;
                     _log.LogInfo("Path of Valheiman's crafting from chests left out " + pair.Value + " " + pair.Key + " that Runeheim QOL had already taken.");

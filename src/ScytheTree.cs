@@ -42,32 +42,32 @@ internal static class ScytheTree
             "in the passive tree, and Strength raises their skill multiplier. " +
             "Weapon-kind nodes (swords, axes...) still do not apply to them. Applies at once.");
 
-        var forwardSource = AccessTools.Method(typeof(PassiveTree.WeaponAffixes), "For",
+        var profileSource = AccessTools.Method(typeof(PassiveTree.WeaponAffixes), "For",
             new[] { typeof(ItemDrop.ItemData), typeof(bool), typeof(bool), typeof(Humanoid) });
         var attrsSource = AccessTools.Method(typeof(PassiveTree.StatText), "AttrsFor",
             new[] { typeof(Skills.SkillType), typeof(PassiveTree.Stat?).MakeByRefType(), typeof(PassiveTree.Stat?).MakeByRefType() });
         // Both are required: without either, none of the patches here are applied, the optional
         // ones below included.
-        if (forwardSource == null || attrsSource == null)
+        if (profileSource == null || attrsSource == null)
         {
             log.LogWarning("Path of Valheiman's weapon sorting was not found. It may have changed. " +
                            "[Path of Valheiman] Scythes as two-handed melee does nothing.");
             return;
         }
-        harmony.Patch(forwardSource,
+        harmony.Patch(profileSource,
             postfix: new HarmonyMethod(AccessTools.Method(typeof(ScytheTree), nameof(ProfilePostfix))));
         harmony.Patch(attrsSource,
             postfix: new HarmonyMethod(AccessTools.Method(typeof(ScytheTree), nameof(AttrsPostfix))));
 
         // The melee check itself — a scythe is not recognised as melee, so its
         // Strength multiplier applies to no melee damage node at all.
-        var profileSource = AccessTools.Method(typeof(PassiveTree.CombatCategories), "For",
+        var categorySource = AccessTools.Method(typeof(PassiveTree.CombatCategories), "For",
             new[] { typeof(Skills.SkillType), typeof(bool) });
         // The postfix takes the result by ref as a CombatCategory, so a changed return type would
         // not match it.
-        if (profileSource != null && profileSource.ReturnType == typeof(PassiveTree.CombatCategory))
+        if (categorySource != null && categorySource.ReturnType == typeof(PassiveTree.CombatCategory))
         {
-            harmony.Patch(profileSource,
+            harmony.Patch(categorySource,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(ScytheTree), nameof(CategoryPostfix))));
         }
         else

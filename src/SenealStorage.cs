@@ -564,10 +564,10 @@ namespace PathOfDranezaFixes
             try
             {
                 // SeneaL's own count is taken with _inner set, so AddCount adds nothing to it and
-                // precious covers only SeneaL's own sources. For example, amount 10 with 6 of its
+                // ownCount covers only SeneaL's own sources. For example, amount 10 with 6 of its
                 // own leaves 4 for after the removal; a negative count is treated as 0.
-                int precious = (int)_count.Invoke(null, new object[] { p, name, quality });
-                __state = Math.Max(0, amount - Math.Max(0, precious));
+                int ownCount = (int)_count.Invoke(null, new object[] { p, name, quality });
+                __state = Math.Max(0, amount - Math.Max(0, ownCount));
             }
             catch (Exception) { __state = 0; }
             finally { _inner = false; }

@@ -256,7 +256,7 @@ namespace PathOfDranezaFixes
                 // it.
                 Put(monoRt, top - (1f - mShown) * Slide);
                 // Titles kept on one line.
-                Wrap(_mTitle, mono);
+                NoWrap(_mTitle, mono);
                 // The mist bar moves up as the monolith fades. For example, height 40, gap 14 and
                 // shown 1 lower it by 54; shown 0 lowers it by nothing.
                 top -= (monoRt.rect.height + gap) * mShown;
@@ -264,8 +264,8 @@ namespace PathOfDranezaFixes
             if (blightRt != null)
             {
                 Put(blightRt, top - (1f - bShown) * Slide);
-                Wrap(_bTitle, blight);
-                Wrap(_bShade, blight);
+                NoWrap(_bTitle, blight);
+                NoWrap(_bShade, blight);
             }
 
             if (!_stackLogged && mShown > 0.5f && bShown > 0.5f)
@@ -287,7 +287,7 @@ namespace PathOfDranezaFixes
             }
         }
 
-        private static void Wrap(FieldInfo f, object inst)
+        private static void NoWrap(FieldInfo f, object inst)
         {
             if (f != null)
             {
