@@ -274,10 +274,9 @@ namespace PathOfDranezaFixes
             // Every opened anvil takes what it already holds.
             foreach (Container anvil in opened)
             {
-                Container each = anvil;
                 // A stock above 0 means the anvil already holds that item, so it gets first claim
                 // on it.
-                __state += Fill(each, bag, items, item => Stock(each, item.m_dropPrefab.name) > 0);
+                __state += Fill(anvil, bag, items, item => Stock(anvil, item.m_dropPrefab.name) > 0);
             }
             // The first opened anvil takes what is left.
             if (opened.Count > 0)

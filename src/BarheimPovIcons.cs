@@ -215,9 +215,7 @@ namespace PathOfDranezaFixes
             var list = new List<Sprite>();
             try
             {
-                Dictionary<string, int> byGroup = null;
-                var reg = _byGroupField.GetValue(null);
-                if (reg != null) byGroup = reg as Dictionary<string, int>;
+                var byGroup = _byGroupField.GetValue(null) as Dictionary<string, int>;
                 var each = _each.Invoke(null, new object[] { Enum.ToObject(_modType, mask) }) as IEnumerable;
                 if (each == null) return list.ToArray();
                 foreach (var bit in each)

@@ -83,9 +83,9 @@ namespace PathOfDranezaFixes
             _leftHash = AccessTools.Field(typeof(VisEquipment), "m_currentLeftItemHash");
             _standVisual = AccessTools.Field(typeof(ItemStand), "m_visualItem");
             _standHash = AccessTools.Field(typeof(ItemStand), "m_visualHash");
-            _standUpdate = AccessTools.Method(typeof(ItemStand), "UpdateVisual", null, null);
+            _standUpdate = AccessTools.Method(typeof(ItemStand), "UpdateVisual");
 
-            MethodInfo attach = AccessTools.Method(typeof(VisEquipment), "AttachItem", null, null);
+            MethodInfo attach = AccessTools.Method(typeof(VisEquipment), "AttachItem");
             if (attach != null)
             {
                 harmony.Patch(attach,
@@ -96,7 +96,7 @@ namespace PathOfDranezaFixes
                 log.LogWarning("VisEquipment.AttachItem not found; Valheim Armory crossbows stay as they are in the hand.");
             }
 
-            MethodInfo setVisual = AccessTools.Method(typeof(ItemStand), "SetVisualItem", null, null);
+            MethodInfo setVisual = AccessTools.Method(typeof(ItemStand), "SetVisualItem");
             if (setVisual != null && _standVisual != null)
             {
                 harmony.Patch(setVisual,
@@ -116,7 +116,7 @@ namespace PathOfDranezaFixes
             // steps are skipped without a warning.
             _ballistaPiece = AccessTools.TypeByName("PassiveTree.BallistaPiece");
             if (_ballistaPiece == null) return;
-            _buildMount = AccessTools.Method(_ballistaPiece, "BuildMount", null, null);
+            _buildMount = AccessTools.Method(_ballistaPiece, "BuildMount");
             _mountField = AccessTools.Field(_ballistaPiece, "mount");
             _holderField = AccessTools.Field(_ballistaPiece, "holder");
             _holderHomeField = AccessTools.Field(_ballistaPiece, "holderHome");
@@ -134,7 +134,7 @@ namespace PathOfDranezaFixes
                 _log.LogWarning("Path of Valheiman BallistaPiece.BuildMount not found; Valheim Armory crossbows stay as they are on the ballista.");
             }
 
-            MethodInfo copy = AccessTools.Method(_ballistaPiece, "CrossbowCopy", null, null);
+            MethodInfo copy = AccessTools.Method(_ballistaPiece, "CrossbowCopy");
             if (copy != null)
             {
                 harmony.Patch(copy, postfix: new HarmonyMethod(typeof(CrossbowPose), "AfterCrossbowCopy"));

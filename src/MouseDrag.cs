@@ -74,9 +74,9 @@ namespace PathOfDranezaFixes
             var player = Player.m_localPlayer;
             // Only the local player's own grid is guarded. Chest and other grids pass through
             // unchanged.
-            if (player == null || grid.GetInventory() != ((Humanoid)player).GetInventory()) return true;
+            if (player == null || grid.GetInventory() != player.GetInventory()) return true;
             var pos = _buttonPos(grid, slot);
-            var item = ((Humanoid)player).GetInventory().GetItemAt(pos.x, pos.y);
+            var item = player.GetInventory().GetItemAt(pos.x, pos.y);
             // Empty cells and ordinary inventory cells are moved as usual.
             if (item == null || !_isCell(player, pos)) return true;
             _skipped++;

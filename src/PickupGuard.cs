@@ -96,7 +96,7 @@ namespace PathOfDranezaFixes
                 prefix: Own("AutoPickupPre"), finalizer: Own("AutoPickupDone"));
             harmony.Patch(AccessTools.Method(inventoryType, "CanAddItem", new[] { typeof(ItemDrop.ItemData), typeof(int) }),
                 postfix: Own("CanAddPost"));
-            harmony.Patch(AccessTools.Method(typeof(Humanoid), "Pickup", null, null),
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), "Pickup"),
                 postfix: Own("PickupPost"));
             harmony.Patch(AccessTools.Method(inventoryType, "AddItem", new[] { typeof(ItemDrop.ItemData) }),
                 postfix: Own("AddItemPost"));

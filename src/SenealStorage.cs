@@ -335,7 +335,7 @@ namespace PathOfDranezaFixes
             foreach (ItemDrop.ItemData it in bag.GetAllItems())
             {
                 if (Keep(bag, it)) continue;
-                if (Call(_stockable, ((UnityEngine.Object)it.m_dropPrefab).name)) items.Add(it);
+                if (Call(_stockable, it.m_dropPrefab.name)) items.Add(it);
             }
             if (items.Count == 0) return 0;
             List<Container> ok = new List<Container>();
@@ -353,10 +353,9 @@ namespace PathOfDranezaFixes
             // goes into the nearest one.
             foreach (Container a in ok)
             {
-                Container each = a;
-                moved += Fill(each, bag, items, delegate(ItemDrop.ItemData it)
+                moved += Fill(a, bag, items, delegate(ItemDrop.ItemData it)
                 {
-                    return AnvilStock(each, it.m_dropPrefab.name) > 0;
+                    return AnvilStock(a, it.m_dropPrefab.name) > 0;
                 });
             }
             // Items no anvil already held go to the nearest usable anvil. Deposited items were
@@ -546,7 +545,7 @@ namespace PathOfDranezaFixes
                 }
                 // The sum is clamped rather than wrapped. For example, 2,000,000,000 from SeneaL
                 // plus 500,000,000 from here gives int.MaxValue.
-                __result = (int)Math.Min(int.MaxValue, (long)__result + count);
+                __result = (int)Math.Min(int.MaxValue, __result + count);
             }
             catch (Exception) { }
         }

@@ -48,12 +48,12 @@ namespace PathOfDranezaFixes
 
         // one caudex copy per source font, kept for good: CaudexOf[source] = caudex,
         // SourceOf[caudex] = source
-        private static readonly Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset> CaudexOf = new Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset>();
-        private static readonly Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset> SourceOf = new Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset>();
+        private static readonly Dictionary<TMP_FontAsset, TMP_FontAsset> CaudexOf = new Dictionary<TMP_FontAsset, TMP_FontAsset>();
+        private static readonly Dictionary<TMP_FontAsset, TMP_FontAsset> SourceOf = new Dictionary<TMP_FontAsset, TMP_FontAsset>();
         /// <summary>
         /// Rebuilt on every sweep: source to copy for the current mode.
         /// </summary>
-        private static readonly Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset> Swap = new Dictionary<TMPro.TMP_FontAsset, TMP_FontAsset>(); // source, caudex
+        private static readonly Dictionary<TMP_FontAsset, TMP_FontAsset> Swap = new Dictionary<TMP_FontAsset, TMP_FontAsset>(); // source, caudex
         /// <summary>
         /// Rebuilt on every sweep: copies that texts may keep, so Fit does not revert them.
         /// </summary>
@@ -126,8 +126,7 @@ namespace PathOfDranezaFixes
             _mode.SettingChanged += delegate { _dirty = true; };
             _scale.SettingChanged += delegate { _dirty = true; };
 
-            MethodInfo set = AccessTools.PropertySetter(typeof(TMP_Text), "font");
-            harmony.Patch(set,
+            harmony.Patch(AccessTools.PropertySetter(typeof(TMP_Text), "font"),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(UiFonts), "OnFont")),
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(UiFonts), "AfterFont")));
             harmony.Patch(AccessTools.PropertySetter(typeof(TMP_Text), "fontSize"),
@@ -151,10 +150,10 @@ namespace PathOfDranezaFixes
             {
                 // Legacy patches sit in their own try, so a failure there leaves the TMP patches
                 // in place.
-                MethodInfo enable = AccessTools.DeclaredMethod(typeof(UnityEngine.UI.Text), "OnEnable");
+                MethodInfo enable = AccessTools.DeclaredMethod(typeof(Text), "OnEnable");
                 if (enable != null)
                     harmony.Patch(enable, postfix: new HarmonyMethod(AccessTools.Method(typeof(UiFonts), "OnLegacyEnabled")));
-                harmony.Patch(AccessTools.PropertySetter(typeof(UnityEngine.UI.Text), "font"),
+                harmony.Patch(AccessTools.PropertySetter(typeof(Text), "font"),
                     new HarmonyMethod(AccessTools.Method(typeof(UiFonts), "OnLegacyFont")));
             }
             catch (Exception e)
@@ -227,8 +226,8 @@ namespace PathOfDranezaFixes
             // This is line height per point. For example, a source with ascent 80 and descent -20
             // at 100 pt gives 1.0. A copy with ascent 100 and descent -30 at 90 pt gives 1.444, so
             // ratio = 0.692.
-            float sourceLine = (a.ascentLine - a.descentLine) / (float)a.pointSize;
-            float copyLine = (b.ascentLine - b.descentLine) / (float)b.pointSize;
+            float sourceLine = (a.ascentLine - a.descentLine) / a.pointSize;
+            float copyLine = (b.ascentLine - b.descentLine) / b.pointSize;
             // This only shrinks the copy's lines; a copy shorter than its source keeps its own
             // metrics.
             if (sourceLine <= 0f || copyLine <= 0f || sourceLine >= copyLine) return;
