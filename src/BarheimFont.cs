@@ -7,7 +7,7 @@ namespace PathOfDranezaFixes
 {
     // Copies the Caudex font and its licence text from this plugin's fonts folder next to
     // every HPBarheim.dll under the plugins folder, where they are not there yet.
-    [BepInPlugin(Guid, "Path of Draneza Fixes Early", "1.46.0")]
+    [BepInPlugin(Guid, "Path of Draneza Fixes Early", Plugin.Version)]
     public class BarheimFont : BaseUnityPlugin
     {
         private const string Guid = "__pathofbumin.fixes.early";

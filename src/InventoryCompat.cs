@@ -86,7 +86,7 @@ namespace PathOfDranezaFixes
                 + "of Valheiman's equipment rows move down below them. A row bought from a trader still "
                 + "adds on top. Lowering this later does not take a row away from a character that has "
                 + "it, so nothing falls out. 0 = as the game. Applies at once.",
-                new AcceptableValueRange<int>(VanillaRows - VanillaRows, MaxRows - VanillaRows)));
+                new AcceptableValueRange<int>(0, MaxRows - VanillaRows)));
 
             var setSize = AccessTools.Method(typeof(Player), nameof(Player.SetInventorySize));
             var onSpawn = AccessTools.Method(typeof(Player), nameof(Player.OnSpawned));

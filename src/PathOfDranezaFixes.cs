@@ -180,13 +180,13 @@ namespace PathOfDranezaFixes
             // Harmony runs higher priorities first. The prefix and the counting postfix at 800 run
             // ahead of normal-priority patches, so the gain counted is the craft itself. The
             // giving postfix at 0 runs after them.
-            prefix.priority = 800;
+            prefix.priority = Priority.First;
             HarmonyMethod countPostfix = new HarmonyMethod(AccessTools.Method(typeof(BulkCraftExtra), nameof(CountPostfix)));
-            countPostfix.priority = 800;
+            countPostfix.priority = Priority.First;
             harmony.Patch(doCrafting, prefix: prefix, postfix: countPostfix);
 
             HarmonyMethod givePostfix = new HarmonyMethod(AccessTools.Method(typeof(BulkCraftExtra), nameof(GivePostfix)));
-            givePostfix.priority = 0;
+            givePostfix.priority = Priority.Last;
             harmony.Patch(doCrafting, postfix: givePostfix);
 
             log.LogInfo("Bulk crafting: Path of Valheiman's extra ammo chance rolls for every batch (" + (_on.Value ? "on" : "off") + ").");

@@ -111,7 +111,7 @@ namespace PathOfDranezaFixes
 
         private static HarmonyMethod Own(string name)
         {
-            return new HarmonyMethod(typeof(PickupGuard).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = 0 };
+            return new HarmonyMethod(typeof(PickupGuard).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last };
         }
 
         private static void AutoPickupPre(Player __instance)

@@ -74,10 +74,10 @@ namespace PathOfDranezaFixes
             // still be turned into having.
             harmony.Patch(AccessTools.Method(typeof(Player), "HaveRequirementItems"),
                 postfix: new HarmonyMethod(
-                    AccessTools.Method(typeof(RuneCarverChests), "Have")) { priority = 0 });
+                    AccessTools.Method(typeof(RuneCarverChests), "Have")) { priority = Priority.Last });
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"),
                 postfix: new HarmonyMethod(
-                    AccessTools.Method(typeof(RuneCarverChests), "Show")) { priority = 0 });
+                    AccessTools.Method(typeof(RuneCarverChests), "Show")) { priority = Priority.Last });
             log.LogInfo("Rune Carver counts nearby chests through Craft From Containers "
                 + "([Craft From Containers] Rune Carver uses chests).");
         }
